@@ -1,0 +1,45 @@
+using Sentinel.Core.Alerts;
+
+namespace Sentinel.Core.Diagnostics;
+
+public enum DiagnosticStatus
+{
+    Normal,
+    Attention,
+    Critical,
+    Excellent,
+    Good,
+    Warning,
+    ActionRecommended,
+    NotChecked,
+    Resolved
+}
+
+public sealed record DiagnosticFinding
+{
+    public AlertSeverity Severity { get; init; }
+    public string Source { get; init; } = string.Empty;
+    public string Message { get; init; } = string.Empty;
+    public string RecommendedAction { get; init; } = string.Empty;
+    public double? Value { get; init; }
+    public double? Threshold { get; init; }
+    public string? Unit { get; init; }
+}
+
+public sealed record DiagnosticAdvice
+{
+    public string Code { get; init; } = string.Empty;
+    public string? Reference { get; init; }
+    public string? Value { get; init; }
+}
+
+public sealed record DiagnosticResult
+{
+    public DiagnosticStatus Status { get; init; }
+    public IReadOnlyList<DiagnosticFinding> Findings { get; init; } = [];
+    public IReadOnlyList<string> Recommendations { get; init; } = [];
+    public IReadOnlyList<DiagnosticAdvice> Advice { get; init; } = [];
+    public IReadOnlyList<string> CheckedComponents { get; init; } = [];
+    public IReadOnlyList<string> UnavailableComponents { get; init; } = [];
+    public DateTime Timestamp { get; init; } = DateTime.UtcNow;
+}
