@@ -1,13 +1,14 @@
 using System.Diagnostics;
 using Microsoft.Win32;
+using Sentinel.Core;
 
 namespace Sentinel.StreamDeck;
 
 internal static class SentinelLauncher
 {
     private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    private const string RunValueName = "EldeVo Sentinel Tray";
-    private const string AppFileName = "EldeVo Sentinel.exe";
+    private const string RunValueName = SentinelProductNames.TrayRunValueName;
+    private const string AppFileName = SentinelProductNames.AppExeName;
 
     /// <summary>
     /// Failures are logged and reported as false; this never throws.

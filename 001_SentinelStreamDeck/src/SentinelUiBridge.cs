@@ -1,10 +1,11 @@
 using System.Threading;
+using Sentinel.Core;
 
 namespace Sentinel.StreamDeck;
 
 internal static class SentinelUiBridge
 {
-    private const string Prefix = @"Local\EldeVo.Sentinel.App.";
+    private const string Prefix = SentinelProductNames.AppEventPrefix;
 
     /// <summary>
     /// Returns false when no event with that name exists or opening fails, so callers can treat
