@@ -31,7 +31,7 @@ internal static class Program
             return 1;
         }
 
-        var logPath = SentinelUpdateCheckpointStore.GetLogPath(checkpoint.CheckpointId);
+        var logPath = SentinelUpdateCheckpointStore.GetLogPath(checkpoint.UpdateId);
         Directory.CreateDirectory(Path.GetDirectoryName(logPath)!);
 
         void Log(string line)
@@ -50,14 +50,15 @@ internal static class Program
         // Log is handed to the engine, so engine steps and this file's own lines go to the same
         // per-checkpoint log.
         var engine = new SentinelUpdateBootstrapperEngine(new RealServiceController(), new RealProcessLauncher(), Log);
-        // Explicit shutdown keeps the app alive when the window closes, so Run returns only after
-        // the outcome or the close button has been handled.
+        // Explicit shutdown: Run returns when the window closes (auto-close after success or the
+        // close button), through the Closed handler below, which passes the exit code on.
         var application = new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown };
         var text = new SentinelAuxLocalization(ReadOption(args, "--language"));
-        var window = new BootstrapperWindow(checkpoint.ToAppVersion, text);
+        var window = new BootstrapperWindow(checkpoint.TargetAppVersion, text);
         // Stays 1 unless the engine reports success, so an exception or an early window close
         // gives a failing exit code.
         var exitCode = 1;
+        window.Closed += (_, _) => application.Shutdown(exitCode);
 
         // The work starts only once the window is loaded, so the progress window is on screen
         // before any file or service is touched.
@@ -87,7 +88,7 @@ internal static class Program
                     {
                         // The lighting engine is stopped only after the app is gone or the 30
                         // second wait has run out, and always before any file is replaced.
-                        WaitForAppExit(checkpoint.AppInstallDir, checkpoint.AppExeName, TimeSpan.FromSeconds(30), Log);
+                        WaitForAppExit(checkpoint.AppInstallDir, checkpoint.AppProcessName, TimeSpan.FromSeconds(30), Log);
                         StopLightingEngine(checkpoint.AppInstallDir, Log);
                     });
                     result = await Task.Run(() => engine.RunAsync(
