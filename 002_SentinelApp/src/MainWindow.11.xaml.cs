@@ -9,10 +9,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
-using Sentinel.App.Calibration;
 using Sentinel.App.Rgb;
-using Sentinel.App.Licensing;
-using Sentinel.App.Operations;
 using Sentinel.App.Updating;
 using Sentinel.Core.Configuration;
 using Sentinel.Core.Alerts;
@@ -34,8 +31,6 @@ using Sentinel.Core.StartupItems;
 using Sentinel.Core.Storage.Smart;
 using Sentinel.Core.Updating;
 using Microsoft.Win32;
-using Wpf.Ui;
-using Wpf.Ui.Controls;
 using Path = System.IO.Path;
 using Window = System.Windows.Window;
 
@@ -101,6 +96,14 @@ public partial class MainWindow : Window
     private TaskCompletionSource<bool>? _maintenanceDialogCompletion;
     private DispatcherTimer? _displayNameSaveTimer;
     private bool _updateAvailableNotificationShownThisSession;
+    private bool _autoInstallInProgress;
+    private DispatcherTimer? _autoUpdateTimer;
+    private bool _remoteAlertsBusy;
+    private Sentinel.Core.RemoteAlerts.RemoteAlertState? _remoteAlertState;
+    private ScheduledCleaningCoordinator? _scheduledCleaning;
+    private DispatcherTimer? _scheduledCleaningTimer;
+    // The cleaning half of the maintenance service: Analyze scans, Execute cleans the categories.
+    private MaintenanceService _maintenanceCleaner => _maintenance;
 
     private void MinimizeWindow_Click(object sender, RoutedEventArgs eventArgs)
     {

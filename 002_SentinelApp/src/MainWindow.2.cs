@@ -1,4 +1,3 @@
-using EldeVo.Sentinel.Tray;
 using Sentinel.Core.Models;
 using Sentinel.Core.Startup;
 using Sentinel.Core.Services;
@@ -47,7 +46,7 @@ public partial class MainWindow : Window
             await ShowMaintenanceDialogAsync(
                 LocalizationService.Current.Get("UI.MainWindow.ANALYSE.DU.DEMARRAGE"),
                 LocalizationService.Current.Format("UI.Startup.Optimize.Nothing", ignoredSigned, ignoredManual),
-                "FERMER", includeCancel: false, symbol: "⚡");
+                "FERMER", showCancel: false, icon: "⚡");
             return;
         }
         var viaService = LocalizationService.Current.Get("UI.Startup.Optimize.ViaService");
@@ -78,7 +77,7 @@ public partial class MainWindow : Window
                         (cost.DiskBytes / 1048576d).ToString("0.0", CultureInfo.CurrentCulture),
                         cost.MeasuredCount, cost.TotalCount));
             },
-            symbol: "⚡");
+            icon: "⚡");
         // Null means the dialog was dismissed. An empty selection is treated the same way, and no
         // change is made.
         if (chosen is null || chosen.Count == 0)
@@ -102,7 +101,7 @@ public partial class MainWindow : Window
             await ShowMaintenanceDialogAsync(
                 LocalizationService.Current.Get("UI.MainWindow.OPTIMISER.LE.DEMARRAGE"),
                 LocalizationService.Current.Format("UI.MainWindow.L.optimisation.n.a.pas.pu.etre.terminee.0.1.2", Environment.NewLine, Environment.NewLine, exception.GetBaseException().Message),
-                "FERMER", includeCancel: false, symbol: "!");
+                "FERMER", showCancel: false, icon: "!");
         }
         finally
         {
@@ -146,7 +145,7 @@ public partial class MainWindow : Window
             await ShowMaintenanceDialogAsync(
                 LocalizationService.Current.Get("UI.MainWindow.HISTORIQUE.DES.OPTIMISATIONS"),
                 LocalizationService.Current.Format("UI.MainWindow.Aucune.optimisation.Sentinel.n.a.encore.ete.enregistree.0", Environment.NewLine, Environment.NewLine),
-                "FERMER", includeCancel: false, symbol: "H");
+                "FERMER", showCancel: false, icon: "H");
             return;
         }
 
@@ -185,7 +184,7 @@ public partial class MainWindow : Window
             history.Count, activeCount, restoredCount, Environment.NewLine, Environment.NewLine, string.Join(Environment.NewLine + Environment.NewLine, lines), truncated, Environment.NewLine, Environment.NewLine);
         await ShowMaintenanceDialogAsync(
             LocalizationService.Current.Get("UI.MainWindow.HISTORIQUE.DES.OPTIMISATIONS"), message,
-            "FERMER", includeCancel: false, symbol: "H");
+            "FERMER", showCancel: false, icon: "H");
     }
 
     // Restauration : uniquement les entrées que Sentinel a lui-même
@@ -220,7 +219,7 @@ public partial class MainWindow : Window
             await ShowMaintenanceDialogAsync(
                 LocalizationService.Current.Get("UI.MainWindow.RESTAURER.LE.DEMARRAGE"),
                 LocalizationService.Current.Format("UI.MainWindow.Aucune.optimisation.Sentinel.n.est.actuellement.a.restaure", Environment.NewLine, Environment.NewLine),
-                "FERMER", includeCancel: false, symbol: "↶");
+                "FERMER", showCancel: false, icon: "↶");
             return;
         }
 
@@ -232,7 +231,7 @@ public partial class MainWindow : Window
                 LocalizationService.Current.Get("UI.MainWindow.RESTAURER.LE.DEMARRAGE"),
                 LocalizationService.Current.Format("UI.MainWindow.Sentinel.peut.restaurer.0.entree.1.2.3.4.5.6.Seules.les.de", candidates.Length, candidates.Length > 1 ? "s" : string.Empty, Environment.NewLine, Environment.NewLine, details, Environment.NewLine, Environment.NewLine),
                 candidates.Length == 1 ? LocalizationService.Current.Get("UI.MainWindow.RESTAURER.1.ENTREE") : LocalizationService.Current.Format("UI.MainWindow.RESTAURER.LES.0.ENTREES", candidates.Length),
-                includeCancel: true, symbol: "↶"))
+                showCancel: true, icon: "↶"))
         {
             return;
         }
@@ -266,7 +265,7 @@ public partial class MainWindow : Window
                 // Clearing the timestamp lets RenderStartup treat the new snapshot as fresh rather
                 // than skipping it as already shown.
                 _lastStartupTimestamp = null;
-                RenderStartup(_lastDashboard, animate: true);
+                RenderStartup(_lastDashboard, force: true);
             }
             var restored = results.Count(result => result.Action.Succeeded);
             var summary = new List<string> { LocalizationService.Current.Format("UI.MainWindow.Entrees.restaurees.0.1", restored, results.Length) };
@@ -285,14 +284,14 @@ public partial class MainWindow : Window
             StartupActionStatusText.Text = restored == results.Length ? LocalizationService.Current.Format("UI.MainWindow.0.optimisation.s.Sentinel.restauree.s", restored)
                 : LocalizationService.Current.Format("UI.MainWindow.0.1.optimisation.s.restauree.s", restored, results.Length);
             StartupActionStatusText.Foreground = restored == results.Length ? CreateBrush(WpfColor.FromRgb(109, 215, 168)) : CreateBrush(WpfColor.FromRgb(255, 157, 189));
-            await ShowMaintenanceDialogAsync(LocalizationService.Current.Get("UI.MainWindow.RESTAURATION.TERMINEE"), string.Join(Environment.NewLine, summary), "FERMER", includeCancel: false, symbol: restored == results.Length ? "✓" : "!");
+            await ShowMaintenanceDialogAsync(LocalizationService.Current.Get("UI.MainWindow.RESTAURATION.TERMINEE"), string.Join(Environment.NewLine, summary), "FERMER", showCancel: false, icon: restored == results.Length ? "✓" : "!");
         }
         catch (Exception exception)
         {
             await ShowMaintenanceDialogAsync(
                 LocalizationService.Current.Get("UI.MainWindow.RESTAURER.LE.DEMARRAGE"),
                 LocalizationService.Current.Format("UI.MainWindow.La.restauration.n.a.pas.pu.etre.terminee.0.1.2", Environment.NewLine, Environment.NewLine, exception.GetBaseException().Message),
-                "FERMER", includeCancel: false, symbol: "!");
+                "FERMER", showCancel: false, icon: "!");
         }
         finally
         {
@@ -312,7 +311,7 @@ public partial class MainWindow : Window
         {
             _lastDashboard = _lastDashboard with { Startup = scanResult };
             _lastStartupTimestamp = null;
-            RenderStartup(_lastDashboard, animate: true);
+            RenderStartup(_lastDashboard, force: true);
         }
     }
 

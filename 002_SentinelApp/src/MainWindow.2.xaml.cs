@@ -3,11 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using EldeVo.Sentinel.Tray;
 using Sentinel.App.Drivers;
-using Sentinel.App.Drivers.Confirmation;
-using Sentinel.App.GameMode;
-using Sentinel.App.GameMode.Execution;
 using Sentinel.App.Localization;
 using Sentinel.App.Updating;
 using Sentinel.Core.Drivers;
@@ -596,7 +592,7 @@ public partial class MainWindow : Window
                 "UI.Updater.AutoInstall.Starting",
                 snapshot.AvailableVersion ?? string.Empty);
             // No confirmation and silent mode, because nobody asked for this install.
-            var attempt = await TryInstallPreparedUpdateAsync(allowConfirmation: false, silent: true);
+            var attempt = await TryInstallPreparedUpdateAsync(askConfirmation: false, automatic: true);
             if (attempt.Result == SentinelUpdateAttemptResult.Installing)
             {
                 // The app is closing to install silently; nothing else to do.

@@ -29,10 +29,6 @@ using Sentinel.Core.Reliability;
 using Sentinel.Core.Ipc;
 using Sentinel.Core.Maintenance;
 using System.Windows.Threading;
-using Sentinel.App.Pages;
-using Sentinel.App.Pages.Cleaning;
-using Sentinel.App.AudioIntegration;
-using Sentinel.App.Pages.Monitoring;
 
 namespace Sentinel.App;
 
@@ -56,10 +52,16 @@ public partial class MainWindow : Window
         Ventilateurs,
         Rgb,
         Integrations,
-        Settings
+        Settings,
+        Automation,
+        CrashJournal,
+        Health,
+        ScheduledCleaning
     }
 
     private enum DashboardHealthTone { Healthy, Attention, Critical, Partial }
+
+    private void MaintenanceClean_Click(object sender, RoutedEventArgs eventArgs) => FinishMaintenanceCleaningAsync();
 
     /// <summary>
     /// Runs after the user confirms in a dialog; does nothing while another maintenance run is
@@ -85,7 +87,8 @@ public partial class MainWindow : Window
                 LocalizationService.Current.Get("UI.MainWindow.Rien.a.nettoyer"),
                 LocalizationService.Current.Get("UI.MainWindow.Selectionne.au.moins.une.categorie.contenant.des.elements"),
                 "OK",
-                false);
+                false,
+                "!");
             return;
         }
 
@@ -102,7 +105,7 @@ public partial class MainWindow : Window
             LocalizationService.Current.Format("UI.MainWindow.Sentinel.va.nettoyer.0.1.2.3.4.Environ.5.et.6.N0.element.s", Environment.NewLine, Environment.NewLine, summary, Environment.NewLine, Environment.NewLine, FormatMaintenanceBytes(bytes), itemCount, Environment.NewLine),
             "Nettoyer",
             true,
-            glyph: "◇");
+            icon: "◇");
         if (!dialogResult)
         {
             return;
@@ -176,7 +179,7 @@ public partial class MainWindow : Window
                     summaryBuilder.ToString(),
                     "Compris",
                     false,
-                    glyph: unexpected > 0 ? "!" : "✓");
+                    icon: unexpected > 0 ? "!" : "✓");
             }
         }
         catch (Exception ex)
@@ -188,7 +191,7 @@ public partial class MainWindow : Window
                 LocalizationService.Current.Format("UI.MainWindow.Sentinel.a.interrompu.l.operation.sans.forcer.la.suppressi", Environment.NewLine, Environment.NewLine, ex.GetBaseException().Message),
                 LocalizationService.Current.Get("UI.SentinelDeviceManagerWindow.Fermer"),
                 false,
-                glyph: "!");
+                icon: "!");
         }
         finally
         {

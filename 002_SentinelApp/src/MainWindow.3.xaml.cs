@@ -4,12 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using Sentinel.App.Diagnostic;
-using Sentinel.App.Fans;
-using Sentinel.App.GameMode;
-using Sentinel.App.Icon;
 using Sentinel.App.Localization;
-using Sentinel.App.Settings;
 using Sentinel.App.Updating;
 using Sentinel.Core;
 using Sentinel.Core.Audio;
@@ -377,9 +372,9 @@ public partial class MainWindow : Window
         {
             launch = await _atomicUpdateCoordinator.LaunchAtomicUpdateAsync(
                 staged,
-                fromVersion: runtimeSnapshot.AvailableVersion ?? string.Empty,
-                toVersion: runtimeSnapshot.AvailableVersion ?? string.Empty,
-                visible: true,
+                appVersion: runtimeSnapshot.AvailableVersion ?? string.Empty,
+                serviceVersion: runtimeSnapshot.AvailableVersion ?? string.Empty,
+                userConfirmed: true,
                 cancellationToken: default);
         }
         catch (Exception exception)
@@ -475,8 +470,8 @@ public partial class MainWindow : Window
                 await RefreshAccueilGameModeStatusAsync();
                 break;
             case "Monitoring":
-                // Monitoring is opened without persisting navigation, unlike a user-driven visit.
-                await OpenMonitoringPageAsync(persistNavigation: false);
+                // Monitoring opens at the top, not on the history section.
+                await OpenMonitoringPageAsync(scrollToHistory: false);
                 break;
             case "Diagnostic":
                 ShowPage(AppPage.Diagnostic);
@@ -490,7 +485,7 @@ public partial class MainWindow : Window
                 break;
             case "GameMode":
                 ShowPage(AppPage.GameMode);
-                await RefreshGameModePageAsync(refreshDashboard: true);
+                await RefreshGameModePageAsync(force: true);
                 break;
             case "Dashboard":
                 ShowPage(AppPage.Dashboard);
@@ -652,7 +647,7 @@ public partial class MainWindow : Window
     private async void GameModeNavigation_Click(object sender, RoutedEventArgs eventArgs)
     {
         ShowPage(AppPage.GameMode);
-        await RefreshGameModePageAsync(refreshDashboard: true);
+        await RefreshGameModePageAsync(force: true);
     }
 
     private async void VentilateursNavigation_Click(object sender, RoutedEventArgs eventArgs)
@@ -664,19 +659,19 @@ public partial class MainWindow : Window
     private async void DriversNavigation_Click(object sender, RoutedEventArgs eventArgs)
     {
         ShowPage(AppPage.Drivers);
-        await DriversPage.RefreshAsync(forceScan: false);
+        await DriversPage.RefreshAsync(force: false);
     }
 
     private async void AutomationNavigation_Click(object sender, RoutedEventArgs eventArgs)
     {
         ShowPage(AppPage.Automation);
-        await AutomationPage.RefreshAsync(forceRefresh: false);
+        await AutomationPage.RefreshAsync(statesOnly: false);
     }
 
     private async void CrashJournalNavigation_Click(object sender, RoutedEventArgs eventArgs)
     {
         ShowPage(AppPage.CrashJournal);
-        await CrashJournalPage.RefreshAsync(forceRead: false);
+        await CrashJournalPage.RefreshAsync(rescan: false);
     }
 
     private async void HealthNavigation_Click(object sender, RoutedEventArgs eventArgs)

@@ -157,11 +157,6 @@ public partial class MainWindow : Window
             : LocalizationService.Current.Format("UI.MainWindow.Derniere.mesure.locale.0.HH.mm.ss", system.Timestamp);
     }
 
-    private async Task SynchronizeMonitoringHistoryAsync()
-    {
-        await Task.Run(() => _monitor.SynchronizeMonitoringSamples(_monitoringWindow));
-    }
-
     private void RenderMonitoring(IReadOnlyList<MonitoringSample> samples, SystemSnapshot? current, bool serviceBacked)
     {
         var now = DateTime.Now;

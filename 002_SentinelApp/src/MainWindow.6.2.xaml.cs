@@ -7,8 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using EldeVo.Sentinel.Windowing;
-using Sentinel.App.Browsers;
 using Sentinel.App.Localization;
 using Sentinel.Core.Adobe;
 using Sentinel.Core.Alerts;

@@ -19,7 +19,6 @@ using SettingsRuntime = Sentinel.Core.Config.SentinelSettingsRuntime;
 using Sentinel.App.Localization;
 using Sentinel.App.Rgb;
 using Sentinel.Core.Rgb;
-using Sentinel.App.Components;
 using Sentinel.Tray;
 
 namespace Sentinel.App;

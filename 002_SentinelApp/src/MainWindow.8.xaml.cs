@@ -12,10 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using EldeVo.Sentinel.Tray;
 using Sentinel.App.Localization;
-using Sentinel.App.Theming;
-using Sentinel.Audio.NAudio;
 using Sentinel.Core.Alerts;
 using Sentinel.Core.Capabilities;
 using Sentinel.Core.Devices;
@@ -44,7 +41,7 @@ public partial class MainWindow : Window
         new(LocalizationService.Current.Get("UI.HistoryPageControl.Charge"), Color.FromRgb(255, 46, 136), static sample => ValidPercent(sample.CpuLoadPercent)),
         new(LocalizationService.Current.Get("UI.HistoryPageControl.Temperature.C"), Color.FromRgb(255, 165, 75), static sample => ValidTemperature(sample.CpuTemperatureC)),
         new(LocalizationService.Current.Get("UI.MainWindow.Frequence.620"), Color.FromRgb(109, 215, 168), static sample => ValidFrequency(sample.CpuFrequencyMhz),
-            axis: MonitoringChartAxis.Secondary)
+            Axis: MonitoringChartAxis.Secondary)
     ];
     private static readonly IReadOnlyList<MonitoringChartSeries> GpuSeries =
     [
@@ -69,9 +66,6 @@ public partial class MainWindow : Window
     /// than created per call.
     /// </summary>
     private static readonly HttpClient UpdateHttpClient = new();
-
-    private readonly SystemMonitorService _monitor;
-    private MonitoringWindow _monitoringWindow;
 
     /// <summary>
     /// Synchronization runs before the read, so the returned samples come after any change it made

@@ -25,9 +25,9 @@ public partial class MainWindow
         var title = localization.Get("UI.MainWindow.Reinitialiser.GameBoost.Titre");
         var confirmed = await ShowMaintenanceDialogAsync(
             title: title,
-            message: localization.Get("UI.MainWindow.Reinitialiser.GameBoost.Confirmation"),
-            actionText: localization.Get("UI.MainWindow.Reinitialiser.GameBoost.Confirmer"),
-            isDanger: true,
+            body: localization.Get("UI.MainWindow.Reinitialiser.GameBoost.Confirmation"),
+            primaryText: localization.Get("UI.MainWindow.Reinitialiser.GameBoost.Confirmer"),
+            destructive: true,
             icon: "⚠",
             showCancel: true,
             cancelText: localization.Get("UI.MainWindow.Annuler"));
@@ -46,18 +46,20 @@ public partial class MainWindow
             {
                 await ShowMaintenanceDialogAsync(
                     title: title,
-                    message: localization.Get("UI.MainWindow.Reinitialiser.GameBoost.Reussi"),
-                    actionText: localization.Get("UI.MainWindow.Fermer"),
-                    isDanger: false,
+                    body: localization.Get("UI.MainWindow.Reinitialiser.GameBoost.Reussi"),
+                    primaryText: localization.Get("UI.MainWindow.Fermer"),
+                    destructive: false,
+                    showCancel: false,
                     icon: "✅");
             }
             else
             {
                 // Error is shown when present, and Reason only as a fallback.
                 await ShowMaintenanceDialogAsync(
-                    title: title, message: localization.Format("UI.MainWindow.Reinitialiser.GameBoost.Echec", result.Error ?? result.Reason),
-                    actionText: localization.Get("UI.MainWindow.Fermer"),
-                    isDanger: false,
+                    title: title, body: localization.Format("UI.MainWindow.Reinitialiser.GameBoost.Echec", result.Error ?? result.Reason),
+                    primaryText: localization.Get("UI.MainWindow.Fermer"),
+                    destructive: false,
+                    showCancel: false,
                     icon: "!");
             }
         }
@@ -65,9 +67,10 @@ public partial class MainWindow
         {
             // GetBaseException reports the innermost exception's message rather than a wrapper's.
             await ShowMaintenanceDialogAsync(
-                title: title, message: localization.Format("UI.MainWindow.Reinitialiser.GameBoost.Echec", exception.GetBaseException().Message),
-                actionText: localization.Get("UI.MainWindow.Fermer"),
-                isDanger: false,
+                title: title, body: localization.Format("UI.MainWindow.Reinitialiser.GameBoost.Echec", exception.GetBaseException().Message),
+                primaryText: localization.Get("UI.MainWindow.Fermer"),
+                destructive: false,
+                showCancel: false,
                 icon: "!");
         }
         finally
@@ -194,9 +197,10 @@ public partial class MainWindow
                 : LocalizationService.Current.Get("UI.MainWindow.Premiere.calibration.GameBoost.sur.ce.materiel");
             var confirmed = await ShowMaintenanceDialogAsync(
                 title: baseline.IsRecalibration ? LocalizationService.Current.Get("UI.MainWindow.Recalibration.GameBoost") : LocalizationService.Current.Get("UI.MainWindow.Auto.calibration.GameBoost"),
-                message: confirmation,
-                actionText: LocalizationService.Current.Get("UI.MainWindow.Confirmer"),
-                isDanger: true,
+                body: confirmation,
+                primaryText: LocalizationService.Current.Get("UI.MainWindow.Confirmer"),
+                destructive: true,
+                showCancel: true,
                 icon: "⚙");
             if (!confirmed)
             {
@@ -270,12 +274,13 @@ public partial class MainWindow
             var activeLanguage = AutoCalibrationPresentation.ResolveActiveLanguage();
             await ShowMaintenanceDialogAsync(
                 title: AutoCalibrationPresentation.AutoCalibrationResultTitle(activeLanguage),
-                message: AutoCalibrationPresentation.AutoCalibrationResultBody(
+                body: AutoCalibrationPresentation.AutoCalibrationResultBody(
                     activeLanguage,
                     gpuReference,
                     vramReference),
-                actionText: AutoCalibrationPresentation.AutoCalibrationResultFinishButtonText(activeLanguage),
-                isDanger: false,
+                primaryText: AutoCalibrationPresentation.AutoCalibrationResultFinishButtonText(activeLanguage),
+                destructive: false,
+                showCancel: false,
                 icon: "✅");
         }
 

@@ -427,8 +427,9 @@ public partial class MainWindow
             AutoCalibrationPresentation.AutoCalibrationWarningTitle(uiLanguage),
             AutoCalibrationPresentation.AutoCalibrationWarningBody(uiLanguage),
             AutoCalibrationPresentation.AutoCalibrationContinueButtonText(uiLanguage),
-            showWarningIcon: true,
-            iconGlyph: "⚠",
+            destructive: true,
+            icon: "⚠",
+            showCancel: true,
             cancelText: AutoCalibrationPresentation.AutoCalibrationCancelButtonText(uiLanguage));
         if (!confirmed)
         {
@@ -466,86 +467,6 @@ public partial class MainWindow
             GameModeAutoCalibrationCancelButton.IsEnabled = false;
             GameModeResetGameBoostProfileButton.IsEnabled = true;
         }
-    }
-
-    /// <summary>
-    /// A reset is refused while calibration runs, because both act on the same boost profile.
-    /// </summary>
-    private async void GameModeResetGameBoostProfile_Click(object sender, RoutedEventArgs eventArgs)
-    {
-        if (_autoCalibrationRunning)
-        {
-            return;
-        }
-
-        var localization = LocalizationService.Current;
-        var title = localization.Get("UI.MainWindow.Reinitialiser.GameBoost.Titre");
-        var confirmed = await ShowMaintenanceDialogAsync(
-            title,
-            localization.Get("UI.MainWindow.Reinitialiser.GameBoost.Confirmation"),
-            localization.Get("UI.MainWindow.Reinitialiser.GameBoost.Confirmer"),
-            showWarningIcon: true,
-            iconGlyph: "⚠",
-            showCancel: true,
-            cancelText: localization.Get("UI.MainWindow.Annuler"));
-        if (!confirmed)
-        {
-            return;
-        }
-
-        GameModeResetGameBoostProfileButton.IsEnabled = false;
-        try
-        {
-            var result = await _autoCalibrationController.ResetGameBoostProfileAsync();
-            if (result.Success)
-            {
-                await ShowMaintenanceDialogAsync(
-                    title,
-                    localization.Get("UI.MainWindow.Reinitialiser.GameBoost.Reussi"),
-                    localization.Get("UI.MainWindow.Fermer"),
-                    showWarningIcon: false,
-                    iconGlyph: "✅");
-            }
-            else
-            {
-                await ShowMaintenanceDialogAsync(
-                    title,
-                    localization.Format("UI.MainWindow.Reinitialiser.GameBoost.Echec", result.Error ?? result.Reason),
-                    localization.Get("UI.MainWindow.Fermer"),
-                    showWarningIcon: false,
-                    iconGlyph: "!");
-            }
-        }
-        catch (Exception exception)
-        {
-            await ShowMaintenanceDialogAsync(
-                title,
-                localization.Format("UI.MainWindow.Reinitialiser.GameBoost.Echec", exception.GetBaseException().Message),
-                localization.Get("UI.MainWindow.Fermer"),
-                showWarningIcon: false,
-                iconGlyph: "!");
-        }
-        finally
-        {
-            // A calibration started while the reset was pending keeps this button disabled until
-            // that run ends.
-            GameModeResetGameBoostProfileButton.IsEnabled = !_autoCalibrationRunning;
-        }
-    }
-
-    private void GameModeAutoCalibrationCancel_Click(object sender, RoutedEventArgs eventArgs)
-    {
-        if (!_autoCalibrationRunning)
-        {
-            return;
-        }
-
-        // Cancellation only sets a flag here and interrupts nothing directly. The start handler
-        // clears the flag for the next run.
-        _autoCalibrationCancelRequested = true;
-        // The cancel button is disabled so the request is issued once per run.
-        GameModeAutoCalibrationCancelButton.IsEnabled = false;
-        SetAutoCalibrationStatus(LocalizationService.Current.Get("UI.MainWindow.ANNULATION.EN.COURS"), true);
     }
     #endregion
 }

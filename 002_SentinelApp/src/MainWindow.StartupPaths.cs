@@ -78,7 +78,7 @@ public partial class MainWindow
                 // even if its usual freshness check would skip it. The same pair is used after
                 // every snapshot read in this file.
                 _lastStartupTimestamp = null;
-                RenderStartup(_lastDashboard, forceRender: true);
+                RenderStartup(_lastDashboard, force: true);
             }
 
             // La suite ne porte que sur les entrées NOMMÉMENT irrécupérables :
@@ -159,7 +159,7 @@ public partial class MainWindow
             {
                 _lastDashboard = _lastDashboard with { Startup = finalStartup };
                 _lastStartupTimestamp = null;
-                RenderStartup(_lastDashboard, forceRender: true);
+                RenderStartup(_lastDashboard, force: true);
             }
 
             await ShowMaintenanceDialogAsync(
@@ -304,7 +304,7 @@ public partial class MainWindow
         {
             _lastDashboard = _lastDashboard with { Startup = latestStartup };
             _lastStartupTimestamp = null;
-            RenderStartup(_lastDashboard, forceRender: true);
+            RenderStartup(_lastDashboard, force: true);
         }
 
         return results;
@@ -333,6 +333,8 @@ public partial class MainWindow
             showCancel: false,
             icon: succeeded == results.Length ? "✓" : "!");
     }
+
+    private static int CountChecked(List<CheckBox> boxes) => boxes.Count(box => box.IsChecked == true);
 
     private async Task<IReadOnlyList<int>?> ShowMaintenanceChoiceDialogAsync(
         string title,

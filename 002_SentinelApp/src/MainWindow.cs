@@ -17,63 +17,6 @@ namespace Sentinel.App;
 
 public partial class MainWindow
 {
-    private static string FormatGameModeInterval(TimeSpan interval)
-    {
-        // Whole minutes are shown as minutes. For example 120 s gives 2 min, and 90 s falls
-        // through and shows as "90 s". Anything under 1 s is shown in milliseconds.
-        if (interval.TotalMinutes >= 1d &&
-            Math.Abs(interval.TotalMinutes - Math.Round(interval.TotalMinutes)) < 0.001d)
-        {
-            var minutes = Math.Round(interval.TotalMinutes);
-            return minutes == 1d ? LocalizationService.Current.Get("UI.MainWindow.1.min") : LocalizationService.Current.Format("UI.MainWindow.0.0.min.746", minutes);
-        }
-        if (interval.TotalSeconds >= 1d)
-            return $"{interval.TotalSeconds:0.#} s";
-        return LocalizationService.Current.Format("UI.MainWindow.0.0.ms", interval.TotalMilliseconds);
-    }
-
-    private void DiagnosticNavigation_Click(object sender, RoutedEventArgs eventArgs)
-    {
-        ShowPage(AppPage.Diagnostic);
-        if (_lastDashboard is not null) RenderDiagnosticPage(_lastDashboard.Diagnostic, _lastDashboard.IsServiceBacked);
-    }
-
-    /// <summary>
-    /// This is async void, as an event handler must be, so every exception has to be caught here.
-    /// _diagnosticBusy and the disabled button together stop a double click from starting a second
-    /// run.
-    /// </summary>
-    private async void RunDiagnostic_Click(object sender, RoutedEventArgs eventArgs)
-    {
-        if (_diagnosticBusy)
-            return;
-        _diagnosticBusy = true;
-        RunDiagnosticButton.IsEnabled = false;
-        RunDiagnosticButton.Content = LocalizationService.Current.Get("UI.MainWindow.Analyse.en.cours");
-        DiagnosticSummaryTitleText.Text = LocalizationService.Current.Get("UI.MainWindow.Diagnostic.en.cours");
-        DiagnosticSummaryText.Text = LocalizationService.Current.Get("UI.MainWindow.Sentinel.recupere.le.dernier.cycle.complet.du.service");
-        try
-        {
-            // RefreshAsync returns early without doing anything if a refresh is already running.
-            // In that case the page is re-rendered from whatever _lastDashboard already holds.
-            await RefreshAsync();
-            if (_lastDashboard is not null) RenderDiagnosticPage(_lastDashboard.Diagnostic, _lastDashboard.IsServiceBacked);
-        }
-        catch (Exception exception)
-        {
-            DiagnosticSummaryTitleText.Text = LocalizationService.Current.Get("UI.MainWindow.Diagnostic.indisponible");
-            // GetBaseException unwraps aggregate or wrapped errors so the user sees the innermost
-            // message.
-            DiagnosticSummaryText.Text = exception.GetBaseException().Message;
-        }
-        finally
-        {
-            _diagnosticBusy = false;
-            RunDiagnosticButton.IsEnabled = true;
-            RunDiagnosticButton.Content = LocalizationService.Current.Get("UI.MainWindow.Lancer.un.diagnostic");
-        }
-    }
-
     private async void MonitoringWindow_Click(object sender, RoutedEventArgs eventArgs)
     {
         // The button Tag carries the window length in minutes and is parsed with the invariant

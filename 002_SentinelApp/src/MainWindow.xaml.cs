@@ -292,7 +292,7 @@ public partial class MainWindow : Window
                 // refresh there is none, and the page is shown as it is.
                 if (_lastDashboard is not null)
                 {
-                    RenderStorage(_lastDashboard, forceRender: true);
+                    RenderStorage(_lastDashboard, force: true);
                 }
                 break;
             case HomeNavigationTarget.Ventilateurs:
@@ -303,12 +303,12 @@ public partial class MainWindow : Window
                 ShowPage(AppPage.Processes);
                 if (_lastDashboard is not null)
                 {
-                    RenderProcesses(_lastDashboard, forceRender: true);
+                    RenderProcesses(_lastDashboard, force: true);
                 }
                 break;
             case HomeNavigationTarget.GameModeActive:
                 ShowPage(AppPage.GameMode);
-                RefreshGameModePageAsync(userInitiated: false);
+                RefreshGameModePageAsync(force: false);
                 break;
             case HomeNavigationTarget.Cleaning:
                 ShowPage(AppPage.CleaningHome);
@@ -353,7 +353,7 @@ public partial class MainWindow : Window
         ShowPage(AppPage.Processes);
         if (_lastDashboard is not null)
         {
-            RenderProcesses(_lastDashboard, forceRender: true);
+            RenderProcesses(_lastDashboard, force: true);
         }
         ProcessSearchBox.Focus();
     }
@@ -373,7 +373,7 @@ public partial class MainWindow : Window
         ShowPage(AppPage.Storage);
         if (_lastDashboard is not null)
         {
-            RenderStorage(_lastDashboard, forceRender: true);
+            RenderStorage(_lastDashboard, force: true);
         }
     }
 
@@ -382,7 +382,7 @@ public partial class MainWindow : Window
         ShowPage(AppPage.Startup);
         if (_lastDashboard is not null)
         {
-            RenderStartup(_lastDashboard, forceRender: true);
+            RenderStartup(_lastDashboard, force: true);
         }
     }
 
@@ -635,9 +635,9 @@ public partial class MainWindow : Window
     {
         _scheduledCleaning = new ScheduledCleaningCoordinator(
             new ScheduledCleaningService(new ScheduledCleaningStore(), _maintenance),
-            isEnabled: () => _licenseRuntime.CanUse(SentinelFeature.CustomAutoClean),
-            isSafeToClean: SafeToCleanAsync,
-            sinceProcessStart: SinceProcessStart);
+            proAllowed: () => _licenseRuntime.CanUse(SentinelFeature.CustomAutoClean),
+            safeToRunAsync: SafeToCleanAsync,
+            sinceStart: SinceProcessStart);
         ScheduledCleaningPage.Initialize(_scheduledCleaning);
         ScheduledCleaningPage.BackRequested += (_, _) => ShowPage(AppPage.CleaningHome);
         _scheduledCleaningTimer = new DispatcherTimer
@@ -687,44 +687,5 @@ public partial class MainWindow : Window
     {
         ShowPage(AppPage.ScheduledCleaning);
         ScheduledCleaningPage.Refresh(true);
-    }
-
-
-    private void MinimizeWindow_Click(object sender, RoutedEventArgs eventArgs)
-    {
-        WindowState = WindowState.Minimized;
-    }
-
-    private void MaximizeRestoreWindow_Click(object sender, RoutedEventArgs eventArgs)
-    {
-        WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
-    }
-
-    private void CloseWindow_Click(object sender, RoutedEventArgs eventArgs)
-    {
-        // The close button only hides the window. The Closed handlers do not run, and monitoring
-        // keeps going in the background.
-        Hide();
-    }
-
-    private void Window_StateChanged(object sender, EventArgs eventArgs)
-    {
-        UpdateCaptionState();
-    }
-
-    private void UpdateCaptionState()
-    {
-        // If the named caption elements are not available yet, this does nothing.
-        if (MaximizeRestoreButton is null || MaximizeIcon is null || RestoreIcon is null)
-        {
-            return;
-        }
-
-        var maximized = WindowState == WindowState.Maximized;
-        MaximizeIcon.Visibility = maximized ? Visibility.Collapsed : Visibility.Visible;
-        RestoreIcon.Visibility = maximized ? Visibility.Visible : Visibility.Collapsed;
-        MaximizeRestoreButton.ToolTip = maximized
-            ? "Restaurer"
-            : "Agrandir";
     }
 }
