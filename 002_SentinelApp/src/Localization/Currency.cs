@@ -171,7 +171,7 @@ public sealed class LocalizationService : INotifyPropertyChanged
     }
     /// <summary>
     /// "Item[]" is the name WPF listens for to refresh indexer bindings such as those made by
-    /// LocalizeExtension.
+    /// LocExtension.
     /// </summary>
     private void NotifyLanguageChanged() { PropertyChanged?.Invoke(this, new(nameof(ActiveLanguage))); PropertyChanged?.Invoke(this, new("Item[]")); }
     private static string Normalize(string? code) => Languages.FirstOrDefault(l => string.Equals(l.Code, code?.Trim(), StringComparison.OrdinalIgnoreCase))?.Code ?? "en";
@@ -264,10 +264,14 @@ internal static class LocalizationViewUpdater
     }
 }
 
-public sealed class LocalizeExtension : MarkupExtension
+/// <summary>
+/// <c>{ui:Loc Key=…}</c> in XAML: the text of a key, following the active language.
+/// </summary>
+public sealed class LocExtension : MarkupExtension
 {
-    public LocalizeExtension(string key) { Key = key; }
-    public string Key { get; }
+    public LocExtension() { }
+    public LocExtension(string key) { Key = key; }
+    public string Key { get; set; } = string.Empty;
 
     /// <summary>
     /// The key becomes an indexer path, for example "[Title]", bound one-way to the shared service,
@@ -277,4 +281,28 @@ public sealed class LocalizeExtension : MarkupExtension
     {
         Source = LocalizationService.Current, Mode = BindingMode.OneWay
     }.ProvideValue(serviceProvider);
+}
+
+/// <summary>
+/// <c>Converter={x:Static LocalizationExtension.Converter}</c> in XAML: the converter parameter is
+/// the key; while the tables lack it, the bound source text (the French original) is shown through
+/// <see cref="LocalizationService.Translate"/>.
+/// </summary>
+public static class LocalizationExtension
+{
+    public static IValueConverter Converter { get; } = new KeyConverter();
+
+    private sealed class KeyConverter : IValueConverter
+    {
+        public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+        {
+            var localization = LocalizationService.Current;
+            return parameter is string key && localization.Contains(key)
+                ? localization.Get(key)
+                : value is string text ? localization.Translate(text) : value;
+        }
+
+        public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+            Binding.DoNothing;
+    }
 }
