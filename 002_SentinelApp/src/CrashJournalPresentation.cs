@@ -79,7 +79,7 @@ internal static class CrashJournalPresentation
                 facts,
                 AnalysisTitle: null,
                 Analysis: [new CrashCardLine(text(Key("Locked")), CrashLineTone.Muted)],
-                AnalysisLocked: true);
+                Locked: true);
         }
 
         var analysis = new List<CrashCardLine>();
@@ -141,7 +141,7 @@ internal static class CrashJournalPresentation
             facts,
             AnalysisTitle: text(Key("Before.Title")),
             Analysis: analysis,
-            AnalysisLocked: false);
+            Locked: false);
     }
 
     /// The complete card as text, for the clipboard.

@@ -315,12 +315,12 @@ public static class DriversPresentation
         // searching message.
         if (searching)
         {
-            return new DriverScanView(loc.Get("UI.Drivers.Updates.Searching"), System.Array.Empty<SourceLineView>(), System.Array.Empty<CandidateView>());
+            return new DriverScanView(loc.Get("UI.Drivers.Updates.Searching"), System.Array.Empty<SourceLineView>(), System.Array.Empty<CandidateView>(), string.Empty);
         }
 
         if (scan is null)
         {
-            return new DriverScanView(loc.Get("UI.Drivers.Updates.Idle"), System.Array.Empty<SourceLineView>(), System.Array.Empty<CandidateView>());
+            return new DriverScanView(loc.Get("UI.Drivers.Updates.Idle"), System.Array.Empty<SourceLineView>(), System.Array.Empty<CandidateView>(), string.Empty);
         }
 
         // Stored as UTC and shown in local time in the UI culture's short date-and-time pattern.

@@ -114,23 +114,23 @@ namespace Sentinel.App.PerformanceTest
             if (status is null)
             {
                 // A null status means no report arrived, so both controls stay disabled.
-                return new PerformanceCardState(loc.Get("UI.PerfTest.State.ServiceDown"), CanStart: false, CanStop: false);
+                return new PerformanceCardState(loc.Get("UI.PerfTest.State.ServiceDown"), StartEnabled: false, StopEnabled: false);
             }
             switch (status.State)
             {
                 case PerformanceTestState.Recording:
                     return new PerformanceCardState(
                         loc.Format("UI.PerfTest.State.Recording", status.Application ?? string.Empty, FormatElapsed(status.ElapsedSeconds)),
-                        CanStart: false, CanStop: !busy);
+                        StartEnabled: false, StopEnabled: !busy);
                 case PerformanceTestState.Finalizing:
-                    return new PerformanceCardState(loc.Get("UI.PerfTest.State.Processing"), CanStart: false, CanStop: false);
+                    return new PerformanceCardState(loc.Get("UI.PerfTest.State.Processing"), StartEnabled: false, StopEnabled: false);
                 case PerformanceTestState.Idle:
                     // In the idle state neither control is enabled, and the caption comes from the
                     // status code.
-                    return new PerformanceCardState(MessageFor(status.Code, loc), CanStart: false, CanStop: false);
+                    return new PerformanceCardState(MessageFor(status.Code, loc), StartEnabled: false, StopEnabled: false);
                 default:
                     // Any other state allows a start unless an action is already busy.
-                    return new PerformanceCardState(MessageFor(status.Code, loc), CanStart: !busy, CanStop: false);
+                    return new PerformanceCardState(MessageFor(status.Code, loc), StartEnabled: !busy, StopEnabled: false);
             }
         }
 

@@ -3,7 +3,7 @@ using Sentinel.Core.PerformanceTest;
 
 namespace Sentinel.App.PerformanceTest;
 
-public enum PerformanceResultTone { Good, Warning, Bad, Muted }
+public enum PerformanceResultTone { Good, Warning, Bad, Muted, Neutral }
 /// <summary>
 /// GroupsLine and SpreadLine default to null so callers without group or spread data can leave them
 /// out.

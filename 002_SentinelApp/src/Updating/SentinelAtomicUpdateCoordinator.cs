@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 using Sentinel.App.Localization;
 using Sentinel.Core.Updating;

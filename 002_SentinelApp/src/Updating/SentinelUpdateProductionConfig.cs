@@ -55,13 +55,13 @@ public static class SentinelUpdateProductionConfig
     /// <summary>Construit les options runtime à partir des constantes de prod.</summary>
     public static SentinelUpdateRuntimeOptions BuildOptions()
         => new(
-            currentVersion: CurrentVersion,
-            manifestUri: ManifestUri,
-            signingKeyId: SigningKeyId,
-            signingPublicKeyPem: SigningPublicKeyPem,
-            allowedManifestHosts: new[] { ManifestHost },
-            allowedDownloadHosts: new[] { InstallerHost },
-            stagingDirectory: GetStagingDirectory());
+            CurrentVersion: CurrentVersion,
+            ManifestUri: ManifestUri,
+            SigningKeyId: SigningKeyId,
+            SigningPublicKeyPem: SigningPublicKeyPem,
+            AllowedManifestHosts: new[] { ManifestHost },
+            AllowedInstallerHosts: new[] { InstallerHost },
+            StagingDirectory: GetStagingDirectory());
 
     // ---------------------------------------------------------------
     // ----- Répertoires canoniques et chemins de checkpoint -----

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using Sentinel.App.Localization;
 using Sentinel.Core.Updating;
 
