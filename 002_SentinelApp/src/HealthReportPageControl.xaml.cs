@@ -390,4 +390,6 @@ internal sealed record HealthView(
 
 internal sealed record HealthSection(string Title, IReadOnlyList<HealthLine> Lines);
 
+internal enum HealthLineTone { Good, Muted, Neutral, Warning }
+
 internal sealed record HealthLine(string Text, HealthLineTone Tone);

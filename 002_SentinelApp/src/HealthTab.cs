@@ -244,6 +244,8 @@ internal sealed class HealthChartControl : FrameworkElement
             new Typeface("Segoe UI"), size, brush, pixelsPerDip);
 }
 
+internal enum HealthSeries { CpuAverage, CpuMaximum, GpuAverage, GpuMaximum }
+
 internal readonly record struct HealthChartPoint(double X, double Y);
 
 /// <summary>

@@ -15,7 +15,6 @@ using Sentinel.Core.License;
 using Sentinel.Core.Monitoring;
 using Sentinel.Core.Monitoring.Hardware;
 using Sentinel.Core.Processes;
-using SettingsRuntime = Sentinel.Core.Config.SentinelSettingsRuntime;
 using Sentinel.App.Localization;
 using Sentinel.App.Rgb;
 using Sentinel.Core.Rgb;

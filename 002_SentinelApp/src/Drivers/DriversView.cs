@@ -43,3 +43,9 @@ public sealed record CandidateView(
 /// Failed marks a source whose status line reports an error.
 /// </summary>
 public sealed record SourceLineView(string Text, bool Failed);
+
+/// <summary>
+/// One button of a driver row; Argument is the candidate id to install or the key to un-ignore
+/// (the row key when null).
+/// </summary>
+public sealed record DriverRowActionView(DriverRowAction Action, string Label, string? Argument = null);
