@@ -11,10 +11,8 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Sentinel.Core.Automation;
-using Sentinel.Core.Ecosystem;
 using Sentinel.Core.GameMode;
 using Sentinel.Core.Services;
-using Sentinel.Core.Thermal;
 
 namespace Sentinel.App;
 

@@ -12,7 +12,6 @@ using Sentinel.App.Localization;
 using Sentinel.Core.Alerts;
 using Sentinel.Core.Diagnostics;
 using Sentinel.Core.Models;
-using Sentinel.Core.Notifications;
 using Sentinel.Core.Processes;
 
 namespace Sentinel.App;

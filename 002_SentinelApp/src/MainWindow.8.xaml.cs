@@ -14,8 +14,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Sentinel.App.Localization;
 using Sentinel.Core.Alerts;
-using Sentinel.Core.Capabilities;
-using Sentinel.Core.Devices;
 using Sentinel.Core.Diagnostics;
 using Sentinel.Core.Monitoring;
 using Sentinel.Core.Processes;
@@ -23,9 +21,6 @@ using Sentinel.Core.Maintenance;
 using Sentinel.Core.Startup;
 using Sentinel.Core.Storage;
 using Sentinel.Core.Services;
-using Sentinel.Core.Telemetry;
-using Sentinel.Core.Updates;
-using Sentinel.Core.Windows;
 
 namespace Sentinel.App;
 
