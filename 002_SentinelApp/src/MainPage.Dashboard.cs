@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.IO;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
@@ -11,7 +12,6 @@ using Sentinel.App.Localization;
 using Sentinel.Core.Alerts;
 using Sentinel.Core.Diagnostics;
 using Sentinel.Core.Models;
-using Sentinel.Core.Notifications;
 using Sentinel.Core.Processes;
 
 namespace Sentinel.App;

@@ -10,29 +10,12 @@ using Media = System.Windows.Media;
 using WpfApplication = System.Windows.Application;
 using Sentinel.Core.Models;
 using Sentinel.Core.Processes;
-using Sentinel.Core.Native;
-using Sentinel.Core.Serialization;
-using Sentinel.Core.Device;
 using Sentinel.Core.Drivers;
 using Sentinel.Core.Monitoring;
-using Sentinel.Core.Services.Fans;
 using Sentinel.Core.Services;
-using Sentinel.Core.Services.Cleaning;
-using Sentinel.Core.Services.Maintenance;
-using Sentinel.Core.Services.Scripts;
-using Sentinel.Core.Services.Applications;
-using Sentinel.Core.Services.Hardware;
-using Sentinel.Core.Services.Modes;
-using Sentinel.Core.Services.Windows;
-using Sentinel.Core.Policy;
-using Sentinel.Core.Reliability;
 using Sentinel.Core.Ipc;
 using Sentinel.Core.Maintenance;
 using System.Windows.Threading;
-using Sentinel.App.Pages;
-using Sentinel.App.Pages.Cleaning;
-using Sentinel.App.AudioIntegration;
-using Sentinel.App.Pages.Monitoring;
 
 namespace Sentinel.App;
 
@@ -56,10 +39,16 @@ public partial class MainWindow : Window
         Ventilateurs,
         Rgb,
         Integrations,
-        Settings
+        Settings,
+        Automation,
+        CrashJournal,
+        Health,
+        ScheduledCleaning
     }
 
     private enum DashboardHealthTone { Healthy, Attention, Critical, Partial }
+
+    private void MaintenanceClean_Click(object sender, RoutedEventArgs eventArgs) => FinishMaintenanceCleaningAsync();
 
     /// <summary>
     /// Runs after the user confirms in a dialog; does nothing while another maintenance run is
@@ -85,7 +74,8 @@ public partial class MainWindow : Window
                 LocalizationService.Current.Get("UI.MainWindow.Rien.a.nettoyer"),
                 LocalizationService.Current.Get("UI.MainWindow.Selectionne.au.moins.une.categorie.contenant.des.elements"),
                 "OK",
-                false);
+                false,
+                "!");
             return;
         }
 
@@ -102,7 +92,7 @@ public partial class MainWindow : Window
             LocalizationService.Current.Format("UI.MainWindow.Sentinel.va.nettoyer.0.1.2.3.4.Environ.5.et.6.N0.element.s", Environment.NewLine, Environment.NewLine, summary, Environment.NewLine, Environment.NewLine, FormatMaintenanceBytes(bytes), itemCount, Environment.NewLine),
             "Nettoyer",
             true,
-            glyph: "◇");
+            icon: "◇");
         if (!dialogResult)
         {
             return;
@@ -176,7 +166,7 @@ public partial class MainWindow : Window
                     summaryBuilder.ToString(),
                     "Compris",
                     false,
-                    glyph: unexpected > 0 ? "!" : "✓");
+                    icon: unexpected > 0 ? "!" : "✓");
             }
         }
         catch (Exception ex)
@@ -188,7 +178,7 @@ public partial class MainWindow : Window
                 LocalizationService.Current.Format("UI.MainWindow.Sentinel.a.interrompu.l.operation.sans.forcer.la.suppressi", Environment.NewLine, Environment.NewLine, ex.GetBaseException().Message),
                 LocalizationService.Current.Get("UI.SentinelDeviceManagerWindow.Fermer"),
                 false,
-                glyph: "!");
+                icon: "!");
         }
         finally
         {
