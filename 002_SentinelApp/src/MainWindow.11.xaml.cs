@@ -95,7 +95,7 @@ public partial class MainWindow : Window
     private ScheduledCleaningCoordinator? _scheduledCleaning;
     private DispatcherTimer? _scheduledCleaningTimer;
     // The cleaning half of the maintenance service: Analyze scans, Execute cleans the categories.
-    private MaintenanceService _maintenanceCleaner => _maintenance;
+    private readonly MaintenanceCleaner _maintenanceCleaner = new();
 
     private void MinimizeWindow_Click(object sender, RoutedEventArgs eventArgs)
     {

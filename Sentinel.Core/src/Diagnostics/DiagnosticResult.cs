@@ -29,8 +29,8 @@ public sealed record DiagnosticFinding
 public sealed record DiagnosticAdvice
 {
     public string Code { get; init; } = string.Empty;
-    public string? Reference { get; init; }
-    public string? Value { get; init; }
+    public double? Reference { get; init; }
+    public double? Value { get; init; }
 }
 
 public sealed record DiagnosticResult

@@ -15,8 +15,8 @@ public sealed record SystemSnapshot
     public double? MemoryLoadPercent { get; init; }
     public double? TotalMemoryGb { get; init; }
     public double? UsedMemoryGb { get; init; }
-    public double? DownloadBytesPerSecond { get; init; }
-    public double? UploadBytesPerSecond { get; init; }
+    public double DownloadBytesPerSecond { get; init; }
+    public double UploadBytesPerSecond { get; init; }
     public IReadOnlyList<DriveSnapshot> Drives { get; init; } = [];
     public DateTime Timestamp { get; init; } = DateTime.UtcNow;
 }
