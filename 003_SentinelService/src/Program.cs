@@ -117,7 +117,7 @@ internal static class Program
     /// folder. Every failure except out-of-memory is swallowed, because the service is already
     /// gone.
     /// </summary>
-    private static void ReleasePausedRgbSoftware(string settingsPath)
+    private static void ReleasePausedRgbSoftware(string? settingsPath)
     {
         try
         {

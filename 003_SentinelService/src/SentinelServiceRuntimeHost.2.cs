@@ -1,3 +1,6 @@
+using Sentinel.Core.Automation;
+using Sentinel.Core.CrashJournal;
+using Sentinel.Core.RemoteAlerts;
 using Sentinel.Core.GameLibrary;
 using Sentinel.Core.GameLibrary.Identity;
 using Sentinel.Core.GameLibrary.Providers;
@@ -27,38 +30,8 @@ namespace Sentinel.Service;
 /// recovery, orderly shutdown and disposal. StartAsync is accepted once, StopAsync is a no-op
 /// unless started, and DisposeAsync calls StopAsync before releasing resources.
 /// </summary>
-internal sealed class SentinelServiceRuntimeHost : IAsyncDisposable
+internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
 {
-    private readonly SentinelServiceOptions _options;
-    private readonly SentinelServiceLog _log;
-    private readonly SentinelRuntimeCoordinator _runtime;
-    private readonly SentinelRuntimeServiceLoop _loop;
-    private readonly GameLibraryRuntimeService _gameLibrary;
-    private readonly FirstRunRuntimeService _firstRun;
-    private readonly SentinelIpcServer _ipcServer;
-    private readonly SentinelIpcCommandRouter _router;
-    private readonly DriverAdminService _driverAdmin;
-    private readonly RgbEngineSupervisor _rgbEngine;
-    private readonly PerformanceTestService _performanceTest;
-    private readonly LiveFpsService _liveFps;
-    private readonly IGameBoostTuningProvider _gameBoostTuningProvider;
-    private readonly GameBoostTuningSessionEngine _gameBoostTuning;
-    private readonly FanGameBoostService _fanGameBoostService;
-    private readonly SentinelServiceLicenseGate _licenseGate;
-    private readonly CancellationTokenSource _fanLearningStop = new();
-    private Task? _fanLearning;
-    private Task? _fanStartupAutomatic;
-    private readonly CancellationTokenSource _updateBackupCleanupStop = new();
-    private Task? _updateBackupCleanup;
-    private readonly PerformanceLabValidationService _performanceLab;
-    private readonly PerformanceLabServiceOrchestrator _performanceLabOrchestrator;
-    private readonly PerformanceLabGpuProgressionEngine _performanceLabGpuProgressionEngine;
-    private readonly PerformanceLabAutoCalibrationEngine _performanceLabAutoCalibrationEngine;
-    private readonly IGpuLoadGenerator _gpuLoadGenerator;
-    private readonly PerformanceLabValidationWatchdog _performanceLabWatchdog;
-    private bool _started;
-    private bool _disposed;
-
     public SentinelServiceRuntimeHost(
         SentinelServiceOptions options,
         SentinelServiceLog log,
@@ -367,360 +340,32 @@ internal sealed class SentinelServiceRuntimeHost : IAsyncDisposable
             SentinelIpcAccessPolicy.ServiceClients,
             options.GetAuthorizedUserSids());
         _ipcServer.TransportError += OnTransportError;
+        // The parts only SentinelServiceRuntimeHost.cs uses: the stop source of each background
+        // task, the crash journal, remote alerts and automation, wired to that file's helpers.
+        _fanLearningStop = new CancellationTokenSource();
+        _updateBackupCleanupStop = new CancellationTokenSource();
+        _crashJournalStop = new CancellationTokenSource();
+        _remoteAlertsStop = new CancellationTokenSource();
+        _automationStop = new CancellationTokenSource();
+        _crashJournal = new CrashJournalService(
+            Path.Combine(dataDirectory, "CrashJournal", "unexpected-shutdowns.json"));
+        _remoteAlertTransport = new HttpRemoteAlertTransport();
+        _remoteAlertScheduler = new RemoteAlertScheduler(
+            _remoteAlertTransport,
+            Path.Combine(dataDirectory, "RemoteAlerts", "remote-alerts.json"),
+            GetCurrentAlerts,
+            ReadFanReadings,
+            GetCriticalCrashJournal,
+            LogCriticalCrash);
+        _automationScheduler = new AutomationScheduler(
+            Path.Combine(dataDirectory, "Automation", "automation-rules.json"),
+            BuildAutomationInputs,
+            IsProThermalNamespaceLicensed,
+            GetFanCurveProfiles,
+            SetFanCurveProfileOverride,
+            IsFanCurveCustomModeActive,
+            IsFanCurveCustomModeLicensed,
+            LogAutomation,
+            LogFan);
     }
-
-    /// <summary>
-    /// Any missing fingerprint or any exception yields null rather than throwing, so building the
-    /// license gate never fails on hardware identity. The gate is handed null in those cases.
-    /// </summary>
-    private static string? ResolveLicenseDeviceId(string dataDirectory)
-    {
-        try
-        {
-            string? fingerprint = new HardwareIdentityService(
-                    new HardwareIdentityStore(Path.Combine(
-                        dataDirectory,
-                        "Hardware",
-                        "hardware-profile.json")))
-                .LoadState()
-                .State.Fingerprint?.CriticalSha256;
-            // Blank or whitespace-only fingerprints are treated like a missing one.
-            if (string.IsNullOrWhiteSpace(fingerprint))
-            {
-                return null;
-            }
-
-            return SentinelDeviceIdentityService
-                .Create(fingerprint!, Environment.MachineName)
-                .DeviceId;
-        }
-        catch
-        {
-            return null;
-        }
-    }
-
-    public async Task StartAsync(CancellationToken cancellationToken = default)
-    {
-        // Once disposed, the host cannot be restarted. A second start on a live host throws
-        // instead of starting components twice.
-        ThrowIfDisposed();
-
-        if (_started)
-        {
-            throw new InvalidOperationException("L'hôte Sentinel Service est déjà démarré.");
-        }
-
-        // Pending GameBoost state from the recovery journal is recovered before the IPC server,
-        // watchdog or runtime loop start. This keeps recovery from interleaving with new tuning
-        // commands. Only Restored and RecoveryBlocked are logged; any other status passes
-        // silently.
-        GameBoostTuningRecoveryResult gpuRecoveryResult = _gameBoostTuning.RecoverPendingState();
-        if (gpuRecoveryResult.Status == GameBoostTuningRecoveryStatus.Restored)
-        {
-            _log.Information($"GameBoost recovery: {gpuRecoveryResult.Reason}");
-        }
-        else if (gpuRecoveryResult.Status == GameBoostTuningRecoveryStatus.RecoveryBlocked)
-        {
-            _log.Error($"GameBoost recovery bloque: {gpuRecoveryResult.Reason}" +
-                (string.IsNullOrWhiteSpace(gpuRecoveryResult.Error)
-                    ? string.Empty
-                    : $" | {gpuRecoveryResult.Error}"));
-        }
-
-        // Fan recovery runs on every start. A failure is logged and startup continues.
-        FanGameBoostRestoreResult fanRecoveryResult = _fanGameBoostService.Restore();
-        if (fanRecoveryResult.Success)
-        {
-            _log.Information($"Fan GameBoost recovery: {fanRecoveryResult.Reason}");
-        }
-        else
-        {
-            _log.Error($"Fan GameBoost recovery incomplete: {fanRecoveryResult.Reason}" +
-                (string.IsNullOrWhiteSpace(fanRecoveryResult.Error) ? string.Empty : $" | {fanRecoveryResult.Error}"));
-        }
-
-        // These background tasks are not awaited here. They run until their token is cancelled in
-        // DisposeAsync. Both fan schedulers share _fanLearningStop, so one cancellation stops
-        // both.
-        _fanLearning = Task.Run(async () => {
-            FanMaxRpmLearningScheduler scheduler = new(
-                () => _licenseGate.CanUse(
-                    SentinelFeature.PerformanceBoosterProfessional,
-                    DateTimeOffset.UtcNow),
-                () => _router.GetDetectedGameExecutable() is not null,
-                () => _fanGameBoostService.LearnMaxRpm(),
-                delay: Task.Delay,
-                informationReporter: message => _log.Information(message));
-            await scheduler.RunAsync(_fanLearningStop.Token).ConfigureAwait(false);
-        });
-
-        _fanStartupAutomatic = Task.Run(async () => {
-            FanStartupAutomaticScheduler startup = new(
-                () => _licenseGate.CanUse(
-                    SentinelFeature.PerformanceBoosterProfessional,
-                    DateTimeOffset.UtcNow),
-                () => _router.GetDetectedGameExecutable() is not null,
-                () => _fanGameBoostService.ReassertAutomaticAfterStartup(),
-                delay: Task.Delay,
-                informationReporter: message => _log.Information(message));
-            await startup.RunAsync(_fanLearningStop.Token).ConfigureAwait(false);
-        });
-
-        _updateBackupCleanup = Task.Run(async () => {
-            SentinelUpdateBackupCleanupScheduler scheduler = new(
-                () => SentinelUpdateRetention.PruneBackupsOfSuccessfulUpdate(
-                    SentinelUpdateRetention.GetDefaultBackupsRoot(),
-                    SentinelUpdateCheckpointStore.GetDefaultCheckpointPath()),
-                Task.Delay,
-                message => _log.Information(message));
-            await scheduler.RunAsync(_updateBackupCleanupStop.Token)
-                .ConfigureAwait(false);
-        });
-
-        PerformanceLabLoadResult performanceLabRecovery =
-            _performanceLab.RecoverInterruptedSessions();
-        if (performanceLabRecovery.Status == PerformanceLabStoreStatus.InvalidFile)
-        {
-            _log.Error(
-                "Performance Lab recovery store invalide: " +
-                (performanceLabRecovery.Warning ?? "raison inconnue"));
-        }
-
-        // A reconciliation failure is logged with its base exception message and does not block
-        // startup. The auto-calibration reconciliation below follows the same rule.
-        try
-        {
-            _performanceLabGpuProgressionEngine.ReconcileAfterRestart();
-        }
-        catch (Exception gpuReconcileEx)
-        {
-            _log.Error(
-                "Reconciliation de la progression GPU au demarrage impossible: " +
-                gpuReconcileEx.GetBaseException().Message);
-        }
-
-        try
-        {
-            _performanceLabAutoCalibrationEngine.ReconcileAfterRestart();
-        }
-        catch (Exception autoReconcileEx)
-        {
-            _log.Error(
-                "Reconciliation de la calibration automatique au demarrage impossible: " +
-                autoReconcileEx.GetBaseException().Message);
-        }
-        await _performanceLabWatchdog.StartAsync(cancellationToken)
-            .ConfigureAwait(false);
-
-        // IPC starts before the runtime loop. If the loop fails to start, the catch below stops
-        // IPC and the watchdog again and rethrows.
-        await _ipcServer.StartAsync(cancellationToken).ConfigureAwait(false);
-
-        try
-        {
-            await _loop.StartAsync(cancellationToken).ConfigureAwait(false);
-            // _started is set only after the loop is running. If the loop fails to start,
-            // StopAsync returns immediately and the catch below performs the partial teardown.
-            _started = true;
-
-            // These components are started only after the loop is running and _started is set.
-            _rgbEngine.Start();
-            _performanceTest.RecoverLeftovers();
-            _liveFps.RecoverLeftovers();
-            _liveFps.Start();
-
-            _log.Information($"Service runtime démarré. Pipe={_options.PipeName}");
-        }
-        catch
-        {
-            await _ipcServer.StopAsync().ConfigureAwait(false);
-            await _performanceLabWatchdog.StopAsync().ConfigureAwait(false);
-            throw;
-        }
-    }
-
-    /// <summary>
-    /// Each step sits in its own try block, so one failure does not skip the later steps. All
-    /// failures are rethrown together at the end as one AggregateException.
-    /// </summary>
-    public async Task StopAsync()
-    {
-        if (!_started)
-        {
-            return;
-        }
-
-        List<Exception> errors = [];
-
-        try
-        {
-            // IPC stops first so that no client command can start new work while the session and
-            // game mode are being torn down.
-            await _ipcServer.StopAsync().ConfigureAwait(false);
-        }
-        catch (Exception ex)
-        {
-            errors.Add(ex);
-        }
-
-        try
-        {
-            // The detected game session is restored, and game mode is turned off, while the
-            // runtime loop is still running; the loop is stopped later.
-            _router.RestoreDetectedGameSessionForShutdown();
-            if (_runtime.GetGameModePolicy().IsEnabled)
-            {
-                _runtime.SetGameMode(false);
-            }
-        }
-        catch (Exception ex)
-        {
-            errors.Add(ex);
-        }
-
-        try
-        {
-            // The watchdog is stopped before candidates are restored, so it cannot act on a
-            // session while that session is being rolled back.
-            await _performanceLabWatchdog.StopAsync().ConfigureAwait(false);
-            IReadOnlyList<string> watchdogCandidates =
-                _performanceLabWatchdog.TryRestoreActiveCandidatesOnShutdown();
-            if (watchdogCandidates.Count > 0)
-            {
-                _log.Information(
-                    $"Performance Lab watchdog : {watchdogCandidates.Count} session(s) changed-value " +
-                    "restauree(s) a l'arret du Service.");
-            }
-        }
-        catch (Exception ex)
-        {
-            errors.Add(ex);
-        }
-
-        try
-        {
-            await _loop.StopAsync().ConfigureAwait(false);
-        }
-        catch (Exception ex)
-        {
-            errors.Add(ex);
-        }
-
-        try
-        {
-            await _firstRun.StopAsync().ConfigureAwait(false);
-        }
-        catch (Exception ex)
-        {
-            errors.Add(ex);
-        }
-
-        try
-        {
-            await _gameLibrary.StopAsync().ConfigureAwait(false);
-        }
-        catch (Exception ex)
-        {
-            errors.Add(ex);
-        }
-
-        // The host is marked stopped even when some steps failed. A second StopAsync therefore
-        // returns early instead of repeating the teardown.
-        _started = false;
-
-        // The loop status is read after the loop has stopped, so the cycle count and last error
-        // are final.
-        SentinelServiceLoopStatus status = _loop.GetStatus();
-        if (status.LastError is not null)
-        {
-            _log.Error(
-                $"Dernière erreur de boucle à {status.LastErrorUtc:O} : {status.LastError}");
-        }
-
-        _log.Information($"Service runtime arrêté après {status.CompletedCycleCount} cycle(s).");
-
-        if (errors.Count > 0)
-        {
-            throw new AggregateException("Une erreur est survenue pendant l'arrêt du service.", errors);
-        }
-    }
-
-
-    /// <summary>
-    /// Stop errors are held back so that disposal still runs in full. Afterwards they are rethrown
-    /// with their original stack through ExceptionDispatchInfo.
-    /// </summary>
-    public async ValueTask DisposeAsync()
-    {
-        if (_disposed)
-        {
-            return;
-        }
-
-        Exception? stopError = null;
-        try
-        {
-            await StopAsync().ConfigureAwait(false);
-        }
-        catch (Exception exception)
-        {
-            stopError = exception;
-        }
-
-        // The handler is detached before the server is disposed, so no transport error raised
-        // during disposal reaches the log through this host.
-        _ipcServer.TransportError -= OnTransportError;
-        _rgbEngine.Dispose();
-        _liveFps.Dispose();
-        _performanceTest.Dispose();
-        await _ipcServer.DisposeAsync().ConfigureAwait(false);
-        if (_gameBoostTuningProvider is IDisposable disposableGameBoostTuningProvider)
-        {
-            disposableGameBoostTuningProvider.Dispose();
-        }
-        // Cancellation is signalled and then each task is given up to 3 seconds. Wait returns
-        // false on timeout and disposal continues regardless. The three waits together can block
-        // for up to 9 seconds.
-        _fanLearningStop.Cancel();
-        _updateBackupCleanupStop.Cancel();
-        try
-        {
-            _fanLearning?.Wait(TimeSpan.FromSeconds(3));
-            _fanStartupAutomatic?.Wait(TimeSpan.FromSeconds(3));
-            _updateBackupCleanup?.Wait(TimeSpan.FromSeconds(3));
-        }
-        catch (AggregateException)
-        {
-        }
-
-        _driverAdmin.Dispose();
-        _fanGameBoostService.Dispose();
-        await _firstRun.DisposeAsync().ConfigureAwait(false);
-        await _gameLibrary.DisposeAsync().ConfigureAwait(false);
-        await _performanceLabWatchdog.DisposeAsync().ConfigureAwait(false);
-        _gpuLoadGenerator.Dispose();
-        await _loop.DisposeAsync().ConfigureAwait(false);
-        _runtime.Dispose();
-
-        // The flag is set only after every component has been released. Until then, a repeated
-        // call will run the disposal again.
-        _disposed = true;
-
-        if (stopError is not null)
-        {
-            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(stopError).Throw();
-        }
-    }
-
-    private void OnTransportError(object? sender, IpcTransportErrorEventArgs eventArgs)
-    {
-        _log.Error("Erreur de transport IPC.", eventArgs.Exception);
-    }
-
-    private void ThrowIfDisposed()
-    {
-        ObjectDisposedException.ThrowIf(_disposed, this);
-    }
-
 }

@@ -3,7 +3,6 @@ using Sentinel.Core.GameLibrary;
 using Sentinel.Core.GameLibrary.Runtime;
 using Sentinel.Core.Hardware.FirstRun;
 using Sentinel.Core.Ipc;
-using Sentinel.Core.Logging;
 using Sentinel.Core.Models;
 using Sentinel.Core.Runtime;
 using Sentinel.Core.Drivers;
@@ -25,7 +24,7 @@ namespace Sentinel.Service;
 /// Owns the service's runtime parts and drives their lifecycle. StartAsync runs once per instance,
 /// StopAsync is a no-op unless a start completed, and DisposeAsync stops, then releases everything.
 /// </summary>
-internal sealed class SentinelServiceRuntimeHost : IAsyncDisposable
+internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
 {
     private readonly SentinelServiceOptions _options;
     private readonly SentinelServiceLog _log;

@@ -1,0 +1,295 @@
+using System.Text.Json;
+using Sentinel.Core.GameMode;
+using Sentinel.Core.Licensing;
+using Sentinel.Core.PerformanceTest;
+using Sentinel.Core.Runtime;
+
+namespace Sentinel.Core.Ipc;
+
+/// <summary>The command names the router serves itself.</summary>
+public static class SentinelIpcCommands
+{
+    public const string Ping = "ping";
+    public const string RuntimeGet = "runtime.get";
+    public const string MonitoringGet = "monitoring.get";
+    public const string AlertHistory = "alert.history";
+    public const string DiagnosticGet = "diagnostic.get";
+    public const string GameModeGet = "game-mode.get";
+    public const string GameModeSet = "game-mode.set";
+    public const string GameModeAutomationGet = "game-mode-automation.get";
+    public const string GameModeAutomationSet = "game-mode-automation.set";
+    public const string GameDetectionReport = "game-detection.report";
+    public const string ServiceStop = "service.stop";
+}
+
+/// <summary>
+/// Serves the telemetry and game-mode commands itself, keeps the game the user session reported,
+/// and hands every other command to the first handler that serves it.
+/// </summary>
+public sealed class SentinelIpcCommandRouter
+{
+    private const int DefaultMaximumSamples = 600;
+    private const int DefaultMaximumAlerts = 250;
+
+    private readonly SentinelRuntimeCoordinator _runtime;
+    private readonly SentinelRuntimeServiceLoop _loop;
+    private readonly Action? _requestSelfStop;
+    private readonly IReadOnlyList<ISentinelIpcCommandHandler> _handlers;
+    private readonly Dictionary<string, Func<IpcRequest, IpcResponse>> _builtIns;
+    private readonly object _gameSync = new();
+    private DetectedGameSessionResult _detectedGame = new();
+    private bool _automationEnabled = true;
+    private bool _gameModeEnabledByAutomation;
+
+    /// <param name="gameBoostTuningEngine">Reserved for the game session's tuning (GameBoost).</param>
+    /// <param name="fanGameBoostService">Reserved for the game session's fan boost.</param>
+    /// <param name="licenseGate">Reserved for per-command licence checks.</param>
+    /// <param name="handlers">Further handlers, asked after the named ones.</param>
+    public SentinelIpcCommandRouter(
+        SentinelRuntimeCoordinator runtime,
+        SentinelRuntimeServiceLoop loop,
+        ISentinelIpcCommandHandler? gameLibraryHandler = null,
+        ISentinelIpcCommandHandler? firstRunHandler = null,
+        GameBoostTuningSessionEngine? gameBoostTuningEngine = null,
+        ISentinelIpcCommandHandler? controlledGameBoostHandler = null,
+        ISentinelIpcCommandHandler? cpuSameValueSmokeHandler = null,
+        ISentinelIpcCommandHandler? cpuChangedValueSmokeHandler = null,
+        ISentinelIpcCommandHandler? cpuDiagnosticHandler = null,
+        ISentinelIpcCommandHandler? cpuRecoveryJournalReconciliationHandler = null,
+        ISentinelIpcCommandHandler? fanGameBoostHandler = null,
+        FanGameBoostService? fanGameBoostService = null,
+        ISentinelIpcCommandHandler? performanceLabHandler = null,
+        ISentinelIpcCommandHandler? performanceLabGpuProgressionHandler = null,
+        ISentinelIpcCommandHandler? performanceLabAutoCalibrationHandler = null,
+        SentinelServiceLicenseGate? licenseGate = null,
+        ISentinelIpcCommandHandler? licenseHandler = null,
+        Action? requestSelfStop = null,
+        ISentinelIpcCommandHandler? gpuLoadGeneratorProbeHandler = null,
+        ISentinelIpcCommandHandler? rgbEngineHandler = null,
+        ISentinelIpcCommandHandler? performanceTestHandler = null,
+        ISentinelIpcCommandHandler? startupAdminHandler = null,
+        ISentinelIpcCommandHandler? driverAdminHandler = null,
+        IEnumerable<ISentinelIpcCommandHandler>? handlers = null)
+    {
+        _runtime = runtime ?? throw new ArgumentNullException(nameof(runtime));
+        _loop = loop ?? throw new ArgumentNullException(nameof(loop));
+        _requestSelfStop = requestSelfStop;
+        ISentinelIpcCommandHandler?[] named =
+        [
+            gameLibraryHandler, firstRunHandler, controlledGameBoostHandler, cpuSameValueSmokeHandler,
+            cpuChangedValueSmokeHandler, cpuDiagnosticHandler, cpuRecoveryJournalReconciliationHandler,
+            fanGameBoostHandler, performanceLabHandler, performanceLabGpuProgressionHandler,
+            performanceLabAutoCalibrationHandler, licenseHandler, gpuLoadGeneratorProbeHandler,
+            rgbEngineHandler, performanceTestHandler, startupAdminHandler, driverAdminHandler
+        ];
+        _handlers = named.Concat(handlers ?? []).OfType<ISentinelIpcCommandHandler>().ToArray();
+        _builtIns = new(StringComparer.Ordinal)
+        {
+            [SentinelIpcCommands.Ping] = _ => IpcResponse.Ok(new { ServiceLoop = _loop.GetStatus(), TimestampUtc = DateTime.UtcNow }),
+            [SentinelIpcCommands.RuntimeGet] = _ => _runtime.GetLastSnapshot() is { } snapshot ? IpcResponse.Ok(snapshot) : SnapshotUnavailable(),
+            [SentinelIpcCommands.MonitoringGet] = GetMonitoringSamples,
+            [SentinelIpcCommands.AlertHistory] = GetAlertHistory,
+            [SentinelIpcCommands.DiagnosticGet] = _ => _runtime.GetDiagnostic() is { } diagnostic ? IpcResponse.Ok(diagnostic) : SnapshotUnavailable(),
+            [SentinelIpcCommands.GameModeGet] = _ => IpcResponse.Ok(_runtime.GetGameModePolicy()),
+            [SentinelIpcCommands.GameModeSet] = SetGameMode,
+            [SentinelIpcCommands.GameModeAutomationGet] = _ => IpcResponse.Ok(GetAutomation()),
+            [SentinelIpcCommands.GameModeAutomationSet] = SetAutomation,
+            [SentinelIpcCommands.GameDetectionReport] = ReportDetectedGame,
+            [SentinelIpcCommands.ServiceStop] = _ => RequestSelfStop()
+        };
+    }
+
+    public static IpcResponse UnknownCommand(string command) =>
+        IpcResponse.Fail("unknown_command", $"Commande inconnue : '{command}'.");
+
+    public async Task<IpcResponse> HandleAsync(IpcRequest request, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        try
+        {
+            if (_builtIns.TryGetValue(request.Command, out var builtIn))
+            {
+                return builtIn(request);
+            }
+
+            foreach (var handler in _handlers)
+            {
+                if (handler.CanHandle(request.Command))
+                {
+                    return await handler.HandleAsync(request, cancellationToken).ConfigureAwait(false);
+                }
+            }
+
+            return UnknownCommand(request.Command);
+        }
+        catch (JsonException exception)
+        {
+            return InvalidPayload(exception.Message);
+        }
+    }
+
+    /// <summary>The executable of the game the user session reports as running, or null.</summary>
+    public string? GetDetectedGameExecutable()
+    {
+        lock (_gameSync)
+        {
+            return _detectedGame.Active ? _detectedGame.ExecutableName : null;
+        }
+    }
+
+    public PerformanceTestContext GetPerformanceTestContext()
+    {
+        lock (_gameSync)
+        {
+            // A reported game is taken as rendering; its process is the one a test measures.
+            return new PerformanceTestContext(
+                GameRenderBandwidthRunning: _detectedGame.Active,
+                GameModeEnabled: _runtime.GetGameModePolicy().IsEnabled,
+                ManagedGameProcessId: _detectedGame.Active ? _detectedGame.ProcessId : null);
+        }
+    }
+
+    /// <summary>Ends the reported game session when the service stops; the caller turns game mode off.</summary>
+    public void RestoreDetectedGameSessionForShutdown()
+    {
+        lock (_gameSync)
+        {
+            _detectedGame = _detectedGame with { Active = false };
+            _gameModeEnabledByAutomation = false;
+        }
+    }
+
+    private static IpcResponse SnapshotUnavailable() =>
+        IpcResponse.Fail("snapshot_unavailable", "Aucune mesure n'a encore été collectée.");
+
+    private static IpcResponse InvalidPayload(string message) => IpcResponse.Fail("invalid_payload", message);
+
+    private IpcResponse GetMonitoringSamples(IpcRequest request)
+    {
+        var query = request.ReadPayload<MonitoringQuery>();
+        var maximum = query?.MaximumSamples is int count and > 0 ? count : DefaultMaximumSamples;
+        return IpcResponse.Ok(_runtime.GetMonitoringSamples(query?.SinceUtc ?? DateTime.MinValue, maximum));
+    }
+
+    private IpcResponse GetAlertHistory(IpcRequest request)
+    {
+        var query = request.ReadPayload<AlertHistoryQuery>();
+        var maximum = query?.MaximumCount is int count and > 0 ? count : DefaultMaximumAlerts;
+        return IpcResponse.Ok(_runtime.GetAlertHistory(query?.SinceUtc ?? DateTime.MinValue, maximum));
+    }
+
+    private IpcResponse SetGameMode(IpcRequest request)
+    {
+        if (request.ReadPayload<EnabledPayload>()?.Enabled is not bool enabled)
+        {
+            return InvalidPayload("'enabled' est requis.");
+        }
+
+        lock (_gameSync)
+        {
+            // A choice made by hand ends automation's claim on the current state.
+            _gameModeEnabledByAutomation = false;
+            return IpcResponse.Ok(_runtime.SetGameMode(enabled));
+        }
+    }
+
+    private GameModeAutomationStatus GetAutomation()
+    {
+        lock (_gameSync)
+        {
+            return new GameModeAutomationStatus { Enabled = _automationEnabled };
+        }
+    }
+
+    private IpcResponse SetAutomation(IpcRequest request)
+    {
+        if (request.ReadPayload<EnabledPayload>()?.Enabled is not bool enabled)
+        {
+            return InvalidPayload("'enabled' est requis.");
+        }
+
+        lock (_gameSync)
+        {
+            _automationEnabled = enabled;
+            return IpcResponse.Ok(new GameModeAutomationStatus { Enabled = enabled });
+        }
+    }
+
+    /// <summary>
+    /// Keeps the reported game; a repeated report of the same process keeps its first detection
+    /// time. With automation on, a game turns game mode on and its end turns it off again, unless
+    /// game mode was already on or was set by hand meanwhile.
+    /// </summary>
+    private IpcResponse ReportDetectedGame(IpcRequest request)
+    {
+        var report = request.ReadPayload<GameDetectionPayload>();
+        if (report is null || (report.Active && string.IsNullOrWhiteSpace(report.ExecutableName)))
+        {
+            return InvalidPayload("Un jeu actif doit nommer son exécutable.");
+        }
+
+        lock (_gameSync)
+        {
+            if (report.Active)
+            {
+                var executable = report.ExecutableName!.Trim();
+                var sameGame = _detectedGame.Active
+                    && _detectedGame.ProcessId == report.ProcessId
+                    && string.Equals(_detectedGame.ExecutableName, executable, StringComparison.OrdinalIgnoreCase);
+                if (!sameGame)
+                {
+                    _detectedGame = new DetectedGameSessionResult
+                    {
+                        Active = true,
+                        ProcessId = report.ProcessId,
+                        ExecutableName = executable,
+                        DisplayName = string.IsNullOrWhiteSpace(report.DisplayName) ? executable : report.DisplayName.Trim(),
+                        DetectedAtUtc = DateTime.UtcNow
+                    };
+                }
+
+                if (_automationEnabled && !_runtime.GetGameModePolicy().IsEnabled)
+                {
+                    _runtime.SetGameMode(true);
+                    _gameModeEnabledByAutomation = true;
+                }
+            }
+            else if (_detectedGame.Active && (report.ProcessId is null or 0 || report.ProcessId == _detectedGame.ProcessId))
+            {
+                _detectedGame = _detectedGame with { Active = false };
+                if (_gameModeEnabledByAutomation)
+                {
+                    _runtime.SetGameMode(false);
+                    _gameModeEnabledByAutomation = false;
+                }
+            }
+
+            return IpcResponse.Ok(_detectedGame);
+        }
+    }
+
+    private IpcResponse RequestSelfStop()
+    {
+        if (_requestSelfStop is null)
+        {
+            return IpcResponse.Fail("self_stop_unavailable", "Ce mode d'exécution ne peut pas s'arrêter sur demande.");
+        }
+
+        // The stop runs after the answer has left, so the caller still gets it.
+        var stop = _requestSelfStop;
+        _ = Task.Run(async () =>
+        {
+            await Task.Delay(200).ConfigureAwait(false);
+            stop();
+        });
+        return IpcResponse.Ok(new { Stopping = true });
+    }
+
+    private sealed record EnabledPayload(bool? Enabled);
+
+    private sealed record MonitoringQuery(int? MaximumSamples, DateTime? SinceUtc);
+
+    private sealed record AlertHistoryQuery(DateTime? SinceUtc, int? MaximumCount);
+
+    private sealed record GameDetectionPayload(bool Active, int? ProcessId, string? ExecutableName, string? DisplayName);
+}
