@@ -30,6 +30,7 @@ public sealed class SentinelIpcCommandRouter
 {
     private const int DefaultMaximumSamples = 600;
     private const int DefaultMaximumAlerts = 250;
+    private static readonly TimeSpan DefaultMonitoringWindow = TimeSpan.FromSeconds(60);
 
     private readonly SentinelRuntimeCoordinator _runtime;
     private readonly SentinelRuntimeServiceLoop _loop;
@@ -168,7 +169,8 @@ public sealed class SentinelIpcCommandRouter
     {
         var query = request.ReadPayload<MonitoringQuery>();
         var maximum = query?.MaximumSamples is int count and > 0 ? count : DefaultMaximumSamples;
-        return IpcResponse.Ok(_runtime.GetMonitoringSamples(query?.SinceUtc ?? DateTime.MinValue, maximum));
+        // Without a start time the answer is the last minute, as the probe reads it.
+        return IpcResponse.Ok(_runtime.GetMonitoringSamples(query?.SinceUtc ?? DateTime.UtcNow - DefaultMonitoringWindow, maximum));
     }
 
     private IpcResponse GetAlertHistory(IpcRequest request)
