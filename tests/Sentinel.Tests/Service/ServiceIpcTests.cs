@@ -122,6 +122,7 @@ public sealed class ServiceIpcTests
     [InlineData("game-mode.set", "{}", "invalid_payload")]
     [InlineData("game-detection.report", "{\"active\":true}", "invalid_payload")]
     [InlineData("monitoring.get", "{\"MaximumSamples\":\"many\"}", "invalid_payload")]
+    [InlineData("service.stop", null, "self_stop_unavailable")]
     public async Task Refused_requests_name_their_reason(string command, string? payload, string code)
     {
         await using var site = new ServiceTestSite();
@@ -134,23 +135,27 @@ public sealed class ServiceIpcTests
     }
 
     [Fact]
-    public async Task Before_the_first_sample_the_snapshot_is_unavailable_and_other_commands_reach_their_handler()
+    public async Task Before_the_first_sample_the_snapshot_is_unavailable_and_other_commands_reach_their_handler_or_the_host()
     {
         await using var site = new ServiceTestSite();
         var options = site.Options;
         using var runtime = SentinelRuntimeCoordinator.CreateDefault(options.CreateAlertThresholds(), options.CreateGameModeOptions(), Path.Combine(site.DataDirectory, "sentinel-history.db"));
         await using var loop = new SentinelRuntimeServiceLoop(runtime);
-        var router = new SentinelIpcCommandRouter(runtime, loop, handlers: [new EchoHandler()]);
+        var stopRequested = new TaskCompletionSource();
+        var router = new SentinelIpcCommandRouter(runtime, loop, requestSelfStop: () => stopRequested.TrySetResult(), handlers: [new EchoHandler()]);
         await using var server = new SentinelIpcServer(options.PipeName, router.HandleAsync);
         await server.StartAsync();
 
         var snapshot = await site.SendAsync("runtime.get");
         var diagnostic = await site.SendAsync("diagnostic.get");
         var echo = await site.GetAsync<string>("test.echo", "hello");
+        var stop = await site.SendAsync("service.stop");
+        await stopRequested.Task.WaitAsync(TimeSpan.FromSeconds(5));
 
         Assert.Equal("snapshot_unavailable", snapshot.Error!.Code);
         Assert.Equal("snapshot_unavailable", diagnostic.Error!.Code);
         Assert.Equal("hello", echo);
+        Assert.True(stop.Success);
     }
 
     private sealed class EchoHandler : SentinelIpcCommandHandler
