@@ -42,8 +42,8 @@ public sealed class LibreHardwareMonitorSensorSource : ISystemSensorSource
             TotalMemoryGb = totalMemoryGb,
             UsedMemoryGb = usedMemoryGb,
             MemoryLoadPercent = totalMemoryGb > 0 ? Math.Round(usedMemoryGb / totalMemoryGb * 100, 1) : null,
-            DownloadBytesPerSecond = download,
-            UploadBytesPerSecond = upload,
+            DownloadBytesPerSecond = download ?? 0,
+            UploadBytesPerSecond = upload ?? 0,
             Drives = ReadDrives()
         };
     }
