@@ -26,7 +26,7 @@ public sealed class AppLocalizationTableTests
 
     private static readonly Regex LiteralKey = new("\"((?:UI|Language|Help|Cleaning|GameBoost)\\.[^\"\\s{}]*[A-Za-z0-9_)\\-])\"");
     private static readonly Regex PrefixedKey = new("\\b(?:Key|K|L|LF)\\(\"([A-Z][^\"\\s{}]*[A-Za-z0-9_)\\-])\"");
-    private static readonly Regex XamlKey = new("Loc Key=([\\w.]+)|ConverterParameter='([^']+)'");
+    private static readonly Regex XamlKey = new("Loc (?:Key=)?([\\w.]+)|ConverterParameter='([^']+)'");
     private static readonly Regex Comment = new(@"^\s*//[^\n]*|/\*[\s\S]*?\*/", RegexOptions.Multiline);
 
     private static string AppSource()
