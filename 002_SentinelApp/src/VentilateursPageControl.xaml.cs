@@ -1176,7 +1176,7 @@ namespace Sentinel.App
                 var coordinator = new PawnIoOfficialInstallCoordinator(
                     new PawnIoHttpInstallerDownloader(),
                     new AuthenticodeSignatureVerifier(),
-                    new PawnIoInstallerLauncher(),
+                    new PawnIoSilentInstallerLauncher(),
                     _pawnIoAvailability);
                 var result = await coordinator.InstallAsync().ConfigureAwait(true);
                 if (result.Success)

@@ -145,7 +145,8 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
                 // Both temperatures are null until the runtime has produced its first snapshot.
                 var snapshot = _runtime.GetLastSnapshot()?.System;
                 return (snapshot?.CpuTemperatureC, snapshot?.GpuTemperatureC);
-            });
+            },
+            Path.Combine(dataDirectory, "Fans"));
         var fanGameBoostHandler = new FanGameBoostIpcHandler(_fanGameBoostService);
         _performanceLab = new PerformanceLabValidationService(
             profileService,

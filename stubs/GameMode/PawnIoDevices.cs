@@ -1,11 +1,5 @@
-// Stand-ins for the PawnIO kernel driver and its official installer: driver presence, the AMD CPU tuning provider, the installer download, Authenticode check and silent launch.
+// Stand-in for the PawnIO kernel driver: the AMD CPU tuning provider (the installer stand-ins are in PawnIoInstaller.cs).
 namespace Sentinel.Core.GameMode.PawnIo;
-
-public sealed class PawnIoAvailabilityChecker
-{
-    /// <summary>The driver is never present here.</summary>
-    public bool IsAvailable() => false;
-}
 
 public sealed class PawnIoAmdCpuTuningProviderFactory : IGameBoostTuningProviderFactory
 {
@@ -13,9 +7,3 @@ public sealed class PawnIoAmdCpuTuningProviderFactory : IGameBoostTuningProvider
 
     public IGameBoostTuningProvider Create() => throw new PlatformNotSupportedException("Le pilote PawnIO n'est pas présent.");
 }
-
-public sealed class PawnIoHttpInstallerDownloader;
-
-public sealed class AuthenticodeSignatureVerifier;
-
-public sealed class PawnIoSilentInstallerLauncher;
