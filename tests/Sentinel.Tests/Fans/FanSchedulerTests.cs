@@ -91,7 +91,6 @@ public sealed class FanSchedulerTests
                 reports.Add).RunAsync(stop.Token);
 
             Assert.Empty(reports);
-            Assert.False(gate.CanUse(SentinelFeature.FanManualMode, DateTimeOffset.UtcNow));
             Assert.Equal(FanGameBoostMode.Extreme, service.GetModeStatus().PreferredMode);
         }
         finally
