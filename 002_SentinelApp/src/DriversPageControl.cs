@@ -416,7 +416,7 @@ namespace Sentinel.App
                     Guid.NewGuid().ToString("N"),
                     job.StartedUtc,
                     ended,
-                    DriverOperationKind.Install,
+                    DriverOperationKind.WindowsUpdate,
                     "Windows Update",
                     string.Empty,
                     null,
