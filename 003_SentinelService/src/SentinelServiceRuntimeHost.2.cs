@@ -147,6 +147,12 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
                 return (snapshot?.CpuTemperatureC, snapshot?.GpuTemperatureC);
             });
         var fanGameBoostHandler = new FanGameBoostIpcHandler(_fanGameBoostService);
+        var gameModeSession = new GameModeSessionManager(
+            _runtime,
+            _gameBoostTuning,
+            new GameModeGameProfileStore(Path.Combine(dataDirectory, "GameMode", "game-profiles.json")),
+            _fanGameBoostService,
+            feature => _licenseGate.CanUse(feature, DateTimeOffset.UtcNow));
         _performanceLab = new PerformanceLabValidationService(
             profileService,
             _gameBoostTuningProvider,
@@ -331,7 +337,8 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
             rgbEngineHandler: rgbEngineHandler,
             performanceTestHandler: performanceTestHandler,
             startupAdminHandler: startupAdminHandler,
-            driverAdminHandler: driverAdminHandler);
+            driverAdminHandler: driverAdminHandler,
+            gameModeSession: gameModeSession);
         // Pipe access is limited by the service-client policy and the authorized user SIDs from
         // the options.
         _ipcServer = new SentinelIpcServer(

@@ -1,9 +1,46 @@
 namespace Sentinel.Core.GameMode;
 
+/// <summary>One hardware value GameBoost can set.</summary>
+public enum GameBoostTuningSetting
+{
+    GpuPowerLimitPercent,
+    GpuCoreClockOffsetMhz,
+    GpuMemoryClockOffsetMhz,
+    CpuPackagePowerLimitWatts,
+    CpuBoostClockOffsetMhz
+}
+
+public static class GameBoostTuningSettings
+{
+    public static bool IsCpu(this GameBoostTuningSetting setting) =>
+        setting is GameBoostTuningSetting.CpuPackagePowerLimitWatts or GameBoostTuningSetting.CpuBoostClockOffsetMhz;
+
+    /// <summary>Read-backs within this distance count as the value written (drivers round).</summary>
+    public static bool Matches(double left, double right) => Math.Abs(left - right) < 0.5;
+}
+
 /// <summary>A way to tune the GPU and/or CPU for GameBoost (power limit, clocks).</summary>
 public interface IGameBoostTuningProvider
 {
     string Name { get; }
+
+    /// <summary>The settings this provider reads and writes.</summary>
+    IReadOnlyCollection<GameBoostTuningSetting> SupportedSettings => [];
+
+    /// <summary>The value the hardware has now; throws for a setting it does not support.</summary>
+    double Read(GameBoostTuningSetting setting) => throw new NotSupportedException($"{Name} ne lit pas {setting}.");
+
+    /// <summary>Writes one value; throws when the hardware refuses it.</summary>
+    void Write(GameBoostTuningSetting setting, double value) => throw new NotSupportedException($"{Name} n'écrit pas {setting}.");
+}
+
+/// <summary>One line of the CPU power-management table.</summary>
+public sealed record CpuPmTableEntry(string Name, double Value, string Unit);
+
+/// <summary>A CPU provider that can read the processor's power-management table.</summary>
+public interface ICpuPmTableSource
+{
+    IReadOnlyList<CpuPmTableEntry> ReadPmTable();
 }
 
 /// <summary>Builds a provider; throws when its device or library is missing.</summary>
@@ -21,8 +58,8 @@ public sealed class UnsupportedGameBoostTuningProvider(string reason) : IGameBoo
     public string Reason { get; } = reason;
 }
 
-/// <summary>The GPU provider with an optional CPU provider beside it.</summary>
-public sealed class CombinedGpuCpuTuningProvider(IGameBoostTuningProvider gpu, IGameBoostTuningProvider? cpu) : IGameBoostTuningProvider, IDisposable
+/// <summary>The GPU provider with an optional CPU provider beside it: GPU settings go to the first, CPU settings to the second.</summary>
+public sealed class CombinedGpuCpuTuningProvider(IGameBoostTuningProvider gpu, IGameBoostTuningProvider? cpu) : IGameBoostTuningProvider, ICpuPmTableSource, IDisposable
 {
     public IGameBoostTuningProvider Gpu { get; } = gpu;
 
@@ -30,11 +67,28 @@ public sealed class CombinedGpuCpuTuningProvider(IGameBoostTuningProvider gpu, I
 
     public string Name => Cpu is null ? Gpu.Name : $"{Gpu.Name} + {Cpu.Name}";
 
+    public IReadOnlyCollection<GameBoostTuningSetting> SupportedSettings =>
+        Gpu.SupportedSettings.Where(setting => !setting.IsCpu())
+            .Concat(Cpu?.SupportedSettings.Where(setting => setting.IsCpu()) ?? [])
+            .ToArray();
+
+    public double Read(GameBoostTuningSetting setting) => For(setting).Read(setting);
+
+    public void Write(GameBoostTuningSetting setting, double value) => For(setting).Write(setting, value);
+
+    public IReadOnlyList<CpuPmTableEntry> ReadPmTable() => Cpu is ICpuPmTableSource table
+        ? table.ReadPmTable()
+        : throw new NotSupportedException("Aucun fournisseur CPU ne lit la table de gestion d'énergie.");
+
     public void Dispose()
     {
         (Gpu as IDisposable)?.Dispose();
         (Cpu as IDisposable)?.Dispose();
     }
+
+    private IGameBoostTuningProvider For(GameBoostTuningSetting setting) => setting.IsCpu()
+        ? Cpu ?? throw new NotSupportedException("Aucun fournisseur CPU disponible.")
+        : Gpu;
 }
 
 public sealed record GameBoostTuningProviderSelection(IGameBoostTuningProvider Provider, string Reason, IReadOnlyList<string> Errors);

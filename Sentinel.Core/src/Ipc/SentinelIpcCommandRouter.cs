@@ -37,6 +37,7 @@ public sealed class SentinelIpcCommandRouter
     private readonly Action? _requestSelfStop;
     private readonly IReadOnlyList<ISentinelIpcCommandHandler> _handlers;
     private readonly Dictionary<string, Func<IpcRequest, IpcResponse>> _builtIns;
+    private readonly GameModeSessionManager? _gameModeSession;
     private readonly object _gameSync = new();
     private DetectedGameSessionResult _detectedGame = new();
     private bool _automationEnabled = true;
@@ -44,6 +45,7 @@ public sealed class SentinelIpcCommandRouter
 
     /// <param name="gameBoostTuningEngine">Reserved for the game session's tuning (GameBoost).</param>
     /// <param name="fanGameBoostService">Reserved for the game session's fan boost.</param>
+    /// <param name="gameModeSession">Runs the reported game's session; its commands are served too.</param>
     /// <param name="licenseGate">Reserved for per-command licence checks.</param>
     /// <param name="handlers">Further handlers, asked after the named ones.</param>
     public SentinelIpcCommandRouter(
@@ -70,18 +72,21 @@ public sealed class SentinelIpcCommandRouter
         ISentinelIpcCommandHandler? performanceTestHandler = null,
         ISentinelIpcCommandHandler? startupAdminHandler = null,
         ISentinelIpcCommandHandler? driverAdminHandler = null,
-        IEnumerable<ISentinelIpcCommandHandler>? handlers = null)
+        IEnumerable<ISentinelIpcCommandHandler>? handlers = null,
+        GameModeSessionManager? gameModeSession = null)
     {
         _runtime = runtime ?? throw new ArgumentNullException(nameof(runtime));
         _loop = loop ?? throw new ArgumentNullException(nameof(loop));
         _requestSelfStop = requestSelfStop;
+        _gameModeSession = gameModeSession;
         ISentinelIpcCommandHandler?[] named =
         [
             gameLibraryHandler, firstRunHandler, controlledGameBoostHandler, cpuSameValueSmokeHandler,
             cpuChangedValueSmokeHandler, cpuDiagnosticHandler, cpuRecoveryJournalReconciliationHandler,
             fanGameBoostHandler, performanceLabHandler, performanceLabGpuProgressionHandler,
             performanceLabAutoCalibrationHandler, licenseHandler, gpuLoadGeneratorProbeHandler,
-            rgbEngineHandler, performanceTestHandler, startupAdminHandler, driverAdminHandler
+            rgbEngineHandler, performanceTestHandler, startupAdminHandler, driverAdminHandler,
+            gameModeSession is null ? null : new GameModeSessionIpcHandler(gameModeSession)
         ];
         _handlers = named.Concat(handlers ?? []).OfType<ISentinelIpcCommandHandler>().ToArray();
         _builtIns = new(StringComparer.Ordinal)
@@ -91,7 +96,7 @@ public sealed class SentinelIpcCommandRouter
             [SentinelIpcCommands.MonitoringGet] = GetMonitoringSamples,
             [SentinelIpcCommands.AlertHistory] = GetAlertHistory,
             [SentinelIpcCommands.DiagnosticGet] = _ => _runtime.GetDiagnostic() is { } diagnostic ? IpcResponse.Ok(diagnostic) : SnapshotUnavailable(),
-            [SentinelIpcCommands.GameModeGet] = _ => IpcResponse.Ok(_runtime.GetGameModePolicy()),
+            [SentinelIpcCommands.GameModeGet] = _ => IpcResponse.Ok(GetGameModePolicy()),
             [SentinelIpcCommands.GameModeSet] = SetGameMode,
             [SentinelIpcCommands.GameModeAutomationGet] = _ => IpcResponse.Ok(GetAutomation()),
             [SentinelIpcCommands.GameModeAutomationSet] = SetAutomation,
@@ -157,8 +162,13 @@ public sealed class SentinelIpcCommandRouter
         {
             _detectedGame = _detectedGame with { Active = false };
             _gameModeEnabledByAutomation = false;
+            _gameModeSession?.End();
         }
     }
+
+    /// <summary>The runtime's policy, with the system optimisation the running game's session applied.</summary>
+    private GameModePolicy GetGameModePolicy() =>
+        _runtime.GetGameModePolicy() with { SystemOptimizationApplied = _gameModeSession?.SystemOptimizationApplied ?? false };
 
     private static IpcResponse SnapshotUnavailable() =>
         IpcResponse.Fail("snapshot_unavailable", "Aucune mesure n'a encore été collectée.");
@@ -191,7 +201,8 @@ public sealed class SentinelIpcCommandRouter
         {
             // A choice made by hand ends automation's claim on the current state.
             _gameModeEnabledByAutomation = false;
-            return IpcResponse.Ok(_runtime.SetGameMode(enabled));
+            _runtime.SetGameMode(enabled);
+            return IpcResponse.Ok(GetGameModePolicy());
         }
     }
 
@@ -213,14 +224,32 @@ public sealed class SentinelIpcCommandRouter
         lock (_gameSync)
         {
             _automationEnabled = enabled;
+            if (_detectedGame.Active)
+            {
+                // A running game follows the switch: its game mode and session start or stop with it.
+                if (enabled && !_runtime.GetGameModePolicy().IsEnabled)
+                {
+                    _runtime.SetGameMode(true);
+                    _gameModeEnabledByAutomation = true;
+                }
+                else if (!enabled && _gameModeEnabledByAutomation)
+                {
+                    _runtime.SetGameMode(false);
+                    _gameModeEnabledByAutomation = false;
+                }
+
+                _gameModeSession?.SetAutomation(enabled, _gameModeEnabledByAutomation);
+            }
+
             return IpcResponse.Ok(new GameModeAutomationStatus { Enabled = enabled });
         }
     }
 
     /// <summary>
     /// Keeps the reported game; a repeated report of the same process keeps its first detection
-    /// time. With automation on, a game turns game mode on and its end turns it off again, unless
-    /// game mode was already on or was set by hand meanwhile.
+    /// time; the game session starts and ends with the reports. With automation on, a game turns
+    /// game mode on and its end turns it off again, unless it was already on or was set by hand
+    /// meanwhile.
     /// </summary>
     private IpcResponse ReportDetectedGame(IpcRequest request)
     {
@@ -255,10 +284,13 @@ public sealed class SentinelIpcCommandRouter
                     _runtime.SetGameMode(true);
                     _gameModeEnabledByAutomation = true;
                 }
+
+                _gameModeSession?.Start(_detectedGame, _automationEnabled, _gameModeEnabledByAutomation);
             }
             else if (_detectedGame.Active && (report.ProcessId is null or 0 || report.ProcessId == _detectedGame.ProcessId))
             {
                 _detectedGame = _detectedGame with { Active = false };
+                _gameModeSession?.End();
                 if (_gameModeEnabledByAutomation)
                 {
                     _runtime.SetGameMode(false);
