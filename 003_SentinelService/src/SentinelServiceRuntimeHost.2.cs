@@ -148,6 +148,12 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
             },
             Path.Combine(dataDirectory, "Fans"));
         var fanGameBoostHandler = new FanGameBoostIpcHandler(_fanGameBoostService);
+        var gameModeSession = new GameModeSessionManager(
+            _runtime,
+            _gameBoostTuning,
+            new GameModeGameProfileStore(Path.Combine(dataDirectory, "GameMode", "game-profiles.json")),
+            _fanGameBoostService,
+            feature => _licenseGate.CanUse(feature, DateTimeOffset.UtcNow));
         _performanceLab = new PerformanceLabValidationService(
             profileService,
             _gameBoostTuningProvider,
@@ -332,7 +338,8 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
             rgbEngineHandler: rgbEngineHandler,
             performanceTestHandler: performanceTestHandler,
             startupAdminHandler: startupAdminHandler,
-            driverAdminHandler: driverAdminHandler);
+            driverAdminHandler: driverAdminHandler,
+            gameModeSession: gameModeSession);
         // Pipe access is limited by the service-client policy and the authorized user SIDs from
         // the options.
         _ipcServer = new SentinelIpcServer(
