@@ -90,7 +90,7 @@ public partial class PerformanceTestCard : UserControl
     /// </summary>
     private async Task TickAsync()
     {
-        var active = _status?.State is PerformanceTestState.Starting or PerformanceTestState.Measuring;
+        var active = _status?.State is PerformanceTestState.Starting or PerformanceTestState.Recording;
         // The counter is incremented only while idle, and it is reset when the card becomes
         // visible. The first idle refresh after showing the card therefore comes on the third
         // tick.
@@ -179,7 +179,7 @@ public partial class PerformanceTestCard : UserControl
 
             // A run has just ended when the previous poll saw it starting or measuring and this
             // one reports Ready.
-            var finished = previous?.State is PerformanceTestState.Starting or PerformanceTestState.Measuring
+            var finished = previous?.State is PerformanceTestState.Starting or PerformanceTestState.Recording
                 && _status?.State == PerformanceTestState.Ready;
             // A changed LastSessionId also triggers a reload. This catches runs recorded
             // automatically, which never pass through this card's Start/Stop.
@@ -357,7 +357,7 @@ public partial class PerformanceTestCard : UserControl
     /// </summary>
     private void GroupByGameMode_Click(object sender, RoutedEventArgs eventArgs)
     {
-        AssignGroups(context => context.GameModeActive);
+        AssignGroups(context => context.GameModeEnabled);
     }
 
     private void GroupByTuning_Click(object sender, RoutedEventArgs eventArgs)

@@ -251,21 +251,24 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
             captureEngineExe,
             Path.Combine(dataDirectory, "PerformanceTests"),
             captureLauncher,
-            contextProbe: () => _router?.GetPerformanceTestContext()
-                ?? new PerformanceTestContext(false, false, null),
-            selectedGameProductExecutableReader: () => _router?.GetDetectedGameExecutable());
+            contextProbe: GetPerformanceTestContext,
+            selectedGameProductExecutableReader: GetPerformanceTestGameExecutable,
+            log: LogPerformanceTest);
 
         AutoRecordSettings autoRecordSettings = new(
             Path.Combine(dataDirectory, "PerformanceTests", "auto-record.json"));
         AutoSessionSaver autoSessionSaver = new(_performanceTest.Store, autoRecordSettings);
 
         _liveFps = new LiveFpsService(captureEngineExe, captureLauncher,
-            selectedGameProductExecutableReader: () => _router?.GetDetectedGameExecutable(),
+            selectedGameProductExecutableReader: GetDetectedGameExecutableForPerformanceTest,
             liveSessionRecorder: new LiveSessionRecorder(
-                contextProbe: () => _router?.GetPerformanceTestContext()
-                    ?? new PerformanceTestContext(false, false, null)),
+                contextProbe: GetPerformanceTestContextForLiveFps),
             liveSessionSaver: capture => autoSessionSaver.Save(capture),
-            autoRecordEnabled: () => autoRecordSettings.Enabled);
+            autoRecordEnabled: () => autoRecordSettings.Enabled,
+            captureDirectory: Path.Combine(dataDirectory, "PerformanceTests", "live"),
+            gameModeEnabled: IsGameModeEnabledForLiveFps,
+            gameDetected: HasDetectedGameExecutableForLiveFps,
+            log: LogLiveFps);
 
         var performanceTestHandler = new PerformanceTestIpcHandler(_performanceTest, _liveFps, autoRecordSettings);
 

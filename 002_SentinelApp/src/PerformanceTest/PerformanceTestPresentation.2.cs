@@ -321,7 +321,7 @@ namespace Sentinel.App.PerformanceTest
             {
                 extras.Add(loc.Format("UI.PerfTest.Row.Ram", mhz));
             }
-            if (session.Context.GameModeActive)
+            if (session.Context.GameModeEnabled)
             {
                 extras.Add(loc.Get("UI.PerfTest.Row.GameMode"));
             }
