@@ -651,7 +651,7 @@ public partial class RgbPageControl : UserControl
         // whole-board apply.
         var settings = _controller.Devices
             .Where(device => device.SupportsDirectControl && device.IsControllable)
-            .Select(device => new RgbDeviceSetting { Key = device.Key, Drive = RgbDriveMode.Active, Effect = effect })
+            .Select(device => new RgbDeviceSetting { Key = device.Key, Drive = RgbDriveMode.FullControl, Effect = effect })
             .ToArray();
         _ = Task.Run(() => _controller.SetDevices(settings));
         return RgbUi.T("UI.Rgb.Status.Applied");
