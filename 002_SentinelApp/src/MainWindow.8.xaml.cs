@@ -266,8 +266,8 @@ public partial class MainWindow : Window
         public string HealthText => Snapshot.HealthStatus switch
         {
             StorageHealthStatus.Healthy => LocalizationService.Current.Get("UI.MainWindow.Sain"),
-            StorageHealthStatus.Caution => LocalizationService.Current.Get("UI.MainWindow.Attention"),
-            StorageHealthStatus.Unhealthy => LocalizationService.Current.Get("UI.MainWindow.Critique"),
+            StorageHealthStatus.Warning => LocalizationService.Current.Get("UI.MainWindow.Attention"),
+            StorageHealthStatus.Critical => LocalizationService.Current.Get("UI.MainWindow.Critique"),
             _ => LocalizationService.Current.Get("UI.MainWindow.Inconnue")
         };
         /// <summary>
@@ -404,12 +404,12 @@ public partial class MainWindow : Window
             StartupItemSource.RunOnceRegistry => LocalizationService.Current.Get("UI.MainWindow.Registre.RunOnce"),
             StartupItemSource.StartupFolder => LocalizationService.Current.Get("UI.MainWindow.Dossier.Demarrage"),
 
-StartupItemSource.Task => LocalizationService.Current.Get(
+StartupItemSource.ScheduledTask => LocalizationService.Current.Get(
     Snapshot.RequiresAdministrator
         ? "UI.Startup.Source.TaskAdministrator"
         : "UI.Startup.Source.Task"),
 
-StartupItemSource.Service =>
+StartupItemSource.WindowsService =>
     LocalizationService.Current.Get("UI.Startup.Source.Service"),
 
 _ => "--"

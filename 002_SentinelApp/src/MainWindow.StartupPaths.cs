@@ -119,9 +119,9 @@ public partial class MainWindow
             var removableList = string.Join(Environment.NewLine,
                 removableItems.Select(static item =>
                 {
-                    var source = item.Source == StartupItemSource.RunKey
+                    var source = item.Source == StartupItemSource.RunRegistry
                         ? Localization.LocalizationService.Current.Get("UI.MainWindow.Registre.Run")
-                        : item.Source == StartupItemSource.RunOnceKey
+                        : item.Source == StartupItemSource.RunOnceRegistry
                             ? Localization.LocalizationService.Current.Get("UI.MainWindow.Registre.RunOnce")
                             : item.Source == StartupItemSource.StartupFolder
                                 ? Localization.LocalizationService.Current.Get("UI.MainWindow.Dossier.Demarrage")
@@ -245,7 +245,7 @@ public partial class MainWindow
     private static bool IsDisableOnlyMissingPath(StartupItem item) =>
         item.ExecutableExists == false
         && item.IsEnabled == true
-        && item.Source != StartupItemSource.AutomaticServices
+        && item.Source != StartupItemSource.WindowsService
         && ((item.Source is StartupItemSource.StartupFolder or StartupItemSource.StartupFolderAllUsers)
             || item.Scope != StartupItemScope.CurrentUser)
         && !StartupOptimizationService.IsProtected(item)
@@ -255,14 +255,14 @@ public partial class MainWindow
 
     /// <summary>
     /// Operator precedence matters here: "is A or B" binds as a single pattern, so the Source test
-    /// applies to both RunKey and RunOnceKey while the two &amp;&amp; clauses still apply. Only
+    /// applies to both RunRegistry and RunOnceRegistry while the two &amp;&amp; clauses still apply. Only
     /// current-user Run and RunOnce entries qualify, which keeps them disjoint from the
     /// disable-only set for registry sources.
     /// </summary>
     private static bool IsRegistryRepairableMissingPath(StartupItem item) =>
         item.ExecutableExists == false
         && item.Scope == StartupItemScope.CurrentUser
-        && item.Source is StartupItemSource.RunKey or StartupItemSource.RunOnceKey;
+        && item.Source is StartupItemSource.RunRegistry or StartupItemSource.RunOnceRegistry;
 
     // Compte les entrées dont le chemin manquant relève d'une action possible.
     private static int CountActionableMissingPaths(IEnumerable<StartupItem> items) =>

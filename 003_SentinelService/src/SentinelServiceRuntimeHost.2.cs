@@ -18,7 +18,9 @@ using Sentinel.Core.PerformanceLab.LoadGenerator;
 using Sentinel.Core.PerformanceTest;
 using Sentinel.Core.Ipc;
 using Sentinel.Core.Runtime;
+using Sentinel.Core.Services;
 using Sentinel.Core.Startup;
+using Sentinel.Core.Storage;
 using Sentinel.Core.Drivers;
 using Sentinel.Core.Rgb;
 using Sentinel.Core.Updating;
@@ -163,7 +165,7 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
             new WindowsPerformanceLabStabilitySource(),
             new SentinelRuntimePerformanceLabCadenceSource(
                 _runtime,
-                MonitoringWindow.Last60Seconds),
+                MonitoringWindow.OneMinute),
             options.CreateAlertThresholds(),
             options.CreateGameModeOptions().CriticalTemperatureCollectionInterval,
             () => {
@@ -331,7 +333,8 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
             rgbEngineHandler: rgbEngineHandler,
             performanceTestHandler: performanceTestHandler,
             startupAdminHandler: startupAdminHandler,
-            driverAdminHandler: driverAdminHandler);
+            driverAdminHandler: driverAdminHandler,
+            handlers: [new SystemMonitorIpcHandler(_runtime, new StorageInventoryService(new SmartStorageDeviceSource()))]);
         // Pipe access is limited by the service-client policy and the authorized user SIDs from
         // the options.
         _ipcServer = new SentinelIpcServer(

@@ -18,6 +18,18 @@ public sealed class AlertEvaluator
 
     public IReadOnlyList<SentinelAlert> Active => _active.Values.OrderByDescending(alert => alert.Severity).ThenBy(alert => alert.FirstObserved).ToArray();
 
+    /// <summary>Marks the active alert with the given id acknowledged; it stays so while it lasts. Null when none is active under that id.</summary>
+    public SentinelAlert? Acknowledge(string id)
+    {
+        foreach (var (key, alert) in _active)
+        {
+            if (alert.Id != id) continue;
+            return _active[key] = alert with { IsAcknowledged = true };
+        }
+
+        return null;
+    }
+
     /// <summary>Updates the active alerts from a reading and returns the alerts raised, changed or ended by it.</summary>
     public IReadOnlyList<SentinelAlert> Evaluate(SystemSnapshot system, DateTime nowUtc)
     {

@@ -82,12 +82,12 @@ public sealed class SentinelHistoryStore
                 GpuLoadPercent = Read(2),
                 CpuTemperatureC = Read(3),
                 GpuTemperatureC = Read(4),
-                MemoryLoadPercent = Read(5),
+                MemoryLoadPercent = Read(5) ?? 0,
                 CpuFrequencyMhz = Read(6),
                 GpuMemoryUsedMb = Read(7),
                 GpuMemoryTotalMb = Read(8),
-                DownloadBytesPerSecond = Read(9),
-                UploadBytesPerSecond = Read(10)
+                DownloadBytesPerSecond = Read(9) ?? 0,
+                UploadBytesPerSecond = Read(10) ?? 0
             });
         }
 
@@ -126,6 +126,16 @@ public sealed class SentinelHistoryStore
         }
 
         return alerts;
+    }
+
+    /// <summary>The alert stored under the given id, or null.</summary>
+    public SentinelAlert? GetAlert(string id)
+    {
+        using var connection = Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT alert_json FROM alerts WHERE id = $id";
+        command.Parameters.AddWithValue("$id", id);
+        return command.ExecuteScalar() is string json ? JsonSerializer.Deserialize<SentinelAlert>(json) : null;
     }
 
     /// <summary>Removes the samples and ended alerts older than the given time.</summary>

@@ -147,6 +147,7 @@ public sealed class SentinelRuntimeCoordinator : IDisposable
             {
                 System = system,
                 Processes = processes ?? _lastSnapshot?.Processes ?? [],
+                ProcessDataTimestampUtc = processes is null ? _lastSnapshot?.ProcessDataTimestampUtc : now,
                 ActiveAlerts = _alerts.Active,
                 Errors = errors,
                 Timestamp = now
@@ -188,6 +189,21 @@ public sealed class SentinelRuntimeCoordinator : IDisposable
         return _history.GetAlerts(sinceUtc, maximumCount)
             .Select(alert => current.GetValueOrDefault(alert.Id, alert))
             .ToArray();
+    }
+
+    /// <summary>Acknowledges an active or stored alert and keeps the change in the history; null when no alert has that id.</summary>
+    public SentinelAlert? AcknowledgeAlert(string id)
+    {
+        SentinelAlert? alert;
+        lock (_sync)
+        {
+            alert = _alerts.Acknowledge(id);
+            if (alert is not null && _lastSnapshot is not null) _lastSnapshot = _lastSnapshot with { ActiveAlerts = _alerts.Active };
+        }
+
+        alert ??= _history.GetAlert(id) is { } stored ? stored with { IsAcknowledged = true } : null;
+        if (alert is not null) _history.SaveAlert(alert);
+        return alert;
     }
 
     public DiagnosticResult? GetDiagnostic()

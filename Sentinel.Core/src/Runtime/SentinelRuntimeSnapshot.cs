@@ -9,6 +9,8 @@ public sealed record SentinelRuntimeSnapshot
 {
     public SystemSnapshot? System { get; init; }
     public IReadOnlyList<ProcessSnapshot> Processes { get; init; } = [];
+    /// <summary>When the process list was collected; it is collected less often than the readings.</summary>
+    public DateTime? ProcessDataTimestampUtc { get; init; }
     public IReadOnlyList<SentinelAlert> ActiveAlerts { get; init; } = [];
     public IReadOnlyList<SentinelCollectionError> Errors { get; init; } = [];
     public DateTime Timestamp { get; init; } = DateTime.UtcNow;
