@@ -104,7 +104,7 @@ public sealed class SystemMonitorService : IDisposable
         return snapshot with { Startup = startup };
     }
 
-    /// <summary>Loads the window's whole history from the service; false when the service did not answer.</summary>
+    /// <summary>Loads the window's history from the service (its newest MaximumSamples); false when the service did not answer.</summary>
     public bool SynchronizeMonitoringSamples(MonitoringWindow window)
     {
         if (!TryQuerySamples(DateTime.UtcNow - window.ToTimeSpan(), out var samples))
@@ -129,7 +129,7 @@ public sealed class SystemMonitorService : IDisposable
         if (cached is null)
         {
             if (!SynchronizeMonitoringSamples(window)) return LocalSamples(since);
-            lock (_sync) return _windows[window].ToArray();
+            lock (_sync) return _windows.GetValueOrDefault(window)?.ToArray() ?? [];
         }
 
         var from = cached.Count > 0 ? cached[^1].Timestamp.ToUniversalTime().AddTicks(1) : since.ToUniversalTime();
