@@ -51,9 +51,9 @@ internal static class AutomationPresentation
 
     public static string DescribeCondition(AutomationCondition condition, Func<string, string> text, Func<string, object[], string> format) => condition.Kind switch
     {
-        AutomationConditionKind.Metric => $"{MetricName(condition.Metric, text)} {(condition.Comparison == AutomationComparison.Above ? text("UI.Automation.Above") : text("UI.Automation.Below"))} {Number(condition.Threshold)}{Unit(condition.Metric)}"
+        AutomationConditionKind.AboveFor => $"{MetricName(condition.Metric, text)} {(condition.Comparison == AutomationComparison.Above ? text("UI.Automation.Above") : text("UI.Automation.Below"))} {Number(condition.Threshold)}{Unit(condition.Metric)}"
             + (condition.HoldSeconds > 0 ? " " + format("UI.Automation.Summary.Hold", new object[] { condition.HoldSeconds }) : string.Empty),
-        AutomationConditionKind.RunningGame => string.IsNullOrWhiteSpace(condition.Name) ? text("UI.Automation.Summary.Game") : format("UI.Automation.Summary.GameNamed", new object[] { condition.Name! }),
+        AutomationConditionKind.FullscreenGame => string.IsNullOrWhiteSpace(condition.Name) ? text("UI.Automation.Summary.Game") : format("UI.Automation.Summary.GameNamed", new object[] { condition.Name! }),
         AutomationConditionKind.ProcessRunning => format("UI.Automation.Summary.Process", new object[] { condition.Name ?? string.Empty }),
         _ => format("UI.Automation.Summary.Time", new object[] { Minutes(condition.FromMinute), Minutes(condition.ToMinute) })
     };
@@ -62,7 +62,7 @@ internal static class AutomationPresentation
     /// A profile id that is missing or has no known name shows as "?". Any action kind other than a
     /// fan switch is described as an alert.
     /// </summary>
-    public static string DescribeAction(AutomationAction action, IReadOnlyDictionary<Guid, string> profileNames, Func<string, string> text, Func<string, object[], string> format) => action.Kind == AutomationActionKind.SwitchFanProfile
+    public static string DescribeAction(AutomationAction action, IReadOnlyDictionary<Guid, string> profileNames, Func<string, string> text, Func<string, object[], string> format) => action.Kind == AutomationActionKind.ApplyFanProfile
         ? format("UI.Automation.Summary.Fan", new object[] { action.ProfileId is { } id && profileNames.TryGetValue(id, out var name) ? name : "?" })
         : text("UI.Automation.Summary.Alert");
 

@@ -2,6 +2,7 @@ using Sentinel.Core.Automation;
 using Sentinel.Core.CrashJournal;
 using Sentinel.Core.RemoteAlerts;
 using Sentinel.Core.GameLibrary;
+using Sentinel.Core.HealthReport;
 using Sentinel.Core.GameLibrary.Identity;
 using Sentinel.Core.GameLibrary.Providers;
 using Sentinel.Core.GameLibrary.Runtime;
@@ -308,6 +309,39 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
             catalogApi: catalogInstallApi);
         var driverAdminHandler = new DriverAdminIpcHandler(_driverAdmin);
 
+        // The crash journal, remote alerts, automation and health report, wired to SentinelServiceRuntimeHost.cs's
+        // helpers. The automation's alerts go out with the runtime's through the remote alerts.
+        SentinelHistoryStore history = new(historyDatabasePath);
+        _crashJournal = new CrashJournalService(
+            Path.Combine(dataDirectory, "CrashJournal", "unexpected-shutdowns.json"),
+            new WindowsEventLogShutdownSource(),
+            history);
+        _automationScheduler = new AutomationScheduler(
+            Path.Combine(dataDirectory, "Automation", "automation-rules.json"),
+            BuildAutomationInputs,
+            IsProThermalNamespaceLicensed,
+            GetFanCurveProfiles,
+            SetFanCurveProfileOverride,
+            IsFanCurveCustomModeActive,
+            IsFanCurveCustomModeLicensed,
+            LogAutomation,
+            LogFan);
+        _remoteAlertTransport = new HttpRemoteAlertTransport();
+        _remoteAlertScheduler = new RemoteAlertScheduler(
+            _remoteAlertTransport,
+            Path.Combine(dataDirectory, "RemoteAlerts", "remote-alerts.json"),
+            () => [.. GetCurrentAlerts(), .. _automationScheduler.ActiveAlerts],
+            ReadFanReadings,
+            GetCriticalCrashJournal,
+            LogCriticalCrash);
+        ISentinelIpcCommandHandler[] reportHandlers =
+        [
+            new CrashJournalIpcHandler(_crashJournal, IsProThermalNamespaceLicensed),
+            new RemoteAlertsIpcHandler(_remoteAlertScheduler),
+            new AutomationIpcHandler(_automationScheduler),
+            new HealthReportIpcHandler(new HealthReportService(history, GetCrashJournal, IsProThermalNamespaceLicensed))
+        ];
+
         _router = new SentinelIpcCommandRouter(
             _runtime,
             _loop,
@@ -331,7 +365,8 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
             rgbEngineHandler: rgbEngineHandler,
             performanceTestHandler: performanceTestHandler,
             startupAdminHandler: startupAdminHandler,
-            driverAdminHandler: driverAdminHandler);
+            driverAdminHandler: driverAdminHandler,
+            handlers: reportHandlers);
         // Pipe access is limited by the service-client policy and the authorized user SIDs from
         // the options.
         _ipcServer = new SentinelIpcServer(
@@ -340,32 +375,11 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
             SentinelIpcAccessPolicy.ServiceClients,
             options.GetAuthorizedUserSids());
         _ipcServer.TransportError += OnTransportError;
-        // The parts only SentinelServiceRuntimeHost.cs uses: the stop source of each background
-        // task, the crash journal, remote alerts and automation, wired to that file's helpers.
+        // The stop source of each background task SentinelServiceRuntimeHost.cs starts.
         _fanLearningStop = new CancellationTokenSource();
         _updateBackupCleanupStop = new CancellationTokenSource();
         _crashJournalStop = new CancellationTokenSource();
         _remoteAlertsStop = new CancellationTokenSource();
         _automationStop = new CancellationTokenSource();
-        _crashJournal = new CrashJournalService(
-            Path.Combine(dataDirectory, "CrashJournal", "unexpected-shutdowns.json"));
-        _remoteAlertTransport = new HttpRemoteAlertTransport();
-        _remoteAlertScheduler = new RemoteAlertScheduler(
-            _remoteAlertTransport,
-            Path.Combine(dataDirectory, "RemoteAlerts", "remote-alerts.json"),
-            GetCurrentAlerts,
-            ReadFanReadings,
-            GetCriticalCrashJournal,
-            LogCriticalCrash);
-        _automationScheduler = new AutomationScheduler(
-            Path.Combine(dataDirectory, "Automation", "automation-rules.json"),
-            BuildAutomationInputs,
-            IsProThermalNamespaceLicensed,
-            GetFanCurveProfiles,
-            SetFanCurveProfileOverride,
-            IsFanCurveCustomModeActive,
-            IsFanCurveCustomModeLicensed,
-            LogAutomation,
-            LogFan);
     }
 }

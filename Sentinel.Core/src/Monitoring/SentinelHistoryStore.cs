@@ -74,25 +74,45 @@ public sealed class SentinelHistoryStore
         using var reader = command.ExecuteReader();
         while (reader.Read())
         {
-            double? Read(int ordinal) => reader.IsDBNull(ordinal) ? null : reader.GetDouble(ordinal);
-            samples.Add(new MonitoringSample
-            {
-                Timestamp = new DateTime(reader.GetInt64(0), DateTimeKind.Utc),
-                CpuLoadPercent = Read(1),
-                GpuLoadPercent = Read(2),
-                CpuTemperatureC = Read(3),
-                GpuTemperatureC = Read(4),
-                MemoryLoadPercent = Read(5),
-                CpuFrequencyMhz = Read(6),
-                GpuMemoryUsedMb = Read(7),
-                GpuMemoryTotalMb = Read(8),
-                DownloadBytesPerSecond = Read(9),
-                UploadBytesPerSecond = Read(10)
-            });
+            samples.Add(ReadSample(reader));
         }
 
         samples.Reverse();
         return samples;
+    }
+
+    /// <summary>The samples taken from fromUtc up to, not including, toUtc, oldest first, read one at a time.</summary>
+    public IEnumerable<MonitoringSample> ReadSamples(DateTime fromUtc, DateTime toUtc)
+    {
+        using var connection = Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = $"SELECT timestamp_ticks, {string.Join(", ", SampleColumns)} FROM monitoring_samples WHERE timestamp_ticks >= $from AND timestamp_ticks < $to ORDER BY timestamp_ticks";
+        command.Parameters.AddWithValue("$from", ToTicks(fromUtc));
+        command.Parameters.AddWithValue("$to", ToTicks(toUtc));
+        using var reader = command.ExecuteReader();
+        while (reader.Read())
+        {
+            yield return ReadSample(reader);
+        }
+    }
+
+    private static MonitoringSample ReadSample(SqliteDataReader reader)
+    {
+        double? Read(int ordinal) => reader.IsDBNull(ordinal) ? null : reader.GetDouble(ordinal);
+        return new MonitoringSample
+        {
+            Timestamp = new DateTime(reader.GetInt64(0), DateTimeKind.Utc),
+            CpuLoadPercent = Read(1),
+            GpuLoadPercent = Read(2),
+            CpuTemperatureC = Read(3),
+            GpuTemperatureC = Read(4),
+            MemoryLoadPercent = Read(5),
+            CpuFrequencyMhz = Read(6),
+            GpuMemoryUsedMb = Read(7),
+            GpuMemoryTotalMb = Read(8),
+            DownloadBytesPerSecond = Read(9),
+            UploadBytesPerSecond = Read(10)
+        };
     }
 
     /// <summary>Inserts an alert, or updates the one stored under its id.</summary>
