@@ -178,7 +178,8 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
             new WindowsPerformanceLabStabilitySource(),
             new PerformanceLabGpuProgressionStore(
                 Path.Combine(dataDirectory, "PerformanceLab", "gpu-progression.json")),
-            _performanceLabOrchestrator.PreviewPolicy);
+            _performanceLabOrchestrator.PreviewPolicy,
+            settings: options.PerformanceLab);
 
         _gpuLoadGenerator = new GpuComputeLoadGenerator();
         // Probing the GPU load generator is diagnostic only. An exception is logged and
@@ -216,7 +217,9 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
                     "auto-calibration.json")),
             _performanceLabOrchestrator.PreviewPolicy,
             gpuStressGenerator: _gpuLoadGenerator,
-            operatorNotifier: message => _log.Information(message));
+            operatorNotifier: message => _log.Information(message),
+            settings: options.PerformanceLab,
+            gpuLoadGeneratorLicensed: IsGpuLoadGeneratorLicensed);
 
         _performanceLabWatchdog = new PerformanceLabValidationWatchdog(
             _performanceLabOrchestrator,
@@ -233,7 +236,8 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
                 _performanceLabAutoCalibrationEngine);
         var gpuLoadGeneratorProbeHandler = new GpuLoadGeneratorProbeIpcHandler(
             _gpuLoadGenerator,
-            _runtime);
+            _runtime,
+            licensed: IsGpuLoadGeneratorLicensed);
 
         var pawnIoAvailability = new PawnIoAvailabilityChecker();
         _rgbEngine = new RgbEngineSupervisor(

@@ -25,6 +25,7 @@ public sealed class LibreHardwareMonitorSensorSource : ISystemSensorSource
     {
         var cpuLoad = ReadCpuLoad() ?? 5 + _random.NextDouble() * 20;
         _gpuLoad = Math.Clamp(_gpuLoad + (_random.NextDouble() - 0.5) * 10, 1, 99);
+        var gpuLoad = Math.Max(_gpuLoad, SimulatedGpu.GeneratorLoadPercent);
         var (totalMemoryGb, usedMemoryGb) = ReadMemory();
         var (download, upload) = ReadNetwork();
         return new SystemSnapshot
@@ -32,12 +33,12 @@ public sealed class LibreHardwareMonitorSensorSource : ISystemSensorSource
             CpuName = _cpuName,
             GpuName = "Simulated GPU",
             CpuLoadPercent = Math.Round(cpuLoad, 1),
-            GpuLoadPercent = Math.Round(_gpuLoad, 1),
+            GpuLoadPercent = Math.Round(gpuLoad, 1),
             // An idle core near 35 °C that warms with load to about 75 °C; never 0.
             CpuTemperatureC = Math.Round(35 + cpuLoad * 0.4 + _random.NextDouble(), 1),
-            GpuTemperatureC = Math.Round(32 + _gpuLoad * 0.45 + _random.NextDouble(), 1),
+            GpuTemperatureC = Math.Round(32 + gpuLoad * 0.45 + _random.NextDouble(), 1),
             CpuFrequencyMhz = ReadCpuFrequency() ?? 3600,
-            GpuMemoryUsedMb = Math.Round(GpuMemoryTotalMb * (0.1 + _gpuLoad / 200), 0),
+            GpuMemoryUsedMb = Math.Round(GpuMemoryTotalMb * (0.1 + gpuLoad / 200), 0),
             GpuMemoryTotalMb = GpuMemoryTotalMb,
             TotalMemoryGb = totalMemoryGb,
             UsedMemoryGb = usedMemoryGb,

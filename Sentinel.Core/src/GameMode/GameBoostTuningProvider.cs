@@ -1,9 +1,17 @@
+using Sentinel.Core.Hardware.Profiles;
+
 namespace Sentinel.Core.GameMode;
 
 /// <summary>A way to tune the GPU and/or CPU for GameBoost (power limit, clocks).</summary>
 public interface IGameBoostTuningProvider
 {
     string Name { get; }
+
+    /// <summary>The GPU clock offsets and power limit in force; null when this provider tunes no GPU.</summary>
+    GpuTuningDefinition? ReadGpuTuning() => null;
+
+    /// <summary>Writes the GPU values the definition sets; a null value leaves that setting as it is.</summary>
+    void ApplyGpuTuning(GpuTuningDefinition tuning) => throw new NotSupportedException(Name + " ne règle pas le GPU.");
 }
 
 /// <summary>Builds a provider; throws when its device or library is missing.</summary>
@@ -29,6 +37,10 @@ public sealed class CombinedGpuCpuTuningProvider(IGameBoostTuningProvider gpu, I
     public IGameBoostTuningProvider? Cpu { get; } = cpu;
 
     public string Name => Cpu is null ? Gpu.Name : $"{Gpu.Name} + {Cpu.Name}";
+
+    public GpuTuningDefinition? ReadGpuTuning() => Gpu.ReadGpuTuning();
+
+    public void ApplyGpuTuning(GpuTuningDefinition tuning) => Gpu.ApplyGpuTuning(tuning);
 
     public void Dispose()
     {
