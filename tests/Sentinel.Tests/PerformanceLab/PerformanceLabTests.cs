@@ -75,6 +75,9 @@ public sealed class PerformanceLabTests
         var reset = await controller.ResetGameBoostProfileAsync();
         var canceled = await controller.CancelAsync(started.CalibrationId!);
         var cancelAgain = await controller.CancelAsync(started.CalibrationId!);
+        var inForceAfterCancel = (await site.GetAsync<PerformanceLabGpuProgressionResult>(
+            PerformanceLabCommands.GpuProgressionStart,
+            new { Control = Control.PowerLimitPercent, StepValue = 5, MaximumValue = 110, StepSeconds = 30 })).OriginalTuning!;
 
         Assert.Equal(Status.Running, started.Status);
         Assert.False(secondStart.Success);
@@ -84,7 +87,8 @@ public sealed class PerformanceLabTests
         Assert.Equal(Status.Canceled, canceled.Status);
         Assert.Empty(canceled.Results);
         Assert.False(cancelAgain.Success);
-        Assert.Equal(PerformanceLabSessionStatus.Restored, Assert.Single(ReadSessions(site)).Status);
+        Assert.Equal((0d, 0d), (inForceAfterCancel.CoreClockOffsetMhz!.Value, inForceAfterCancel.MemoryClockOffsetMhz!.Value));
+        Assert.Equal(PerformanceLabSessionStatus.Restored, ReadSessions(site)[0].Status);
     }
 
     [Fact]
