@@ -1,3 +1,5 @@
+using Sentinel.Core.Hardware.Profiles;
+
 namespace Sentinel.Core.GameMode;
 
 /// <summary>One hardware value GameBoost can set.</summary>
@@ -32,6 +34,29 @@ public interface IGameBoostTuningProvider
 
     /// <summary>Writes one value; throws when the hardware refuses it.</summary>
     void Write(GameBoostTuningSetting setting, double value) => throw new NotSupportedException($"{Name} n'écrit pas {setting}.");
+
+    /// <summary>The GPU clock offsets and power limit in force; null when this provider tunes no GPU.</summary>
+    GpuTuningDefinition? ReadGpuTuning()
+    {
+        var supported = SupportedSettings;
+        double? Value(GameBoostTuningSetting setting) => supported.Contains(setting) ? Read(setting) : null;
+        return supported.Any(setting => !setting.IsCpu())
+            ? new GpuTuningDefinition
+            {
+                PowerLimitPercent = Value(GameBoostTuningSetting.GpuPowerLimitPercent),
+                CoreClockOffsetMhz = Value(GameBoostTuningSetting.GpuCoreClockOffsetMhz),
+                MemoryClockOffsetMhz = Value(GameBoostTuningSetting.GpuMemoryClockOffsetMhz)
+            }
+            : null;
+    }
+
+    /// <summary>Writes the GPU values the definition sets; a null value leaves that setting as it is.</summary>
+    void ApplyGpuTuning(GpuTuningDefinition tuning)
+    {
+        if (tuning.PowerLimitPercent is { } power) Write(GameBoostTuningSetting.GpuPowerLimitPercent, power);
+        if (tuning.CoreClockOffsetMhz is { } core) Write(GameBoostTuningSetting.GpuCoreClockOffsetMhz, core);
+        if (tuning.MemoryClockOffsetMhz is { } memory) Write(GameBoostTuningSetting.GpuMemoryClockOffsetMhz, memory);
+    }
 }
 
 /// <summary>One line of the CPU power-management table.</summary>
@@ -75,6 +100,10 @@ public sealed class CombinedGpuCpuTuningProvider(IGameBoostTuningProvider gpu, I
     public double Read(GameBoostTuningSetting setting) => For(setting).Read(setting);
 
     public void Write(GameBoostTuningSetting setting, double value) => For(setting).Write(setting, value);
+
+    public GpuTuningDefinition? ReadGpuTuning() => Gpu.ReadGpuTuning();
+
+    public void ApplyGpuTuning(GpuTuningDefinition tuning) => Gpu.ApplyGpuTuning(tuning);
 
     public IReadOnlyList<CpuPmTableEntry> ReadPmTable() => Cpu is ICpuPmTableSource table
         ? table.ReadPmTable()

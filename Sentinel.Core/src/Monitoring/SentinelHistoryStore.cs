@@ -106,12 +106,12 @@ public sealed class SentinelHistoryStore
             GpuLoadPercent = Read(2),
             CpuTemperatureC = Read(3),
             GpuTemperatureC = Read(4),
-            MemoryLoadPercent = Read(5),
+            MemoryLoadPercent = Read(5) ?? 0,
             CpuFrequencyMhz = Read(6),
             GpuMemoryUsedMb = Read(7),
             GpuMemoryTotalMb = Read(8),
-            DownloadBytesPerSecond = Read(9),
-            UploadBytesPerSecond = Read(10)
+            DownloadBytesPerSecond = Read(9) ?? 0,
+            UploadBytesPerSecond = Read(10) ?? 0
         };
     }
 

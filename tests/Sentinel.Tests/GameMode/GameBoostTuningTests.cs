@@ -7,6 +7,7 @@ using Sentinel.Tests.Service;
 namespace Sentinel.Tests.GameMode;
 
 /// <summary>GameBoost tuning through the real host: write checks, the recovery journal and its reconciliation.</summary>
+[Collection(Sentinel.Tests.PerformanceLab.SimulatedGpuCollection.Name)]
 public sealed class GameBoostTuningTests
 {
     private const GameBoostTuningSetting Ppt = GameBoostTuningSetting.CpuPackagePowerLimitWatts;

@@ -7,6 +7,7 @@ using Sentinel.Tests.Service;
 namespace Sentinel.Tests.GameMode;
 
 /// <summary>The reported game's session, through the real host and the app's controller.</summary>
+[Collection(Sentinel.Tests.PerformanceLab.SimulatedGpuCollection.Name)]
 public sealed class GameSessionTests
 {
     [Fact]

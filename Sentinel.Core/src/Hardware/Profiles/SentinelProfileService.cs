@@ -127,4 +127,19 @@ public sealed class SentinelProfileService(HardwareIdentityService? hardwareIden
         var fingerprint = HardwareIdentity?.LoadState().State.Fingerprint?.CriticalSha256;
         return string.IsNullOrWhiteSpace(fingerprint) ? null : fingerprint;
     }
+
+    /// <summary>The GPU tuning the auto-calibration validated for GameBoost, or null when none was promoted.</summary>
+    public GpuTuningDefinition? GetGameBoostGpuTuning() => GetGameBoostProfile()?.Gpu;
+
+    /// <summary>Promotes a validated GPU tuning into the GameBoost profile; null forgets the profile.</summary>
+    public void SetGameBoostGpuTuning(GpuTuningDefinition? tuning)
+    {
+        if (tuning is null)
+        {
+            ResetGameBoostProfile();
+            return;
+        }
+
+        SaveGameBoostProfile((GetGameBoostProfile() ?? new GameBoostProfile()) with { Gpu = tuning, ValidatedAtUtc = DateTime.UtcNow });
+    }
 }
