@@ -21,7 +21,7 @@ namespace Sentinel.App;
 
 public partial class MainWindow : Window
 {
-    private enum AppPage
+    internal enum AppPage
     {
         Accueil,
         Dashboard,

@@ -1,4 +1,5 @@
 using Sentinel.Core.Diagnostics;
+using Sentinel.Core.GameLibrary;
 using Sentinel.Core.GameMode;
 using Sentinel.Core.Ipc;
 using Sentinel.Core.Runtime;
@@ -30,6 +31,11 @@ internal sealed class SentinelTrayServiceClient
         return SendAsync<DiagnosticResult>("diagnostic.get", new { });
     }
 
+    public Task<GameModePolicy> GetGameModeAsync()
+    {
+        return SendAsync<GameModePolicy>("game-mode.get", new { });
+    }
+
     public Task<GameModePolicy> SetGameModeAsync(bool enabled)
     {
         return SendAsync<GameModePolicy>("game-mode.set", new { enabled });
@@ -48,6 +54,12 @@ internal sealed class SentinelTrayServiceClient
     public Task<DetectedGameSessionResult> ReportDetectedGameAsync(bool active, int processId, string? executableName, string? displayName)
     {
         return SendAsync<DetectedGameSessionResult>("game-detection.report", new { active, processId, executableName, displayName });
+    }
+
+    /// <summary>The installed games the service's library lists; the game-detection watcher looks for them.</summary>
+    public Task<GameLibrarySnapshot> GetGameLibraryAsync()
+    {
+        return SendAsync<GameLibrarySnapshot>(GameLibraryCommands.Get, new { });
     }
 
     private async Task<T> SendAsync<T>(string command, object payload)
