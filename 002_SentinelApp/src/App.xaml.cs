@@ -36,6 +36,8 @@ public partial class App : Application
         }
 
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        // An imported settings archive replaces the settings files before anything reads them.
+        Sentinel.Core.Settings.SentinelSettingsArchive.ApplyStagedImport(Sentinel.Core.Settings.SentinelSettingsLayout.Default());
 
         if (LocalizationService.Current.NeedsSelection)
         {

@@ -410,7 +410,7 @@ public partial class MainWindow : Window
             var autoDownload = settings.UpdateAutoDownload || settings.UpdateAutoInstall;
             var result = await _startupUpdateCoordinator.RunAsync(autoDownload);
             if (settings.UpdateAutoInstall &&
-                result.Outcome == SentinelStartupUpdateOutcome.UpdateDownloadedReadyToInstall)
+                result.Outcome == SentinelStartupUpdateOutcome.SecureUpdateReady)
             {
                 // Defer the "update available" prompt so the chained install can
                 // decide whether it is shown at all.
@@ -593,7 +593,7 @@ public partial class MainWindow : Window
                 snapshot.AvailableVersion ?? string.Empty);
             // No confirmation and silent mode, because nobody asked for this install.
             var attempt = await TryInstallPreparedUpdateAsync(askConfirmation: false, automatic: true);
-            if (attempt.Result == SentinelUpdateAttemptResult.Installing)
+            if (attempt.Result == SentinelUpdateAttemptResult.Started)
             {
                 // The app is closing to install silently; nothing else to do.
                 return;
@@ -643,8 +643,8 @@ public partial class MainWindow : Window
     private void NotifyUpdateAvailableIfNeeded(SentinelStartupUpdateResult result)
     {
         // Only these two outcomes announce an update, and only once per session.
-        var show = result.Outcome == SentinelStartupUpdateOutcome.UpdateAvailableDownloadStarted ||
-            result.Outcome == SentinelStartupUpdateOutcome.UpdateDownloadedReadyToInstall;
+        var show = result.Outcome == SentinelStartupUpdateOutcome.UpdateAvailableNotDownloaded ||
+            result.Outcome == SentinelStartupUpdateOutcome.SecureUpdateReady;
         if (!show || _updateAvailableNotificationShownThisSession)
         {
             return;

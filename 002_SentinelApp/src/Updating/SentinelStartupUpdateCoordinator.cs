@@ -1,4 +1,5 @@
 using Sentinel.App.Localization;
+using Sentinel.Core.Updating;
 
 namespace Sentinel.App.Updating;
 
@@ -7,7 +8,7 @@ namespace Sentinel.App.Updating;
 /// </summary>
 public enum SentinelStartupUpdateOutcome
 {
-    /// <summary>Another check is still running; this request was a no-op.</summary>
+    /// <summary>Another check is still running, or updates are suspended; this request was a no-op.</summary>
     Skipped = 0,
 
     /// <summary>The check reported no newer release.</summary>
@@ -39,16 +40,19 @@ public sealed record SentinelStartupUpdateResult(
 public sealed class SentinelStartupUpdateCoordinator
 {
     private readonly SentinelUpdateRuntime _runtime;
+    private readonly Func<SentinelUpdateSuspensionState?> _readSuspension;
     /// <summary>
     /// 1 while a check runs, 0 otherwise; changed only through Interlocked/Volatile so concurrent
     /// callers see a consistent flag.
     /// </summary>
     private int _inFlight;
 
-    public SentinelStartupUpdateCoordinator(SentinelUpdateRuntime runtime)
+    /// <summary><paramref name="readSuspension"/> gives the suspension in force, if any; while there is one, no check runs.</summary>
+    public SentinelStartupUpdateCoordinator(SentinelUpdateRuntime runtime, Func<SentinelUpdateSuspensionState?>? readSuspension = null)
     {
         ArgumentNullException.ThrowIfNull(runtime);
         _runtime = runtime;
+        _readSuspension = readSuspension ?? (() => null);
     }
 
     public bool IsCheckInProgress => Volatile.Read(ref _inFlight) == 1;
@@ -61,9 +65,9 @@ public sealed class SentinelStartupUpdateCoordinator
         bool autoDownloadEnabled,
         CancellationToken cancellationToken = default)
     {
-        // Atomically claims the slot; a second concurrent call returns Skipped immediately without
-        // touching the runtime.
-        if (Interlocked.CompareExchange(ref _inFlight, value: 1, comparand: 0) != 0)
+        // Atomically claims the slot; a second concurrent call, or any call while updates are
+        // suspended, returns Skipped immediately without touching the runtime.
+        if (_readSuspension() is not null || Interlocked.CompareExchange(ref _inFlight, value: 1, comparand: 0) != 0)
         {
             return new SentinelStartupUpdateResult(SentinelStartupUpdateOutcome.Skipped, _runtime.GetSnapshot());
         }

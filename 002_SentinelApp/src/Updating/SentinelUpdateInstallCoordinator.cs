@@ -23,7 +23,28 @@ public sealed record SentinelUpdateInstallAttempt(
 
     public static SentinelUpdateInstallAttempt Cancelled { get; } =
         new(SentinelUpdateAttemptResult.Cancelled, null);
+
+    /// <summary>An automatic install put off for now (a game session or tuning in the way); a later tick tries again.</summary>
+    public static SentinelUpdateInstallAttempt Deferred { get; } =
+        new(SentinelUpdateAttemptResult.Deferred, null);
 }
+
+public enum SentinelUpdateAttemptResult
+{
+    Started,
+    Failed,
+    Cancelled,
+    Deferred
+}
+
+/// <summary>
+/// The update dialog's action: prepare with progress, call <c>reportInstalling</c> once the
+/// install itself begins, and say how the attempt ended.
+/// </summary>
+public delegate Task<SentinelUpdateInstallAttempt> SentinelUpdateDialogAction(
+    IProgress<SentinelDownloadProgress> progress,
+    Action reportInstalling,
+    CancellationToken cancellationToken);
 
 /// <summary>
 /// Résultat du lancement d'un installateur, sans ouvrir de fenêtre ni importer d'UI.

@@ -7,6 +7,15 @@ using Sentinel.App.Localization;
 
 namespace Sentinel.App.Updating;
 
+/// <summary>What the start-up recovery check did.</summary>
+public enum SentinelUpdateRecoveryOutcome
+{
+    NoActionNeeded,
+    Completed,
+    RolledBack,
+    RecoveryFailed
+}
+
 /// <summary>
 /// Résultat de la vérification de reprise au démarrage de l'App.
 /// </summary>
@@ -87,9 +96,9 @@ public sealed class SentinelUpdateRecoveryService
             _bootstrapperExePath,
             _updatesRoot);
 
-        // The staged copy is launched, not the original under the app folder, with isRecovery set
-        // so the bootstrapper resumes from the checkpoint.
-        bool launched = _launcher.Launch(stagedBootstrapper, _checkpointPath, isRecovery: true);
+        // The staged copy is launched, not the original under the app folder, with recover set so
+        // the bootstrapper resumes from the checkpoint.
+        bool launched = _launcher.Launch(stagedBootstrapper, _checkpointPath, recover: true);
         if (!launched)
         {
             return new SentinelUpdateRecoveryResult(

@@ -414,3 +414,16 @@ public sealed class SentinelUpdateRuntime : IDisposable
         }
     }
 }
+
+/// <summary>Where the check, then prepare, workflow stands.</summary>
+public enum SentinelUpdateRuntimeState
+{
+    Idle,
+    Checking,
+    UpToDate,
+    UpdateAvailable,
+    Preparing,
+    Downloading,
+    ReadyToInstall,
+    Error
+}
