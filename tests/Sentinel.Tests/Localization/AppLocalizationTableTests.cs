@@ -1,27 +1,19 @@
-using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using Sentinel.App.Localization;
 
 namespace Sentinel.Tests.Localization;
 
-/// <summary>The app's English table (002_SentinelApp/src/Localization/en.json) against the built app sources.</summary>
+/// <summary>The app's English table, embedded as Sentinel.Localization.en.json and read by its LocalizationService, against the built app sources.</summary>
 public sealed class AppLocalizationTableTests
 {
-    // The copies DESIGN.md §2 leaves out of the build.
-    private static readonly string[] LeftOut =
-    [
-        "MainWindow.cs", "MainWindow.2.2.xaml.cs", "MainWindow.3.2.xaml.cs", "MainWindow.4.2.xaml.cs", "MainWindow.4.xaml.cs",
-        "MainWindow.5.2.xaml.cs", "MainWindow.6.xaml.cs", "MainWindow.7.2.xaml.cs", "MainWindow.8.2.xaml.cs", "MainWindow.9.xaml.cs",
-        "MainWindow.10.xaml.cs", "GameBoostTuningPresentation.2.cs", "HardwareCollectionErrorPresentation.2.cs",
-        "Rgb/RgbIntegration.2.cs", "Rgb/RgbPageControl.2.xaml", "Rgb/RgbPageControl.2.xaml.cs", "DriversPageControl.xaml.cs",
-        "DriversPageControl.2.xaml", "DriversPageServices.cs", "FanChannelMappingDialog.xaml", "FanChannelMappingDialog.xaml.cs",
-    ];
-
     // Files whose helpers (Key, K, L, LF) put a prefix in front of a literal suffix.
     private static readonly Dictionary<string, string> Prefixes = new()
     {
         ["HealthReportPresentation.cs"] = "UI.Health.", ["HealthChartModel.cs"] = "UI.Health.", ["HealthReportHtml.cs"] = "UI.Health.",
         ["CrashJournalPresentation.cs"] = "UI.CrashJournal.", ["VentilateursPageControl.xaml.cs"] = "UI.VentilateursPageControl.",
+        ["ScheduledCleaningPresentation.cs"] = "UI.ScheduledCleaning.", ["ScheduledCleaningPageControl.xaml.cs"] = "UI.ScheduledCleaning.",
     };
 
     private static readonly Regex LiteralKey = new("\"((?:UI|Language|Help|Cleaning|GameBoost)\\.[^\"\\s{}]*[A-Za-z0-9_)\\-])\"");
@@ -29,7 +21,7 @@ public sealed class AppLocalizationTableTests
     private static readonly Regex XamlKey = new("Loc (?:Key=)?([\\w.]+)|ConverterParameter='([^']+)'");
     private static readonly Regex Comment = new(@"^\s*//[^\n]*|/\*[\s\S]*?\*/", RegexOptions.Multiline);
 
-    private static string AppSource()
+    private static string AppProject()
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(directory!.FullName, "Sentinel.slnx")))
@@ -37,21 +29,42 @@ public sealed class AppLocalizationTableTests
             directory = directory.Parent;
         }
 
-        return Path.Combine(directory.FullName, "002_SentinelApp", "src");
+        return Path.Combine(directory.FullName, "002_SentinelApp");
     }
 
-    private static Dictionary<string, string> Table() =>
-        JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(AppSource(), "Localization", "en.json")))!;
+    /// <summary>The app's own localizer, reading its embedded tables; no language was chosen, so English.</summary>
+    private static LocalizationService Localizer() => new(Path.Combine(Path.GetTempPath(), "sentinel-no-language-" + Guid.NewGuid().ToString("N"), "language.json"));
+
+    private static Dictionary<string, string> EmbeddedTable()
+    {
+        using var stream = typeof(LocalizationService).Assembly.GetManifestResourceStream("Sentinel.Localization.en.json")!;
+        return JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
+    }
+
+    /// <summary>The files the app's csproj removes from the build and does not include again.</summary>
+    private static HashSet<string> LeftOut(string project)
+    {
+        var items = XDocument.Load(Path.Combine(project, "Sentinel.App.csproj")).Descendants().ToArray();
+        var included = items.Select(item => (string?)item.Attribute("Include")).OfType<string>();
+        return items.Where(item => item.Name.LocalName is "Compile" or "Page").Select(item => (string?)item.Attribute("Remove")).OfType<string>()
+            .Except(included).ToHashSet();
+    }
 
     [Fact]
     public void Every_literal_key_of_the_built_app_is_in_the_table()
     {
-        var source = AppSource();
-        var table = Table();
+        var project = AppProject();
+        var localizer = Localizer();
+        var leftOut = LeftOut(project);
         var missing = new SortedSet<string>(StringComparer.Ordinal);
-        var files = Directory.EnumerateFiles(source, "*.*", SearchOption.AllDirectories)
+        var files = Directory.EnumerateFiles(project, "*.*", SearchOption.AllDirectories)
             .Where(path => path.EndsWith(".cs", StringComparison.Ordinal) || path.EndsWith(".xaml", StringComparison.Ordinal))
-            .Where(path => !LeftOut.Contains(Path.GetRelativePath(source, path).Replace('\\', '/')));
+            .Select(path => Path.GetRelativePath(project, path).Replace('\\', '/'))
+            .Where(path => !path.StartsWith("bin/", StringComparison.Ordinal) && !path.StartsWith("obj/", StringComparison.Ordinal) && !leftOut.Contains(path))
+            .Select(path => Path.Combine(project, path))
+            .ToArray();
+        Assert.Contains(files, path => path.EndsWith("MainWindow.xaml.cs", StringComparison.Ordinal));
+        Assert.DoesNotContain(files, path => path.EndsWith("MainWindow.9.xaml.cs", StringComparison.Ordinal));
         foreach (var path in files)
         {
             var text = Comment.Replace(File.ReadAllText(path), string.Empty);
@@ -60,10 +73,12 @@ public sealed class AppLocalizationTableTests
                 : LiteralKey.Matches(text).Select(match => match.Groups[1].Value);
             if (Prefixes.TryGetValue(Path.GetFileName(path), out var prefix))
             {
-                keys = keys.Concat(PrefixedKey.Matches(text).Select(match => prefix + match.Groups[1].Value));
+                // A helper given a whole key ("UI.…") is the plain lookup, already read above.
+                keys = keys.Concat(PrefixedKey.Matches(text).Select(match => match.Groups[1].Value)
+                    .Where(key => !LiteralKey.IsMatch('"' + key + '"')).Select(key => prefix + key));
             }
 
-            missing.UnionWith(keys.Where(key => !table.ContainsKey(key)));
+            missing.UnionWith(keys.Where(key => !localizer.Contains(key)));
         }
 
         Assert.Empty(missing);
@@ -72,13 +87,12 @@ public sealed class AppLocalizationTableTests
     [Fact]
     public void A_format_key_renders_its_arguments_and_every_text_is_a_valid_format()
     {
-        var table = Table();
-        var culture = CultureInfo.GetCultureInfo("en");
+        var localizer = Localizer();
 
-        Assert.Equal("Saved 14:05:09", string.Format(culture, table["UI.MainWindow.Enregistre.0.HH.mm.ss"], new DateTime(2026, 5, 3, 14, 5, 9)));
-        Assert.Equal("Last 30 days · 4/3/2026 – 5/3/2026",
-            string.Format(culture, table["UI.Health.Range"], 30, "4/3/2026", "5/3/2026"));
+        Assert.Equal("en", localizer.ActiveLanguage);
+        Assert.Equal("Saved 14:05:09", localizer.Format("UI.MainWindow.Enregistre.0.HH.mm.ss", new DateTime(2026, 5, 3, 14, 5, 9)));
+        Assert.Equal("Last 30 days · 4/3/2026 – 5/3/2026", localizer.Format("UI.Health.Range", 30, "4/3/2026", "5/3/2026"));
         var arguments = Enumerable.Repeat<object>("x", 12).ToArray();
-        Assert.All(table, entry => string.Format(culture, entry.Value, arguments));
+        Assert.All(EmbeddedTable().Keys, key => localizer.Format(key, arguments));
     }
 }
