@@ -46,7 +46,7 @@ public sealed class PerformanceComparerTests
     }
 
     /// <summary>Frame times around one value, each within 5 %, for the given length.</summary>
-    private static IReadOnlyList<double> Run(double frameMs, double seconds, int seed)
+    internal static IReadOnlyList<double> Run(double frameMs, double seconds, int seed)
     {
         var random = new Random(seed);
         var frames = new List<double>();

@@ -10,7 +10,7 @@ namespace Sentinel.Tests.Updating;
 
 public sealed class SentinelUpdateTransportTests : IDisposable
 {
-    private const string KeyId = "test-update-key";
+    internal const string KeyId = "test-update-key";
     private static readonly string[] ThisMachine = ["127.0.0.1"];
 
     private readonly string _staging = Directory.CreateTempSubdirectory("sentinel-staging-").FullName;
@@ -133,10 +133,10 @@ public sealed class SentinelUpdateTransportTests : IDisposable
     private SentinelUpdateTransport Transport(string manifestPath = "/stable-v2.json")
         => new(_http, _site.Url(manifestPath), ThisMachine, ThisMachine);
 
-    private static SentinelUpdateManifest Manifest(string version, Uri package, byte[] bytes, byte[]? sha256Of = null)
+    internal static SentinelUpdateManifest Manifest(string version, Uri package, byte[] bytes, byte[]? sha256Of = null)
         => new(version, false, package.ToString(), Convert.ToHexStringLower(SHA256.HashData(sha256Of ?? bytes)), bytes.LongLength);
 
-    private static byte[] Sign(ECDsa key, SentinelUpdateManifest manifest)
+    internal static byte[] Sign(ECDsa key, SentinelUpdateManifest manifest)
     {
         var payload = JsonSerializer.SerializeToUtf8Bytes(manifest);
         var signed = new SentinelSignedUpdateManifest(KeyId, Convert.ToBase64String(payload), Convert.ToBase64String(key.SignData(payload, HashAlgorithmName.SHA256)));
@@ -149,7 +149,7 @@ public sealed class SentinelUpdateTransportTests : IDisposable
     }
 
     /// <summary>An update server on 127.0.0.1: serves the bytes put at each path and records the paths asked for.</summary>
-    private sealed class UpdateSite : IDisposable
+    internal sealed class UpdateSite : IDisposable
     {
         private readonly HttpListener _listener = new();
         private readonly int _port;
