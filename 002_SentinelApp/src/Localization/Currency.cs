@@ -14,12 +14,11 @@ namespace Sentinel.App.Localization;
 
 public sealed class LocalizationService : INotifyPropertyChanged
 {
+    public static IReadOnlyList<LanguageOption> Languages { get; } =
+        Array.AsReadOnly((new[]{new LanguageOption("fr","Français",true),new LanguageOption("en","English",true),new LanguageOption("es","Español",true),new LanguageOption("de","Deutsch",true),new LanguageOption("it","Italiano",true),new LanguageOption("pt","Português",true),new LanguageOption("ru","Русский",true),new LanguageOption("ja","日本語",true),new LanguageOption("zh-CN","简体中文",true)}));
     public static LocalizationService Current { get; } = new(
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "EldeVo", "Sentinel", "language.json"));
-
-    public static IReadOnlyList<LanguageOption> Languages { get; } =
-        Array.AsReadOnly((new[]{new LanguageOption("fr","Français",true),new LanguageOption("en","English",true),new LanguageOption("es","Español",true),new LanguageOption("de","Deutsch",true),new LanguageOption("it","Italiano",true),new LanguageOption("pt","Português",true),new LanguageOption("ru","Русский",true),new LanguageOption("ja","日本語",true),new LanguageOption("zh-CN","简体中文",true)}));
     private readonly string _path;
     private readonly Dictionary<string, Dictionary<string, string>> _resources = new(StringComparer.OrdinalIgnoreCase);
     public string ActiveLanguage { get; private set; } = "en";
