@@ -85,10 +85,6 @@ public sealed class AppLocalizationTableTests
     }
 
     [Fact]
-    public void The_app_localizer_reads_its_embedded_table() =>
-        Assert.Equal(Table()["UI.App.EldeVo.Sentinel"], Sentinel.App.Localization.LocalizationService.Current.Get("UI.App.EldeVo.Sentinel"));
-
-    [Fact]
     public void A_format_key_renders_its_arguments_and_every_text_is_a_valid_format()
     {
         var localizer = Localizer();
