@@ -30,7 +30,8 @@ public static class DiagnosticEvaluator
             })
             .ToArray();
         var status = findings.Any(finding => finding.Severity >= AlertSeverity.Critical) ? DiagnosticStatus.Critical
-            : findings.Length > 0 || snapshot.Errors.Count > 0 ? DiagnosticStatus.Attention
+            : findings.Length > 0 ? DiagnosticStatus.Attention
+            : snapshot.Errors.Count > 0 || components.Any(component => !component.Available) ? DiagnosticStatus.Good
             : DiagnosticStatus.Normal;
         return new DiagnosticResult
         {

@@ -2,17 +2,21 @@ using Sentinel.Core.Alerts;
 
 namespace Sentinel.Core.Diagnostics;
 
+/// <summary>
+/// The dashboard reads Normal, Attention and Critical; the diagnostic page names the same states
+/// Excellent, Warning and ActionRecommended. Good is nothing found with part of the data missing.
+/// </summary>
 public enum DiagnosticStatus
 {
     Normal,
     Attention,
     Critical,
-    Excellent,
     Good,
-    Warning,
-    ActionRecommended,
     NotChecked,
-    Resolved
+    Resolved,
+    Excellent = Normal,
+    Warning = Attention,
+    ActionRecommended = Critical
 }
 
 public sealed record DiagnosticFinding

@@ -177,7 +177,9 @@ public sealed class SentinelRuntimeCoordinator : IDisposable
         MonitoringSample[] pending;
         lock (_sync) pending = _pendingSamples.Where(sample => sample.Timestamp >= sinceUtc).ToArray();
         var stored = _history.GetSamples(sinceUtc, maximumCount);
-        return stored.Concat(pending).TakeLast(maximumCount).ToArray();
+        // A flush between the two reads puts the pending samples in the database too: keep one copy.
+        var lastStored = stored.Count > 0 ? stored[^1].Timestamp : DateTime.MinValue;
+        return stored.Concat(pending.Where(sample => sample.Timestamp > lastStored)).TakeLast(maximumCount).ToArray();
     }
 
     /// <summary>Alerts observed since the given time, newest first, with the active ones as they stand now.</summary>
