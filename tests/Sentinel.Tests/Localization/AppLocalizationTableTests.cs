@@ -85,6 +85,20 @@ public sealed class AppLocalizationTableTests
     }
 
     [Fact]
+    public void Every_key_of_the_plugin_tray_and_bootstrapper_is_in_the_core_table()
+    {
+        var root = Path.GetDirectoryName(AppProject())!;
+        var localizer = new Sentinel.Core.Localization.SentinelAuxLocalization("en");
+        var keys = new[] { "001_SentinelStreamDeck", "004_SentinelTray", "005_SentinelUpdateBootstrapper" }
+            .SelectMany(part => Directory.EnumerateFiles(Path.Combine(root, part, "src"), "*.cs", SearchOption.AllDirectories))
+            .SelectMany(path => Regex.Matches(Comment.Replace(File.ReadAllText(path), string.Empty), "\"((?:Tray|Updater|StreamDeck)\\.[\\w.]+)\"").Select(match => match.Groups[1].Value))
+            .ToHashSet();
+
+        Assert.Contains("Tray.Error.Refused", keys);
+        Assert.DoesNotContain(keys, key => localizer.Get(key) == $"[{key}]");
+    }
+
+    [Fact]
     public void A_format_key_renders_its_arguments_and_every_text_is_a_valid_format()
     {
         var localizer = Localizer();
