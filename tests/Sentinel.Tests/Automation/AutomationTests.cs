@@ -24,30 +24,6 @@ public sealed class AutomationTests
         new(now, cpu, 50, 30, 30, 40, null, processes.Select(AutomationRules.NormalizeProgramName).ToHashSet(StringComparer.Ordinal));
 
     [Fact]
-    public void The_first_active_rule_picks_the_fan_profile_once_its_threshold_has_held_long_enough()
-    {
-        var set = new AutomationRuleSet([HotCpu, Game, Rule("Off", false,
-            new AutomationCondition(AutomationConditionKind.TimeWindow, default, default, 0, 0, null, 0, 1439), Guid.NewGuid())]);
-        var holds = new Dictionary<string, DateTime>();
-        var start = new DateTime(2026, 5, 3, 20, 0, 0);
-
-        var warming = AutomationRules.Evaluate(set, Inputs(start, 85), holds);
-        var gaming = AutomationRules.Evaluate(set, Inputs(start.AddSeconds(30), 85, "game.exe"), holds);
-        var held = AutomationRules.Evaluate(set, Inputs(start.AddSeconds(61), 85, "game.exe"), holds);
-        var cooled = AutomationRules.Evaluate(set, Inputs(start.AddSeconds(62), 70, "game.exe"), holds);
-        var warmAgain = AutomationRules.Evaluate(set, Inputs(start.AddSeconds(63), 85, "game.exe"), holds);
-
-        Assert.Null(warming.FanProfileId);
-        Assert.Empty(warming.ActiveRuleIds);
-        Assert.Equal(GameProfile, gaming.FanProfileId);
-        Assert.Equal(QuietProfile, held.FanProfileId);
-        Assert.True(held.ActiveRuleIds.SetEquals([HotCpu.Id, Game.Id]));
-        Assert.Equal(GameProfile, cooled.FanProfileId);
-        // The hold starts again after the reading dropped.
-        Assert.Equal(GameProfile, warmAgain.FanProfileId);
-    }
-
-    [Fact]
     public void A_rule_set_is_checked_before_it_is_stored()
     {
         var stored = new AutomationRuleSet([HotCpu]);

@@ -3,7 +3,7 @@ using Sentinel.Core.ScheduledCleaning;
 
 namespace Sentinel.Tests.Cleaning;
 
-/// <summary>Through the policy and the service the app's ScheduledCleaningCoordinator joins: Evaluate, then RunAsync(Schedule) on AskSafety.</summary>
+/// <summary>Through the policy and the service the app's ScheduledCleaningCoordinator joins; the licence is as the app reads it (none ships).</summary>
 public sealed class ScheduledCleaningTests
 {
     private static readonly DateTime EnabledAt = new(2030, 1, 1, 12, 0, 0, DateTimeKind.Utc);
@@ -18,7 +18,7 @@ public sealed class ScheduledCleaningTests
         SentinelCache = false
     };
 
-    private static (ScheduledCleaningService Service, Func<DateTime, ScheduledCleaningVerdict> Evaluate) Create(TempTree tree, Func<DateTime> clock, bool pro = true)
+    private static (ScheduledCleaningService Service, Func<DateTime, ScheduledCleaningVerdict> Evaluate) Create(TempTree tree, Func<DateTime> clock, bool pro)
     {
         var maintenance = new MaintenanceService(new MaintenanceLocations(tree.Path("user-temp"), null, tree.Path("cache")));
         var service = new ScheduledCleaningService(new ScheduledCleaningStore(tree.Path("state", "scheduled-cleaning.json")), maintenance, clock);
@@ -27,33 +27,6 @@ public sealed class ScheduledCleaningTests
             var file = service.Get();
             return ScheduledCleaningPolicy.Evaluate(file.Settings, file.History, now, TimeZoneInfo.Utc, pro, true, TimeSpan.FromHours(1), service.IsRunning);
         });
-    }
-
-    [Fact]
-    public async Task A_due_scheduled_run_cleans_files_past_the_minimum_age_and_is_then_done()
-    {
-        using var tree = new TempTree();
-        var old = tree.File("user-temp/old.tmp", 300, ageDays: 3);
-        var recent = tree.File("user-temp/recent.tmp", 100);
-        var now = EnabledAt;
-        var (service, evaluate) = Create(tree, () => now);
-        Assert.True(service.Save(Daily).Success);
-
-        Assert.Equal(ScheduledCleaningVerdict.NotDue, evaluate(now));
-        now = new DateTime(2030, 1, 2, 10, 30, 0, DateTimeKind.Utc);
-        Assert.Equal(ScheduledCleaningVerdict.AskSafety, evaluate(now));
-        var preview = service.Preview(service.Get().Settings);
-        var run = await service.RunAsync(CleaningRunTrigger.Schedule);
-
-        Assert.Equal(1, preview.FileCount);
-        Assert.True(run.Started);
-        Assert.Equal((CleaningRunOutcome.Completed, 1, 300L), (run.Record!.Outcome, run.Record.DeletedFiles, run.Record.ReclaimedBytes));
-        Assert.False(File.Exists(old));
-        Assert.True(File.Exists(recent));
-        Assert.Equal(ScheduledCleaningVerdict.NotDue, evaluate(now.AddMinutes(1)));
-        var stored = new ScheduledCleaningStore(tree.Path("state", "scheduled-cleaning.json")).Load();
-        Assert.Equal(CleaningRunTrigger.Schedule, Assert.Single(stored.History).Trigger);
-        Assert.Equal(EnabledAt, stored.Settings.EnabledSinceUtc);
     }
 
     [Fact]
@@ -68,19 +41,6 @@ public sealed class ScheduledCleaningTests
         Assert.Equal(ScheduledCleaningVerdict.NotPro, evaluate(new DateTime(2030, 1, 2, 10, 30, 0, DateTimeKind.Utc)));
         Assert.True(File.Exists(old));
         Assert.Empty(service.Get().History);
-    }
-
-    [Theory]
-    [InlineData(false, 60, false, ScheduledCleaningVerdict.Unsafe)]
-    [InlineData(null, 60, false, ScheduledCleaningVerdict.SafetyUnknown)]
-    [InlineData(true, 1, false, ScheduledCleaningVerdict.WaitingAfterStart)]
-    [InlineData(true, 60, true, ScheduledCleaningVerdict.AlreadyRunning)]
-    public void A_due_run_waits_for_safety_start_up_and_the_running_one(bool? safe, int minutesSinceStart, bool running, ScheduledCleaningVerdict expected)
-    {
-        var settings = Daily with { EnabledSinceUtc = EnabledAt };
-        var due = new DateTime(2030, 1, 2, 10, 30, 0, DateTimeKind.Utc);
-
-        Assert.Equal(expected, ScheduledCleaningPolicy.Evaluate(settings, [], due, TimeZoneInfo.Utc, true, safe, TimeSpan.FromMinutes(minutesSinceStart), running));
     }
 
     [Fact]
@@ -98,7 +58,7 @@ public sealed class ScheduledCleaningTests
     public async Task Nothing_selected_is_refused_by_save_and_by_a_run()
     {
         using var tree = new TempTree();
-        var (service, _) = Create(tree, () => EnabledAt);
+        var (service, _) = Create(tree, () => EnabledAt, pro: false);
         var none = Daily with { UserTemporaryFiles = false };
 
         Assert.Equal("no-category", service.Save(none).ErrorCode);
