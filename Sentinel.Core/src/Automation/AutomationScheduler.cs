@@ -73,9 +73,7 @@ public sealed class AutomationScheduler(
                 return new AutomationSetResult(false, error, GetState());
             }
 
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(RulesPath))!);
-            File.WriteAllText(RulesPath + ".tmp", JsonSerializer.Serialize(next));
-            File.Move(RulesPath + ".tmp", RulesPath, overwrite: true);
+            AtomicFile.WriteAllText(RulesPath, JsonSerializer.Serialize(next));
             _rules = next;
             log($"Automatisation : {next!.Rules.Count} règle(s) enregistrée(s).");
             Tick();

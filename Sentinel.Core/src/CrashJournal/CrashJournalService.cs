@@ -218,9 +218,7 @@ public sealed class CrashJournalService
 
     private void Save(CrashJournalFile file)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(JournalPath))!);
-        File.WriteAllText(JournalPath + ".tmp", JsonSerializer.Serialize(file));
-        File.Move(JournalPath + ".tmp", JournalPath, overwrite: true);
+        AtomicFile.WriteAllText(JournalPath, JsonSerializer.Serialize(file));
     }
 
     private sealed record CrashJournalFile(

@@ -49,9 +49,7 @@ public sealed class GameLibraryCacheStore(string path)
 
     public void Save(GameLibrarySnapshot snapshot)
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
-        File.WriteAllText(Path + ".tmp", JsonSerializer.Serialize(snapshot));
-        File.Move(Path + ".tmp", Path, overwrite: true);
+        AtomicFile.WriteAllText(Path, JsonSerializer.Serialize(snapshot));
     }
 }
 

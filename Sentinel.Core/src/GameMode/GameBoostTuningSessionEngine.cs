@@ -53,10 +53,7 @@ public sealed class GameBoostTuningRecoveryJournal(string path)
 
     public void Save(GameBoostTuningJournalEntry entry)
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
-        var temporary = Path + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(entry));
-        File.Move(temporary, Path, overwrite: true);
+        AtomicFile.WriteAllText(Path, JsonSerializer.Serialize(entry));
     }
 
     public void Delete() => File.Delete(Path);

@@ -50,10 +50,7 @@ public abstract class PerformanceLabJsonStore(string path)
     /// <summary>Writes the newest records through a temporary file, so a crash leaves the old file or the new one.</summary>
     public void Save<T>(IEnumerable<T> records)
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
-        var temporary = Path + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(records.TakeLast(MaximumRecords).ToList(), JsonOptions));
-        File.Move(temporary, Path, overwrite: true);
+        AtomicFile.WriteAllText(Path, JsonSerializer.Serialize(records.TakeLast(MaximumRecords).ToList(), JsonOptions));
     }
 }
 

@@ -123,12 +123,8 @@ public sealed class PerformanceTestStore(string directory)
     private static PerformanceSessionSummary? Read(string path) =>
         File.Exists(path) ? JsonSerializer.Deserialize<PerformanceSessionSummary>(File.ReadAllText(path)) : null;
 
-    private static void Write(string path, PerformanceSessionSummary session)
-    {
-        var temporary = path + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(session));
-        File.Move(temporary, path, overwrite: true);
-    }
+    private static void Write(string path, PerformanceSessionSummary session) =>
+        AtomicFile.WriteAllText(path, JsonSerializer.Serialize(session));
 }
 
 /// <summary>Whether game sessions are recorded by themselves (PerformanceTests/auto-record.json); off until set.</summary>

@@ -62,9 +62,7 @@ public sealed class RemoteAlertSettingsStore(string path)
 
     public void Save(RemoteAlertSettings settings)
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
-        File.WriteAllText(Path + ".tmp", JsonSerializer.Serialize(settings));
-        File.Move(Path + ".tmp", Path, overwrite: true);
+        AtomicFile.WriteAllText(Path, JsonSerializer.Serialize(settings));
     }
 }
 

@@ -205,10 +205,7 @@ public sealed class RgbSettingsStore
         ArgumentNullException.ThrowIfNull(settings);
         lock (_gate)
         {
-            System.IO.Directory.CreateDirectory(Directory);
-            var temporary = FilePath + ".tmp";
-            File.WriteAllText(temporary, JsonSerializer.Serialize(settings, Json));
-            File.Move(temporary, FilePath, overwrite: true);
+            AtomicFile.WriteAllText(FilePath, JsonSerializer.Serialize(settings, Json));
         }
     }
 }

@@ -36,10 +36,7 @@ public sealed class ScheduledCleaningStore
 
     public void Save(ScheduledCleaningFile file)
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
-        var temporary = Path + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(new StoredFile(file.Settings, file.History.ToList()), Options));
-        File.Move(temporary, Path, overwrite: true);
+        AtomicFile.WriteAllText(Path, JsonSerializer.Serialize(new StoredFile(file.Settings, file.History.ToList()), Options));
     }
 
     private sealed record StoredFile(CleaningScheduleSettings? Settings, List<ScheduledCleaningRunRecord>? History);

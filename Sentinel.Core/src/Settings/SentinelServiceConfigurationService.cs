@@ -87,10 +87,7 @@ public sealed class SentinelServiceConfigurationService
             root[nameof(settings.GameModeCollectionSeconds)] = settings.GameModeCollectionSeconds;
             root[nameof(settings.NormalHistoryFlushSeconds)] = settings.NormalHistoryFlushSeconds;
             root[nameof(settings.GameModeHistoryFlushSeconds)] = settings.GameModeHistoryFlushSeconds;
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(SettingsPath))!);
-            var temporaryPath = SettingsPath + ".tmp";
-            File.WriteAllText(temporaryPath, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-            File.Move(temporaryPath, SettingsPath, true);
+            AtomicFile.WriteAllText(SettingsPath, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {

@@ -60,10 +60,7 @@ public sealed class SentinelUserSettingsService
     public void Save(SentinelUserSettings settings)
     {
         ArgumentNullException.ThrowIfNull(settings);
-        Directory.CreateDirectory(DataDirectory);
-        var temporaryPath = SettingsPath + ".tmp";
-        File.WriteAllText(temporaryPath, JsonSerializer.Serialize(settings with { DisplayName = NormalizeDisplayName(settings.DisplayName) }, JsonOptions));
-        File.Move(temporaryPath, SettingsPath, true);
+        AtomicFile.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings with { DisplayName = NormalizeDisplayName(settings.DisplayName) }, JsonOptions));
     }
 
     /// <summary>Trims, folds inner white space and cuts the name to its maximum length.</summary>

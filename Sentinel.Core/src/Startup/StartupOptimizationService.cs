@@ -147,10 +147,7 @@ public sealed class StartupOptimizationHistoryService
             {
                 var entries = Load();
                 change(entries);
-                Directory.CreateDirectory(Path.GetDirectoryName(HistoryPath)!);
-                var temporary = HistoryPath + ".tmp";
-                File.WriteAllText(temporary, JsonSerializer.Serialize(entries));
-                File.Move(temporary, HistoryPath, overwrite: true);
+                AtomicFile.WriteAllText(HistoryPath, JsonSerializer.Serialize(entries));
                 return new StartupHistoryResult(true);
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)

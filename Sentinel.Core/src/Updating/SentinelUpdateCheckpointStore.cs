@@ -56,15 +56,6 @@ public static class SentinelUpdateCheckpointStore
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         ArgumentNullException.ThrowIfNull(checkpoint);
 
-        var fullPath = Path.GetFullPath(path);
-        Directory.CreateDirectory(Path.GetDirectoryName(fullPath)!);
-        var temporaryPath = fullPath + ".tmp";
-        using (var stream = new FileStream(temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None))
-        {
-            JsonSerializer.Serialize(stream, checkpoint, Options);
-            stream.Flush(flushToDisk: true);
-        }
-
-        File.Move(temporaryPath, fullPath, overwrite: true);
+        AtomicFile.WriteAllText(path, JsonSerializer.Serialize(checkpoint, Options));
     }
 }

@@ -42,9 +42,7 @@ public sealed class GameIdentityMappingStore(string path)
     {
         lock (_sync)
         {
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
-            File.WriteAllText(Path + ".tmp", JsonSerializer.Serialize(_mappings ?? Load()));
-            File.Move(Path + ".tmp", Path, overwrite: true);
+            AtomicFile.WriteAllText(Path, JsonSerializer.Serialize(_mappings ?? Load()));
         }
     }
 

@@ -69,10 +69,7 @@ public sealed class HardwareIdentityStore(string path)
     /// <summary>Writes through a temporary file, so a crash leaves the old profile or the new one.</summary>
     public void Save(HardwareProfileState state)
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
-        var temporary = Path + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(state, new JsonSerializerOptions { WriteIndented = true }));
-        File.Move(temporary, Path, overwrite: true);
+        AtomicFile.WriteAllText(Path, JsonSerializer.Serialize(state, new JsonSerializerOptions { WriteIndented = true }));
     }
 }
 

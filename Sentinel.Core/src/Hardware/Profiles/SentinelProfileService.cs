@@ -70,10 +70,7 @@ public sealed class SentinelProfileStore(string path)
 
     public void Save(SentinelProfileDocument document)
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(Path))!);
-        var temporary = Path + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(document, new JsonSerializerOptions { WriteIndented = true }));
-        File.Move(temporary, Path, overwrite: true);
+        AtomicFile.WriteAllText(Path, JsonSerializer.Serialize(document, new JsonSerializerOptions { WriteIndented = true }));
     }
 }
 
