@@ -163,7 +163,7 @@ public partial class MainWindow : Window
                 {
                     SentinelUpdateRetention.PruneStaging(
                         SentinelUpdateProductionConfig.GetStagingDirectory(),
-                        "0.1.56",
+                        SentinelUpdateProductionConfig.CurrentVersion,
                         failure: null);
                 }
                 catch (Exception)

@@ -19,6 +19,7 @@ public sealed class SentinelUpdateBootstrapperEngine
     private static readonly TimeSpan ServiceTimeout = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan HealthCheckTimeout = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan PingTimeout = TimeSpan.FromSeconds(2);
+    private static readonly TimeSpan SuspensionAfterRollback = TimeSpan.FromHours(6);
 
     private readonly ISentinelUpdateServiceController _services;
     private readonly ISentinelUpdateProcessLauncher _launcher;
@@ -389,7 +390,11 @@ public sealed class SentinelUpdateBootstrapperEngine
         transaction.Checkpoint = next;
     }
 
-    /// <summary>A rollback's outcome is returned even when it cannot be written down.</summary>
+    /// <summary>
+    /// A rollback's outcome is returned even when it cannot be written down. It also pauses
+    /// automatic updates (the suspension file beside the checkpoint), so the app does not try the
+    /// same update again at its next start.
+    /// </summary>
     private void TrySave(Transaction transaction, SentinelUpdateCheckpointStatus status, string error)
     {
         try
@@ -399,6 +404,17 @@ public sealed class SentinelUpdateBootstrapperEngine
         catch (Exception exception)
         {
             _log($"Could not write the checkpoint status {status}: {exception.Message}");
+        }
+
+        try
+        {
+            SentinelUpdateSuspensionStore.Write(
+                Path.Combine(Path.GetDirectoryName(Path.GetFullPath(transaction.CheckpointPath))!, "update-suspension.json"),
+                new SentinelUpdateSuspensionState(DateTime.UtcNow + SuspensionAfterRollback, error));
+        }
+        catch (Exception exception)
+        {
+            _log($"Could not pause automatic updates: {exception.Message}");
         }
     }
 

@@ -29,6 +29,10 @@ public static class SentinelUpdateSuspensionStore
         }
     }
 
+    /// <summary>Pauses automatic updates until the state's end time (written by the bootstrapper after a rollback).</summary>
+    public static void Write(string path, SentinelUpdateSuspensionState state)
+        => AtomicFile.WriteAllText(path, JsonSerializer.Serialize(state));
+
     /// <summary>True when no suspension file is left.</summary>
     public static bool TryClear(string path)
     {

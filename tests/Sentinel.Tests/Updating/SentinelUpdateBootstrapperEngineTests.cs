@@ -1,6 +1,9 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
+using Sentinel.App.Updating;
+using Sentinel.Core.GameMode;
 using Sentinel.Core.Ipc;
+using Sentinel.Core.Settings;
 using Sentinel.Core.Updating;
 
 namespace Sentinel.Tests.Updating;
@@ -41,6 +44,7 @@ public sealed class SentinelUpdateBootstrapperEngineTests : IDisposable
         Assert.Equal([Path.Combine(AppDir, AppExe)], _launcher.Started);
         Assert.Equal(SentinelUpdateCheckpointStatus.Succeeded, LoadStatus());
         Assert.True(LoadStatus().IsTerminal());
+        Assert.Null(ReadSuspension());
         Assert.Equal(
             [
                 SentinelUpdateBootstrapperStage.Preparing, SentinelUpdateBootstrapperStage.StoppingService,
@@ -71,6 +75,13 @@ public sealed class SentinelUpdateBootstrapperEngineTests : IDisposable
         Assert.Equal(
             [SentinelUpdateBootstrapperStage.RollingBack, SentinelUpdateBootstrapperStage.RolledBack],
             _progress.Stages[^2..]);
+        // The rollback pauses automatic updates, so the app does not install the same update again at its next start.
+        var suspension = ReadSuspension();
+        Assert.Equal(result.Error, suspension?.Reason);
+        var prepared = new SentinelUpdateRuntimeSnapshot(SentinelUpdateRuntimeState.ReadyToInstall, "0.1.41", "2.0.0", false, checkpoint.PackagePath, "", null);
+        Assert.Equal(
+            SentinelAutoInstallVerdict.Suspended,
+            SentinelAutoInstallPolicy.Evaluate(new SentinelUserSettings { UpdateAutoInstall = true }, prepared, new GameModeSessionStatus(), suspension is not null, TimeSpan.FromMinutes(5)));
     }
 
     [Fact]
@@ -155,6 +166,9 @@ public sealed class SentinelUpdateBootstrapperEngineTests : IDisposable
     }
 
     private SentinelUpdateBootstrapperEngine NewEngine() => new(_services, _launcher, pipeName: _pipe);
+
+    private SentinelUpdateSuspensionState? ReadSuspension()
+        => SentinelUpdateSuspensionStore.Read(Path.Combine(_root, "update-suspension.json"), DateTime.UtcNow);
 
     private SentinelUpdateCheckpointStatus LoadStatus()
     {

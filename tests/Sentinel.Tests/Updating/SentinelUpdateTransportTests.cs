@@ -102,16 +102,17 @@ public sealed class SentinelUpdateTransportTests : IDisposable
     [Fact]
     public void Staging_keeps_only_newer_packages_and_backups_go_once_their_update_succeeded()
     {
-        foreach (var version in new[] { "0.1.40", "0.1.56", "0.2.0" })
+        // The app prunes against its own version (0.1.41): a checked download of 0.1.56 stays.
+        foreach (var version in new[] { "0.1.40", "0.1.41", "0.1.56" })
         {
             Directory.CreateDirectory(Path.Combine(_staging, version));
             File.WriteAllText(Path.Combine(_staging, version, "p.zip"), version);
         }
 
-        File.WriteAllText(Path.Combine(_staging, "0.2.0", "q.zip.partial"), "cut");
+        File.WriteAllText(Path.Combine(_staging, "0.1.56", "q.zip.partial"), "cut");
 
-        Assert.Equal(3, SentinelUpdateRetention.PruneStaging(_staging, "0.1.56"));
-        Assert.Equal([Path.Combine(_staging, "0.2.0", "p.zip")], Directory.EnumerateFiles(_staging, "*", SearchOption.AllDirectories));
+        Assert.Equal(3, SentinelUpdateRetention.PruneStaging(_staging, Sentinel.App.Updating.SentinelUpdateProductionConfig.CurrentVersion));
+        Assert.Equal([Path.Combine(_staging, "0.1.56", "p.zip")], Directory.EnumerateFiles(_staging, "*", SearchOption.AllDirectories));
 
         var backups = Path.Combine(_staging, "Backups");
         var checkpointPath = Path.Combine(_staging, "update-checkpoint.json");
