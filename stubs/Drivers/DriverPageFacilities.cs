@@ -3,17 +3,18 @@
 // shutdown.exe, Authenticode and the elevated installer launch; they act on a SimulatedDriverHost.
 namespace Sentinel.Core.Drivers;
 
-/// <summary>Windows Update's search for driver updates (IUpdateSearcher, Type='Driver'): offers for this PC's devices.</summary>
+/// <summary>Windows Update's search for driver updates (IUpdateSearcher, Type='Driver'): offers for this PC's devices that rank above their installed driver.</summary>
 public sealed class WindowsUpdateDriverSource(SimulatedDriverHost? host) : IDriverUpdateSource
 {
     private readonly SimulatedDriverHost _host = host ?? SimulatedDriverHost.Shared;
 
     public Task<SourceScan?> ScanAsync(IReadOnlyList<DriverEntry> entries, CancellationToken cancellationToken)
     {
-        lock (_host.Gate)
+        using (_host.Enter())
         {
             var candidates = _host.WindowsUpdateOffers
-                .Select(offer => (Offer: offer, Entries: entries.Where(entry => entry.HardwareIds.Any(id => SimulatedDriverHost.Matches(id, offer.HardwareId))).ToArray()))
+                .Select(offer => (Offer: offer, Entries: entries.Where(entry => entry.HardwareIds.Any(id => SimulatedDriverHost.Matches(id, offer.HardwareId))
+                    && DottedVersion.IsNewer(offer.Version, entry.Version)).ToArray()))
                 .Where(match => match.Entries.Length > 0)
                 .Select(match => new UpdateCandidate("wu:" + match.Offer.UpdateId, match.Offer.Title, match.Offer.Provider, CandidateSource.WindowsUpdate,
                     match.Entries[0].Version, match.Offer.Version, match.Offer.Date, match.Offer.SizeBytes, match.Offer.UpdateId, false,
@@ -31,7 +32,7 @@ public abstract class VendorDriverLookup(string vendor, CandidateSource source, 
 
     private protected SourceScan Scan(IReadOnlyList<DriverEntry> served, Func<SimulatedVendorOffer, DriverEntry[]> covers, Func<SimulatedVendorOffer, string?> installed)
     {
-        lock (Host.Gate)
+        using (Host.Enter())
         {
             var offers = Host.VendorOffers.Where(offer => offer.Vendor == vendor).ToArray();
             var candidates = offers
@@ -94,7 +95,7 @@ public sealed class RegistryInstalledSoftwareReader(SimulatedDriverHost? host = 
 
     public string? ReadVersion(string displayName)
     {
-        lock (_host.Gate)
+        using (_host.Enter())
             return _host.InstalledPrograms.FirstOrDefault(program => program.Key.StartsWith(displayName, StringComparison.OrdinalIgnoreCase)).Value;
     }
 }
@@ -111,7 +112,7 @@ public sealed class WmiBoardReader(SimulatedDriverHost? host = null)
 
     public BoardInfo Read()
     {
-        lock (_host.Gate) return new BoardInfo(_host.Board.Manufacturer, _host.Board.Product, _host.Board.CpuVendor);
+        using (_host.Enter()) return new BoardInfo(_host.Board.Manufacturer, _host.Board.Product, _host.Board.CpuVendor);
     }
 }
 
@@ -124,7 +125,7 @@ public sealed class SystemWingetClient(SimulatedDriverHost? host = null)
 
     public Task<IReadOnlyList<WingetUpgrade>> ListUpgradesAsync(CancellationToken cancellationToken)
     {
-        lock (_host.Gate)
+        using (_host.Enter())
             return Task.FromResult<IReadOnlyList<WingetUpgrade>>(_host.WingetPackages
                 .Where(package => DottedVersion.IsNewer(package.AvailableVersion, package.InstalledVersion))
                 .Select(package => new WingetUpgrade(package.Id, package.Name, package.Publisher, package.InstalledVersion, package.AvailableVersion))
@@ -133,13 +134,13 @@ public sealed class SystemWingetClient(SimulatedDriverHost? host = null)
 
     public Task<string?> GetInstalledVersionAsync(string packageId, CancellationToken cancellationToken)
     {
-        lock (_host.Gate) return Task.FromResult(_host.WingetPackages.FirstOrDefault(package => package.Id == packageId)?.InstalledVersion);
+        using (_host.Enter()) return Task.FromResult(_host.WingetPackages.FirstOrDefault(package => package.Id == packageId)?.InstalledVersion);
     }
 
     /// <summary>Exit code 0 on success; APPINSTALLER_CLI_ERROR_NO_APPLICABLE_UPGRADE (0x8A15002B) when nothing is newer.</summary>
     public Task<int> UpgradeAsync(string packageId, CancellationToken cancellationToken)
     {
-        lock (_host.Gate)
+        using (_host.Enter())
         {
             var package = _host.WingetPackages.FirstOrDefault(item => item.Id == packageId);
             if (package is null || !DottedVersion.IsNewer(package.AvailableVersion, package.InstalledVersion)) return Task.FromResult(unchecked((int)0x8A15002B));
@@ -156,7 +157,7 @@ public sealed class WindowsRebootProbe(SimulatedDriverHost? host = null)
 
     public bool IsRebootPending()
     {
-        lock (_host.Gate) return _host.RebootPending;
+        using (_host.Enter()) return _host.RebootPending;
     }
 }
 
@@ -167,7 +168,7 @@ public sealed class WindowsBootClock(SimulatedDriverHost? host = null) : IBootCl
 
     public DateTime? LastBootUtc()
     {
-        lock (_host.Gate)
+        using (_host.Enter())
         {
             _host.ApplyDueRestart();
             return _host.LastBootUtc;
@@ -182,7 +183,7 @@ public sealed class WindowsPcRestarter(SimulatedDriverHost? host = null) : IPcRe
 
     public RestartOutcome Restart(TimeSpan delay, string message)
     {
-        lock (_host.Gate)
+        using (_host.Enter())
         {
             if (_host.ScheduledRestartUtc is not null) return new RestartOutcome(false, "A system shutdown has already been scheduled.(1190)");
             _host.ScheduledRestartUtc = DateTime.UtcNow + delay;
@@ -192,7 +193,7 @@ public sealed class WindowsPcRestarter(SimulatedDriverHost? host = null) : IPcRe
 
     public RestartOutcome CancelRestart()
     {
-        lock (_host.Gate)
+        using (_host.Enter())
         {
             _host.ApplyDueRestart();
             if (_host.ScheduledRestartUtc is null) return new RestartOutcome(false, "Unable to abort the system shutdown because no shutdown was in progress.(1116)");
@@ -209,7 +210,7 @@ public sealed class AuthenticodeInstallerVerifier(SimulatedDriverHost? host = nu
 
     public string? ReadPublisher(string filePath)
     {
-        lock (_host.Gate) return _host.OfferByContent(filePath)?.Publisher;
+        using (_host.Enter()) return _host.OfferByContent(filePath)?.Publisher;
     }
 }
 
@@ -222,7 +223,7 @@ public sealed class ElevatedInstallerLauncher(SimulatedDriverHost? host = null)
 
     public Task<InstallerLaunch> LaunchAsync(string filePath, string arguments, CancellationToken cancellationToken)
     {
-        lock (_host.Gate)
+        using (_host.Enter())
         {
             if (_host.OfferByContent(filePath) is not { } offer) return Task.FromResult(new InstallerLaunch(true, 1));
             if (offer.ProgramName is { } program) _host.InstalledPrograms[program] = offer.Version;

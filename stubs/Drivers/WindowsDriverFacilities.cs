@@ -14,7 +14,7 @@ public sealed class WmiRestorePointApi(Action<string> log, SimulatedDriverHost? 
 
     public int Create(string description)
     {
-        lock (_host.Gate)
+        using (_host.Enter())
         {
             if (!_host.SystemRestoreEnabled)
             {
@@ -22,15 +22,15 @@ public sealed class WmiRestorePointApi(Action<string> log, SimulatedDriverHost? 
                 return ServiceDisabled;
             }
 
-            _host.RestorePoints.Add((description, DateTime.UtcNow));
+            _host.RestorePoints.Add(new SimulatedRestorePoint(description, DateTime.UtcNow));
             log($"Restore point '{description}' created.");
             return 0;
         }
     }
 
-    public IReadOnlyList<(string Description, DateTime CreatedUtc)> List()
+    public IReadOnlyList<SimulatedRestorePoint> List()
     {
-        lock (_host.Gate) return _host.RestorePoints.ToArray();
+        using (_host.Enter()) return _host.RestorePoints.ToArray();
     }
 }
 
@@ -45,7 +45,7 @@ public sealed class WindowsUpdateInstallApi(SimulatedDriverHost? host = null)
     public WindowsUpdateInstallOutcome Install(IReadOnlyList<string> updateIds, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        lock (_host.Gate)
+        using (_host.Enter())
         {
             var updates = updateIds.Select(id => _host.WindowsUpdateOffers.FirstOrDefault(offer => offer.UpdateId == id)).ToArray();
             if (updates.Length == 0 || updates.Any(update => update is null)) return new WindowsUpdateInstallOutcome(false, false, UpdateNotFound);
@@ -71,7 +71,7 @@ public sealed class WmiDriverSource(SimulatedDriverHost? host = null) : IDriverS
 
     public IReadOnlyList<RawDriver> Read()
     {
-        lock (_host.Gate)
+        using (_host.Enter())
         {
             _host.ApplyDueRestart();
             return _host.Devices.Select(device => new RawDriver(device.Name, device.Provider, device.Version, device.Date, device.DeviceClass, device.HardwareId, device.InfName)).ToArray();
@@ -124,7 +124,7 @@ public sealed partial class SystemProcessRunner(SimulatedDriverHost? host = null
         if (infs.Length == 0) return new ProcessResult(2, "No driver packages found.");
         var updated = 0;
         var restart = false;
-        lock (_host.Gate)
+        using (_host.Enter())
         {
             foreach (var inf in infs)
             {

@@ -17,13 +17,27 @@ internal sealed class DriverRig : IAsyncDisposable
     public const string EthernetUpdateId = "3f0c2a4e-1b7d-4c55-9a51-0c6f1e2d7b11";
     public const string CabUrl = "https://catalog.s.download.windowsupdate.com/d/msdownload/update/driver/drvs/2024/05/ethernet.cab";
 
-    private readonly SentinelIpcServer _server;
-    private readonly DriverAdminService _service;
+    private readonly SentinelIpcServer? _server;
+    private readonly DriverAdminService? _service;
+    private readonly string _pipe;
 
-    private DriverRig()
+    /// <summary>The page's pieces on the given PC and a service already serving <paramref name="servicePipe"/>.</summary>
+    private DriverRig(SimulatedDriverHost host, string servicePipe)
     {
         Root = Directory.CreateTempSubdirectory("sentinel-drivers-").FullName;
         Http = new HttpClient(Site);
+        Host = host;
+        _pipe = servicePipe;
+        Admin = new SentinelDriverAdminClient(servicePipe);
+        Source = new WmiDriverSource(Host);
+        History = new DriverHistoryStore(Path.Combine(Root, "history.json"));
+        Exclusions = new DriverExclusionStore(Path.Combine(Root, "exclusions.json"));
+        Pending = new PendingRebootStore(Path.Combine(Root, "pending-reboot.json"));
+    }
+
+    private DriverRig()
+        : this(new SimulatedDriverHost(), TestPipe.NewName())
+    {
         Host.Devices.AddRange(
         [
             new SimulatedDevice { Name = "Intel(R) Ethernet Controller I225-V", Provider = "Intel", Version = "1.0.2.14", Date = new DateTime(2020, 3, 2), DeviceClass = "NET", HardwareId = @"PCI\VEN_8086&DEV_15F3&REV_03" },
@@ -45,16 +59,10 @@ internal sealed class DriverRig : IAsyncDisposable
             catalogApi: new CatalogInstallApi(new MicrosoftCatalogClient(Http), new WmiDriverSource(Host),
                 new HttpInstallerDownloader(uri => MicrosoftCatalogClient.IsOfficialDownloadUrl(uri.ToString())) { HttpClient = Http },
                 new SystemProcessRunner(Host), () => false, Path.Combine(state, "Staging")));
-        var pipe = TestPipe.NewName();
-        _server = new SentinelIpcServer(pipe, new DriverAdminIpcHandler(_service).HandleAsync);
-        Admin = new SentinelDriverAdminClient(pipe);
-        Source = new WmiDriverSource(Host);
-        History = new DriverHistoryStore(Path.Combine(Root, "history.json"));
-        Exclusions = new DriverExclusionStore(Path.Combine(Root, "exclusions.json"));
-        Pending = new PendingRebootStore(Path.Combine(Root, "pending-reboot.json"));
+        _server = new SentinelIpcServer(_pipe, new DriverAdminIpcHandler(_service).HandleAsync);
     }
 
-    public SimulatedDriverHost Host { get; } = new();
+    public SimulatedDriverHost Host { get; }
     public DriverWebSite Site { get; } = new();
     public HttpClient Http { get; }
     public string Root { get; }
@@ -67,9 +75,11 @@ internal sealed class DriverRig : IAsyncDisposable
     public static async Task<DriverRig> StartAsync()
     {
         var rig = new DriverRig();
-        await rig._server.StartAsync();
+        await rig._server!.StartAsync();
         return rig;
     }
+
+    public static DriverRig OnService(SimulatedDriverHost host, string servicePipe) => new(host, servicePipe);
 
     public DriverInventorySnapshot Inventory() => DriverInventory.Build(Source.Read(), DateTime.UtcNow);
 
@@ -134,8 +144,8 @@ internal sealed class DriverRig : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        await _server.DisposeAsync();
-        _service.Dispose();
+        if (_server is not null) await _server.DisposeAsync();
+        _service?.Dispose();
         Http.Dispose();
         Directory.Delete(Root, recursive: true);
     }

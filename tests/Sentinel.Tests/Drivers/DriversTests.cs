@@ -32,6 +32,9 @@ public sealed class DriversTests
     public async Task Scan_finds_updates_in_windows_update_the_catalog_and_winget()
     {
         await using var rig = await DriverRig.StartAsync();
+        // Windows Update offers only drivers that rank above the installed one: not the same version, not an older one.
+        rig.Host.WindowsUpdateOffers.Add(new SimulatedUpdate("wu-audio-same", "Realtek - MEDIA - 6.0.9235.1", @"HDAUDIO\FUNC_01&VEN_10EC&DEV_0897", "Realtek", "6.0.9235.1", new DateTime(2021, 9, 1), 1));
+        rig.Host.WindowsUpdateOffers.Add(new SimulatedUpdate("wu-ethernet-old", "Intel - Net - 1.0.1.0", @"PCI\VEN_8086&DEV_15F3", "Intel", "1.0.1.0", new DateTime(2019, 1, 1), 1));
 
         var scan = await rig.ScanAsync();
 
@@ -178,6 +181,49 @@ public sealed class DriversTests
 
         Assert.Equal(RestorePointStatus.Created, point.Status);
         Assert.Equal("not-found", refusal.Code);
+    }
+
+    [Fact]
+    public async Task A_service_started_on_the_pc_file_installs_a_windows_update_offer_that_the_page_then_reads_as_installed()
+    {
+        await using var site = new ServiceTestSite();
+        var pcFile = Path.Combine(site.Root, "driver-pc.json");
+        File.WriteAllText(pcFile, """
+            {
+              "Devices": [
+                { "Name": "Realtek High Definition Audio", "Provider": "Realtek", "Version": "6.0.9235.1", "Date": "2021-09-01",
+                  "DeviceClass": "MEDIA", "HardwareId": "HDAUDIO\\FUNC_01&VEN_10EC&DEV_0897" },
+                { "Name": "Intel(R) Ethernet Controller I225-V", "Provider": "Intel", "Version": "1.0.2.14", "Date": "2020-03-02",
+                  "DeviceClass": "NET", "HardwareId": "PCI\\VEN_8086&DEV_15F3&REV_03" }
+              ],
+              "WindowsUpdateOffers": [
+                { "UpdateId": "wu-audio-9600", "Title": "Realtek Semiconductor Corp. - MEDIA - 6.0.9600.1",
+                  "HardwareId": "HDAUDIO\\FUNC_01&VEN_10EC&DEV_0897", "Provider": "Realtek", "Version": "6.0.9600.1",
+                  "Date": "2024-01-10", "SizeBytes": 42000000 }
+              ]
+            }
+            """);
+        using var service = ServiceTestSite.StartService(new Dictionary<string, string> { [SimulatedDriverHost.FileVariable] = pcFile },
+            "--console", "--settings", site.SettingsPath, "--duration-seconds", "60");
+        try
+        {
+            await site.WaitForAsync<System.Text.Json.JsonElement>("ping", null, _ => true);
+            await using var page = DriverRig.OnService(new SimulatedDriverHost(pcFile), site.Options.PipeName);
+
+            var offered = await page.ScanAsync();
+            var result = await page.Batch().RunAsync(offered.Candidates, false, null, CancellationToken.None);
+            var rescanned = await page.ScanAsync();
+
+            Assert.Equal("wu:wu-audio-9600", Assert.Single(offered.Candidates).Id);
+            Assert.Equal((BatchStop.None, RestorePointStatus.Created, 1), (result.Stop, result.RestorePoint.Status, result.Succeeded));
+            Assert.Single(new WmiRestorePointApi(_ => { }, new SimulatedDriverHost(pcFile)).List());
+            Assert.Equal("6.0.9600.1", page.Inventory().Entries.Single(entry => entry.Name == Audio).Version);
+            Assert.Empty(rescanned.Candidates);
+        }
+        finally
+        {
+            service.Kill(entireProcessTree: true);
+        }
     }
 
     private sealed class Collect(List<BatchProgress> steps) : IProgress<BatchProgress>

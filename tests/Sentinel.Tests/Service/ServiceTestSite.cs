@@ -78,7 +78,9 @@ internal sealed class ServiceTestSite : IAsyncDisposable
         return (process.ExitCode, await output, await error);
     }
 
-    public static Process StartService(params string[] arguments)
+    public static Process StartService(params string[] arguments) => StartService(new Dictionary<string, string>(), arguments);
+
+    public static Process StartService(IReadOnlyDictionary<string, string> environment, params string[] arguments)
     {
         var startInfo = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
@@ -86,6 +88,7 @@ internal sealed class ServiceTestSite : IAsyncDisposable
             RedirectStandardError = true,
             UseShellExecute = false
         };
+        foreach (var variable in environment) startInfo.Environment[variable.Key] = variable.Value;
         startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "EldeVo.Sentinel.Service.dll"));
         foreach (var argument in arguments) startInfo.ArgumentList.Add(argument);
         return Process.Start(startInfo)!;
