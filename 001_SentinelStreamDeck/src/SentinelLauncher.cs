@@ -154,6 +154,7 @@ internal static class SentinelLauncher
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             "EldeVo",
             "Sentinel",
+            "App",
             AppFileName);
     }
 }

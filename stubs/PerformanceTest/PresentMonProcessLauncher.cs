@@ -1,5 +1,5 @@
 // Stand-in for starting the PresentMon frame-capture engine (EldeVo.Sentinel.FrameCapture.exe), which is not shipped here:
-// it writes the capture the engine would, in PresentMon's CSV layout, with simulated frames of the named process.
+// it writes the capture the engine would, in PresentMon's CSV layout, with simulated frames of the named process while it runs.
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
@@ -13,7 +13,8 @@ public sealed class PresentMonProcessLauncher
 
 /// <summary>
 /// One running capture. Frames come at a rate drawn for this capture (60 to 165 FPS), each within
-/// about 6 % of it, with a rare hitch, and are appended as their present time passes.
+/// about 6 % of it, with a rare hitch, and are appended as their present time passes, only while a
+/// process of the requested name (and id, when one is given) runs.
 /// </summary>
 public sealed class PresentMonProcess : IDisposable
 {
@@ -64,6 +65,12 @@ public sealed class PresentMonProcess : IDisposable
     {
         var rows = new StringBuilder();
         var now = _clock.Elapsed.TotalMilliseconds;
+        if (!TargetRuns())
+        {
+            _presentedMs = now;
+            return;
+        }
+
         while (_presentedMs + _nextFrameMs <= now)
         {
             var frame = _nextFrameMs;
@@ -74,6 +81,19 @@ public sealed class PresentMonProcess : IDisposable
         }
 
         if (rows.Length > 0) File.AppendAllText(_request.OutputFile, rows.ToString());
+    }
+
+    private bool TargetRuns()
+    {
+        var processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(_request.ProcessName));
+        try
+        {
+            return processes.Any(process => _request.ProcessId is not { } id || process.Id == id);
+        }
+        finally
+        {
+            foreach (var process in processes) process.Dispose();
+        }
     }
 
     private double NextFrame()

@@ -146,11 +146,14 @@ public sealed class CrashJournalService
     {
         var restart = shutdown.TimeUtc;
         var end = shutdown.LastAliveUtc is { } windowsAlive && windowsAlive <= restart ? windowsAlive : restart;
-        var bugCheck = events.FirstOrDefault(item => item.Kind == ShutdownEventKind.BugCheck && (item.TimeUtc - restart).Duration() <= BugCheckMatch);
+        var restarts = events.Where(item => item.Kind == ShutdownEventKind.UnexpectedShutdown).Select(item => item.TimeUtc).ToArray();
+        var bugCheck = events.FirstOrDefault(item => item.Kind == ShutdownEventKind.BugCheck && OwnRestart(item.TimeUtc, restarts) == restart);
         var code = shutdown.BugCheckCode != 0 ? shutdown.BugCheckCode : bugCheck?.BugCheckCode ?? 0;
         var dumpPath = shutdown.DumpPath ?? bugCheck?.DumpPath;
 
-        var samples = _history.ReadSamples(end - SignalWindow, end.AddTicks(1)).ToList();
+        // Signals and samples come from the session that ended: the hour before its end, but not before the restart that began it.
+        var sessionStart = restarts.Where(item => item < restart).Append(end - SignalWindow).Max();
+        var samples = _history.ReadSamples(sessionStart, end.AddTicks(1)).ToList();
         var last = samples.LastOrDefault();
         ShutdownTelemetry? telemetry = null;
         if (last is not null)
@@ -164,7 +167,7 @@ public sealed class CrashJournalService
         double? silence = shutdown.LastAliveUtc is not null && last is not null && end > last.Timestamp ? (end - last.Timestamp).TotalSeconds : null;
         DateTime? lastAlive = shutdown.LastAliveUtc is not null ? end : last?.Timestamp;
         var signals = events
-            .Where(item => item.Kind >= ShutdownEventKind.Whea && item.TimeUtc >= end - SignalWindow && item.TimeUtc <= end)
+            .Where(item => item.Kind >= ShutdownEventKind.Whea && item.TimeUtc >= sessionStart && item.TimeUtc <= end)
             .OrderBy(item => item.TimeUtc)
             .Select(item => new CrashSignal(item.TimeUtc, item.Kind switch
             {
@@ -184,6 +187,17 @@ public sealed class CrashJournalService
             silence,
             telemetry,
             signals);
+    }
+
+    /// <summary>
+    /// The one restart a BugCheck entry belongs to: the restart of the boot it was written in (the latest one at or
+    /// before it), else the restart it was written just before; none further than ten minutes away.
+    /// </summary>
+    private static DateTime? OwnRestart(DateTime bugCheckUtc, IReadOnlyList<DateTime> restarts)
+    {
+        var before = restarts.Where(item => item <= bugCheckUtc && bugCheckUtc - item <= BugCheckMatch).ToArray();
+        var after = restarts.Where(item => item > bugCheckUtc && item - bugCheckUtc <= BugCheckMatch).ToArray();
+        return before.Length > 0 ? before.Max() : after.Length > 0 ? after.Min() : null;
     }
 
     /// <summary>

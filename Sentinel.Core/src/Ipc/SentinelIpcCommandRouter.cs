@@ -151,7 +151,10 @@ public sealed class SentinelIpcCommandRouter
             return new PerformanceTestContext(
                 GameRenderBandwidthRunning: _detectedGame.Active,
                 GameModeEnabled: _runtime.GetGameModePolicy().IsEnabled,
-                ManagedGameProcessId: _detectedGame.Active ? _detectedGame.ProcessId : null);
+                ManagedGameProcessId: _detectedGame.Active ? _detectedGame.ProcessId : null)
+            {
+                GameBoostTuningApplied = _gameModeSession?.GetStatus() is { Active: true, Tuning: { Applied: true, Restored: false } }
+            };
         }
     }
 

@@ -84,7 +84,7 @@ public sealed class SentinelUserSettingsService
             using var key = Registry.CurrentUser.CreateSubKey(RunKeyPath, writable: true);
             if (enabled)
             {
-                key.SetValue(SentinelProductNames.TrayRunValueName, $"\"{CurrentExecutablePath()}\" --tray");
+                key.SetValue(SentinelProductNames.TrayRunValueName, $"\"{CurrentExecutablePath()}\"");
             }
             else
             {
@@ -105,7 +105,7 @@ public sealed class SentinelUserSettingsService
         if (!OperatingSystem.IsWindows()) return;
         using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath);
         var current = key?.GetValue(SentinelProductNames.TrayRunValueName) as string;
-        var expected = $"\"{CurrentExecutablePath()}\" --tray";
+        var expected = $"\"{CurrentExecutablePath()}\"";
         if (enabled ? !string.Equals(current, expected, StringComparison.OrdinalIgnoreCase) : current is not null)
         {
             SetTrayStartup(enabled);

@@ -67,6 +67,47 @@ public sealed class CrashJournalTests
     }
 
     [Fact]
+    public void A_stop_code_and_the_signals_of_one_session_stay_with_the_shutdown_that_ended_it()
+    {
+        var root = Directory.CreateTempSubdirectory("sentinel-crash-").FullName;
+        var crash = DateTime.UtcNow.AddHours(-2);
+        // The user pressed the power button 6.5 minutes after the restart that followed a 0xD1 crash.
+        var powerOff = crash.AddMinutes(6.5);
+        var history = new SentinelHistoryStore(Path.Combine(root, "history.db"));
+        history.AddSamples([.. Enumerable.Range(1, 10).Select(minutes => new MonitoringSample { Timestamp = crash.AddMinutes(-minutes), CpuTemperatureC = 70 })]);
+        var events = Directory.CreateDirectory(Path.Combine(root, "events")).FullName;
+        File.WriteAllText(Path.Combine(events, "log.json"), JsonSerializer.Serialize(new[]
+        {
+            new ShutdownEvent(ShutdownEventKind.Whea, crash.AddMinutes(-5), Detail: "WHEA-Logger 19"),
+            new ShutdownEvent(ShutdownEventKind.UnexpectedShutdown, crash, LastAliveUtc: crash.AddMinutes(-1)),
+            new ShutdownEvent(ShutdownEventKind.BugCheck, crash.AddSeconds(20), BugCheckCode: 0xD1, DumpPath: @"C:\Windows\MEMORY.DMP"),
+            new ShutdownEvent(ShutdownEventKind.UnexpectedShutdown, powerOff, LastAliveUtc: powerOff.AddSeconds(-30), PowerButtonPressed: true)
+        }));
+        Environment.SetEnvironmentVariable(WindowsEventLogShutdownSource.FolderVariable, events);
+        try
+        {
+            var journal = new CrashJournalService(Path.Combine(root, "journal.json"), new WindowsEventLogShutdownSource(), history);
+
+            journal.Scan();
+
+            var records = journal.Get().Records;
+            var stopped = records.Single(record => record.RestartUtc == crash);
+            var pressed = records.Single(record => record.RestartUtc == powerOff);
+            Assert.Equal((UnexpectedShutdownKind.Crash, 0xD1u), (stopped.Kind, stopped.BugCheckCode));
+            Assert.Single(stopped.Signals);
+            Assert.NotNull(stopped.Telemetry);
+            Assert.Equal((UnexpectedShutdownKind.ForcedPowerOff, 0u, null), (pressed.Kind, pressed.BugCheckCode, pressed.DumpPath));
+            Assert.Empty(pressed.Signals);
+            Assert.Null(pressed.Telemetry);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(WindowsEventLogShutdownSource.FolderVariable, null);
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
+    [Fact]
     public void A_shutdown_is_classified_by_its_stop_code_power_button_silence_and_downtime()
     {
         var silent = CrashJournalService.FreezeSilence.TotalSeconds;

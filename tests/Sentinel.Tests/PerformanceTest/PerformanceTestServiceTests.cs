@@ -10,6 +10,9 @@ namespace Sentinel.Tests.PerformanceTest;
 /// <summary>The performance-test jobs through the real host on a pipe of its own and the app's client.</summary>
 public sealed class PerformanceTestServiceTests
 {
+    /// <summary>The game a test reports: this test process, running, as PresentMon needs it to capture frames.</summary>
+    private static readonly (string Executable, int ProcessId) Game = (Process.GetCurrentProcess().ProcessName + ".exe", Environment.ProcessId);
+
     [Fact]
     public async Task Recorded_test_is_listed_with_statistics_from_its_capture()
     {
@@ -26,7 +29,7 @@ public sealed class PerformanceTestServiceTests
         Assert.Contains(started!.State, new[] { PerformanceTestState.Starting, PerformanceTestState.Recording });
         Assert.Equal("already_recording", again!.Code);
         Assert.Equal((PerformanceTestState.Ready, "finished", session.Id), (stopped.State, stopped.Code, stopped.LastSessionId));
-        Assert.Equal(("Before", "Bench.exe", 4242, false, false), (session.Label, session.Application, session.ProcessId, session.Automatic, session.Truncated));
+        Assert.Equal(("Before", Game.Executable, Game.ProcessId, false, false), (session.Label, session.Application, session.ProcessId, session.Automatic, session.Truncated));
         Assert.True(session.Context.GameModeEnabled);
         var statistics = session.Statistics!;
         Assert.Equal(frames.Length, statistics.FrameCount);
@@ -132,7 +135,7 @@ public sealed class PerformanceTestServiceTests
         var frames = CaptureFrames(site, session!.Id);
 
         Assert.True(await client.AutoRecordAsync());
-        Assert.Equal(("Bench.exe", 4242, true, false), (session.Application, session.ProcessId, session.Automatic, session.Truncated));
+        Assert.Equal((Game.Executable, Game.ProcessId, true, false), (session.Application, session.ProcessId, session.Automatic, session.Truncated));
         Assert.Equal(frames.Length * 1000 / frames.Sum(), session.Statistics!.AverageFps, tolerance: 1e-9);
         Assert.Equal(session.Id, (await client.GetStatusAsync())!.LastSessionId);
         Assert.Empty(Directory.GetFiles(Path.Combine(site.DataDirectory, "PerformanceTests", "live")));
@@ -153,10 +156,26 @@ public sealed class PerformanceTestServiceTests
         await WaitAsync(async () => (await client.GetLiveFpsAsync())?.Code == "off");
 
         Assert.Equal("off", before!.Code);
-        Assert.Equal("Bench.exe", running!.Application);
+        Assert.Equal(Game.Executable, running!.Application);
         Assert.InRange(running.Fps!.Value, 40, 200);
         Assert.Equal(1000 / running.Fps.Value, running.FrameTimeMs!.Value, tolerance: 1e-9);
         Assert.True(running.Low1PercentFps <= running.Fps * 1.1);
+        Assert.Empty((await client.ListAsync())!);
+    }
+
+    [Fact]
+    public async Task A_test_of_a_program_that_is_not_running_records_no_frames()
+    {
+        await using var site = new ServiceTestSite();
+        await site.StartHostAsync();
+        var client = new SentinelPerformanceTestClient(site.Options.PipeName);
+
+        var started = await client.StartAsync("absent", "notrunning.exe");
+        await Task.Delay(500);
+        var stopped = await client.StopAsync();
+
+        Assert.Equal(PerformanceTestState.Starting, started!.State);
+        Assert.Equal("no_frames", stopped!.Code);
         Assert.Empty((await client.ListAsync())!);
     }
 
@@ -244,7 +263,7 @@ public sealed class PerformanceTestServiceTests
     }
 
     private static Task ReportGameAsync(ServiceTestSite site, bool active) =>
-        site.GetAsync<JsonElement>("game-detection.report", new { active, processId = 4242, executableName = "Bench.exe", displayName = "Bench" });
+        site.GetAsync<JsonElement>("game-detection.report", new { active, processId = Game.ProcessId, executableName = Game.Executable, displayName = "Bench" });
 
     /// <summary>Waits for the capture to hold frames, lets it run a little, and stops it.</summary>
     private static async Task<PerformanceTestStatus> FinishRecordingAsync(SentinelPerformanceTestClient client)
