@@ -156,7 +156,7 @@ public partial class MainWindow : Window
         /// therefore follow the current language without rebuilding the row.
         /// </summary>
         public bool IsAcknowledged => Alert.IsAcknowledged;
-        public string Source => Alert.Source;
+        public string Source => LocalizationService.Current.Translate(Alert.Source);
         public string Message => LocalizationService.Current.Translate(Alert.Message);
         public string RecommendedAction =>
             LocalizationService.Current.Translate(Alert.RecommendedAction);

@@ -387,7 +387,7 @@ public partial class MainWindow
         var acknowledgement = alert.IsAcknowledged
             ? LocalizationService.Current.Get("UI.MainWindow.Alerte.acquittee.mais.condition.toujours.active")
             : string.Empty;
-        return LocalizationService.Current.Format("UI.MainWindow.Source.0.1.2.3", alert.Source, measurement, LocalizationService.Current.Translate(alert.RecommendedAction), acknowledgement);
+        return LocalizationService.Current.Format("UI.MainWindow.Source.0.1.2.3", LocalizationService.Current.Translate(alert.Source), measurement, LocalizationService.Current.Translate(alert.RecommendedAction), acknowledgement);
     }
 
     private static string FormatAlertMetric(SentinelAlert alert)

@@ -247,7 +247,7 @@ public sealed class RemoteAlertScheduler(
                 foreach (var alert in alerts.Where(alert => alert.Severity >= AlertSeverity.Warning && !_sentAlerts.Contains(AlertKey(alert))))
                 {
                     fans ??= FansText(fanReadings(), text);
-                    if (!await SendAsync(webhook, text.Format("RemoteAlerts.Alert", Environment.MachineName, alert.Message) + fans, cancellationToken).ConfigureAwait(false)) return;
+                    if (!await SendAsync(webhook, text.Format("RemoteAlerts.Alert", Environment.MachineName, AlertText(alert, text)) + fans, cancellationToken).ConfigureAwait(false)) return;
                     _sentAlerts.Add(AlertKey(alert));
                 }
             }
@@ -281,6 +281,17 @@ public sealed class RemoteAlertScheduler(
     private static string AlertKey(SentinelAlert alert) => alert.Id + "@" + alert.FirstObserved.Ticks.ToString(CultureInfo.InvariantCulture);
 
     private static SentinelAuxLocalization Text(RemoteAlertSettings settings) => new(settings.Lang);
+
+    /// <summary>
+    /// The alert's message in the chosen language: AlertEvaluator's alerts are "&lt;kind&gt;-&lt;ticks&gt;", each kind with its
+    /// text in the table; any other alert (an automation rule's, written by the user) keeps its own.
+    /// </summary>
+    private static string AlertText(SentinelAlert alert, SentinelAuxLocalization text)
+    {
+        var key = "RemoteAlerts.Message." + alert.Id[..Math.Max(alert.Id.LastIndexOf('-'), 0)];
+        var message = text.Get(key);
+        return message == $"[{key}]" ? alert.Message : message;
+    }
 
     private static string ShutdownText(UnexpectedShutdownRecord record, SentinelAuxLocalization text)
     {

@@ -98,6 +98,51 @@ public sealed class AppLocalizationTableTests
         Assert.DoesNotContain(keys, key => localizer.Get(key) == $"[{key}]");
     }
 
+    private static readonly Regex Placeholder = new(@"\{(\d+)(?:,[^{}:]+)?(?::[^{}]*)?\}");
+
+    /// <summary>Each embedded table of the assembly (resource name, keys and values) against its English table.</summary>
+    private static void AssertTablesMatchEnglish(System.Reflection.Assembly assembly, string prefix)
+    {
+        Dictionary<string, string> Read(string name)
+        {
+            using var stream = assembly.GetManifestResourceStream(name)!;
+            return JsonSerializer.Deserialize<Dictionary<string, string>>(stream)!;
+        }
+
+        string Placeholders(string text) => string.Join(' ', Placeholder.Matches(text).Select(match => match.Value).Order(StringComparer.Ordinal));
+        var english = Read(prefix + "en.json");
+        var tables = assembly.GetManifestResourceNames().Where(name => name.StartsWith(prefix, StringComparison.Ordinal) && name != prefix + "en.json").ToArray();
+        Assert.Contains(prefix + "fr.json", tables);
+        foreach (var name in tables)
+        {
+            var table = Read(name);
+            Assert.Equal(english.Keys.Order(StringComparer.Ordinal), table.Keys.Order(StringComparer.Ordinal));
+            Assert.All(english, entry => Assert.True(Placeholders(entry.Value) == Placeholders(table[entry.Key]), $"{name}: {entry.Key}"));
+            // Every text is a valid format string (a stray brace would throw where the app formats it).
+            Assert.All(table.Values, text => string.Format(text, Enumerable.Repeat<object>("x", 12).ToArray()));
+        }
+    }
+
+    [Fact]
+    public void Every_table_has_the_keys_and_placeholders_of_its_english_table()
+    {
+        AssertTablesMatchEnglish(typeof(LocalizationService).Assembly, "Sentinel.Localization.");
+        AssertTablesMatchEnglish(typeof(Sentinel.Core.Localization.SentinelAuxLocalization).Assembly, "Sentinel.Core.Localization.");
+    }
+
+    [Fact]
+    public void With_english_active_the_french_texts_the_service_sends_are_shown_in_english()
+    {
+        var localizer = Localizer();
+        var alert = Assert.Single(new Sentinel.Core.Alerts.AlertEvaluator(new Sentinel.Core.Alerts.AlertThresholds())
+            .Evaluate(new Sentinel.Core.Models.SystemSnapshot { CpuTemperatureC = 96 }, DateTime.UtcNow));
+
+        Assert.Equal("High CPU temperature", localizer.Translate(alert.Message));
+        Assert.Equal("Check the processor cooling and the dust in the fans.", localizer.Translate(alert.RecommendedAction));
+        // A text the service fills in goes through the French table's template.
+        Assert.Equal("Alert history unavailable: disk full", localizer.Translate("Historique des alertes indisponible : disk full"));
+    }
+
     [Fact]
     public void A_format_key_renders_its_arguments_and_every_text_is_a_valid_format()
     {

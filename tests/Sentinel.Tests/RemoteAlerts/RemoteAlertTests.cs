@@ -114,7 +114,8 @@ public sealed class RemoteAlertTests
             scheduler.Configure(new RemoteAlertConfigureRequest(Enabled: true, WebhookUrl: webhook.Url));
             await scheduler.TickAsync(CancellationToken.None);
             shutdowns.Add(Shutdown("new", UnexpectedShutdownKind.Crash, 0x124));
-            alerts.Add(new SentinelAlert { Id = "cpu-temperature", Message = "CPU at 96 °C", Severity = AlertSeverity.Critical, FirstObserved = DateTime.UtcNow });
+            // The service's alert, whose message is French, goes out in the chosen language (English by default).
+            alerts.AddRange(new AlertEvaluator(new AlertThresholds()).Evaluate(new Sentinel.Core.Models.SystemSnapshot { CpuTemperatureC = 96 }, DateTime.UtcNow));
             alerts.Add(new SentinelAlert { Id = "info", Message = "Information only", Severity = AlertSeverity.Information });
             await scheduler.TickAsync(CancellationToken.None);
             await scheduler.TickAsync(CancellationToken.None);
@@ -122,7 +123,7 @@ public sealed class RemoteAlertTests
             Assert.True(webhook.Messages.TryTake(out var shutdown, TimeSpan.FromSeconds(5)));
             Assert.True(webhook.Messages.TryTake(out var alert, TimeSpan.FromSeconds(5)));
             Assert.Contains("WHEA_UNCORRECTABLE_ERROR", shutdown);
-            Assert.Contains("CPU at 96 °C", alert);
+            Assert.Contains("High CPU temperature", alert);
             Assert.Contains("CPU fan 1200 rpm", alert);
             Assert.False(webhook.Messages.TryTake(out _, TimeSpan.FromMilliseconds(300)));
         }
