@@ -101,7 +101,7 @@ public sealed class AppLocalizationTableTests
     private static readonly Regex Placeholder = new(@"\{(\d+)(?:,[^{}:]+)?(?::[^{}]*)?\}");
 
     /// <summary>Each embedded table of the assembly (resource name, keys and values) against its English table.</summary>
-    private static void AssertTablesMatchEnglish(System.Reflection.Assembly assembly, string prefix)
+    private static void AssertTablesMatchEnglish(System.Reflection.Assembly assembly, string prefix, IEnumerable<string> languages)
     {
         Dictionary<string, string> Read(string name)
         {
@@ -112,7 +112,8 @@ public sealed class AppLocalizationTableTests
         string Placeholders(string text) => string.Join(' ', Placeholder.Matches(text).Select(match => match.Value).Order(StringComparer.Ordinal));
         var english = Read(prefix + "en.json");
         var tables = assembly.GetManifestResourceNames().Where(name => name.StartsWith(prefix, StringComparison.Ordinal) && name != prefix + "en.json").ToArray();
-        Assert.Contains(prefix + "fr.json", tables);
+        // Every language offered has its table, under the resource name its localizer asks for.
+        Assert.Equal(languages.Where(code => code != "en").Select(code => prefix + code + ".json").Order(StringComparer.Ordinal), tables.Order(StringComparer.Ordinal));
         foreach (var name in tables)
         {
             var table = Read(name);
@@ -126,8 +127,8 @@ public sealed class AppLocalizationTableTests
     [Fact]
     public void Every_table_has_the_keys_and_placeholders_of_its_english_table()
     {
-        AssertTablesMatchEnglish(typeof(LocalizationService).Assembly, "Sentinel.Localization.");
-        AssertTablesMatchEnglish(typeof(Sentinel.Core.Localization.SentinelAuxLocalization).Assembly, "Sentinel.Core.Localization.");
+        AssertTablesMatchEnglish(typeof(LocalizationService).Assembly, "Sentinel.Localization.", LocalizationService.Languages.Select(language => language.Code));
+        AssertTablesMatchEnglish(typeof(Sentinel.Core.Localization.SentinelAuxLocalization).Assembly, "Sentinel.Core.Localization.", Sentinel.Core.Localization.SentinelAuxLocalization.Languages);
     }
 
     [Fact]
