@@ -11,6 +11,13 @@ public sealed class ProductionPipe
 
 internal static class TestPipe
 {
+    /// <summary>
+    /// Tests run in parallel and many block a pool thread while an in-process server (a pipe, the RGB engine stand-in)
+    /// needs one to answer; without spare threads an answer can miss its two-second timeout on a busy machine.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void ReserveThreads() => ThreadPool.SetMinThreads(Math.Max(64, Environment.ProcessorCount), Math.Max(64, Environment.ProcessorCount));
+
     public static string NewName() => "sentinel-test-" + Guid.NewGuid().ToString("N")[..12];
 
     public static async Task<SentinelIpcServer> StartAsync(string name, Func<IpcRequest, IpcResponse> handler)
