@@ -196,6 +196,7 @@ public sealed class SentinelUpdateBootstrapperEngine
             var failure = $"{error} Rollback failed: {exception.Message}";
             _log(failure);
             TrySave(transaction, SentinelUpdateCheckpointStatus.RollbackFailed, failure);
+            PauseAutomaticUpdates(transaction, failure);
             Report(transaction, SentinelUpdateBootstrapperStage.Failed, 100, failure);
             return new SentinelUpdateBootstrapperResult(false, SentinelUpdateCheckpointStatus.RollbackFailed, failure);
         }
@@ -206,6 +207,7 @@ public sealed class SentinelUpdateBootstrapperEngine
         }
 
         TrySave(transaction, SentinelUpdateCheckpointStatus.RolledBack, error);
+        PauseAutomaticUpdates(transaction, error);
         Report(transaction, SentinelUpdateBootstrapperStage.RolledBack, 100, "The previous version was restored.");
         return new SentinelUpdateBootstrapperResult(false, SentinelUpdateCheckpointStatus.RolledBack, error);
     }
@@ -390,11 +392,7 @@ public sealed class SentinelUpdateBootstrapperEngine
         transaction.Checkpoint = next;
     }
 
-    /// <summary>
-    /// A rollback's outcome is returned even when it cannot be written down. It also pauses
-    /// automatic updates (the suspension file beside the checkpoint), so the app does not try the
-    /// same update again at its next start.
-    /// </summary>
+    /// <summary>A rollback's outcome is returned even when it cannot be written down.</summary>
     private void TrySave(Transaction transaction, SentinelUpdateCheckpointStatus status, string error)
     {
         try
@@ -405,12 +403,19 @@ public sealed class SentinelUpdateBootstrapperEngine
         {
             _log($"Could not write the checkpoint status {status}: {exception.Message}");
         }
+    }
 
+    /// <summary>
+    /// After a rollback, automatic updates pause (the suspension file beside the checkpoint), so the
+    /// app does not try the same update again at its next start.
+    /// </summary>
+    private void PauseAutomaticUpdates(Transaction transaction, string reason)
+    {
         try
         {
             SentinelUpdateSuspensionStore.Write(
-                Path.Combine(Path.GetDirectoryName(Path.GetFullPath(transaction.CheckpointPath))!, "update-suspension.json"),
-                new SentinelUpdateSuspensionState(DateTime.UtcNow + SuspensionAfterRollback, error));
+                Path.Combine(Path.GetDirectoryName(Path.GetFullPath(transaction.CheckpointPath))!, SentinelUpdateSuspensionStore.FileName),
+                new SentinelUpdateSuspensionState(DateTime.UtcNow + SuspensionAfterRollback, reason));
         }
         catch (Exception exception)
         {

@@ -10,8 +10,10 @@ public sealed record SentinelUpdateSuspensionState(DateTime SuspendedUntilUtc, s
 /// </summary>
 public static class SentinelUpdateSuspensionStore
 {
+    public const string FileName = "update-suspension.json";
+
     public static string GetDefaultPath()
-        => Path.Combine(Path.GetDirectoryName(SentinelUpdateCheckpointStore.GetDefaultCheckpointPath())!, "update-suspension.json");
+        => Path.Combine(Path.GetDirectoryName(SentinelUpdateCheckpointStore.GetDefaultCheckpointPath())!, FileName);
 
     /// <summary>The suspension in force at <paramref name="utcNow"/>; null when there is none, it has ended or the file is unreadable.</summary>
     public static SentinelUpdateSuspensionState? Read(string path, DateTime utcNow)
