@@ -96,7 +96,11 @@ namespace Sentinel.App
             InitializeComponent();
             // The handler is subscribed only while the page is loaded, so the shared localization
             // service does not keep a reference to an unloaded page.
-            Loaded += (_, _) => LocalizationService.Current.PropertyChanged += OnLanguageChanged;
+            Loaded += (_, _) =>
+            {
+                LocalizationService.Current.PropertyChanged += OnLanguageChanged;
+                Render();
+            };
             Unloaded += (_, _) => LocalizationService.Current.PropertyChanged -= OnLanguageChanged;
             // With no snapshot and no error yet, this first render shows the loading text.
             Render();

@@ -40,7 +40,11 @@ public partial class DriversPageControl : UserControl
         InitializeComponent();
         // The language handler is attached on Loaded and removed on Unloaded. This keeps the
         // shared localization service from holding on to a page that is no longer shown.
-        Loaded += (_, _) => LocalizationService.Current.PropertyChanged += OnLanguageChanged;
+        Loaded += (_, _) =>
+        {
+            LocalizationService.Current.PropertyChanged += OnLanguageChanged;
+            Render();
+        };
         Unloaded += (_, _) => LocalizationService.Current.PropertyChanged -= OnLanguageChanged;
         Render();
     }
