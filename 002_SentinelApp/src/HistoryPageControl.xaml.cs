@@ -64,6 +64,7 @@ public partial class HistoryPageControl : UserControl
     };
     private readonly SystemMonitorService _monitor = new();
     private MonitoringWindow _window = MonitoringWindow.OneHour;
+    private MonitoringWindow _renderedWindow = MonitoringWindow.OneHour;
     private bool _refreshing;
 
     public HistoryPageControl()
@@ -97,6 +98,7 @@ public partial class HistoryPageControl : UserControl
                         _monitor.GetMonitoringSamples(selected);
                     return (synchronized, monitoringSamples);
                 });
+            _renderedWindow = selected;
             Render(samples, serviceSynchronized);
         }
         catch (ObjectDisposedException)
@@ -195,7 +197,7 @@ public partial class HistoryPageControl : UserControl
         // since the last recording shows as empty space on the right. Start is end minus the
         // window, e.g. 24 h gives end - 86400 s.
         DateTime end = DateTime.Now;
-        DateTime start = end - _window.ToTimeSpan();
+        DateTime start = end - _renderedWindow.ToTimeSpan();
 
         CpuHistoryChart.SetData(
             samples,
@@ -241,7 +243,7 @@ public partial class HistoryPageControl : UserControl
         NetworkUploadText.Text = LocalizationService.Current.Format("UI.HistoryPageControl.pic.0.191",
             FormatRate(Maximum(samples, sample => sample.UploadBytesPerSecond)));
 
-        string windowText = FormatWindow(_window);
+        string windowText = FormatWindow(_renderedWindow);
         if (samples.Count == 0)
         {
             HistoryStatusText.Text = LocalizationService.Current.Format("UI.HistoryPageControl.Aucune.mesure.enregistree.sur.0", windowText);
