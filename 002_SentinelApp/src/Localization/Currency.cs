@@ -260,7 +260,14 @@ internal static class LocalizationViewUpdater
             finally { _updating = false; }
         }
 
-        public void Detach() { foreach (var item in _handlers) item.Descriptor.RemoveValueChanged(_element, item.Handler); _handlers.Clear(); _sources.Clear(); }
+        public void Detach()
+        {
+            foreach (var item in _handlers) item.Descriptor.RemoveValueChanged(_element, item.Handler);
+            _handlers.Clear();
+            // The source text is put back so a later Loaded attaches from the original text.
+            foreach (var item in _sources) _element.SetCurrentValue(item.Key, item.Value);
+            _sources.Clear();
+        }
     }
 }
 
