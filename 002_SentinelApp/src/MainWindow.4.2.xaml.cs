@@ -567,7 +567,7 @@ public partial class MainWindow : WpfWindow
             AutoCalibrationPresentation.AutoCalibrationContinueButtonText(uiLanguage),
             destructive: true,
             symbol: "⚠",
-            showCancel: false,
+            showCancel: true,
             cancelText: AutoCalibrationPresentation.AutoCalibrationCancelButtonText(uiLanguage)))
         {
             return;
