@@ -207,12 +207,12 @@ public partial class MainWindow
         DiagnosticHistoryConclusionText.Text = analysis.Conclusion;
         DiagnosticHistoryRecommendationText.Text = LocalizationService.Current.Format("UI.MainWindow.Recommandation.0", analysis.Recommendation);
         DiagnosticHistoryStatusText.Text = (serviceBacked ? "Service Sentinel · SQLite" : "Historique local") + " · " + analysis.Status;
-        // The colour comes from words found in the conclusion title text. Localized titles must
-        // keep "critique" or "surveiller" for the red or amber colour to appear. Any other title
+        // The colour comes from comparing the conclusion title with the localized titles: the
+        // critical title gets red and the watch title amber. Any other title
         // falls back to green.
-        DiagnosticHistoryConclusionTitleText.Foreground = analysis.ConclusionTitle.Contains("critique", StringComparison.OrdinalIgnoreCase)
+        DiagnosticHistoryConclusionTitleText.Foreground = string.Equals(analysis.ConclusionTitle, LocalizationService.Current.Get("UI.MainWindow.Historique.point.critique.detecte"), StringComparison.Ordinal)
             ? CreateBrush(Color.FromRgb(255, 107, 120))
-            : analysis.ConclusionTitle.Contains("surveiller", StringComparison.OrdinalIgnoreCase)
+            : string.Equals(analysis.ConclusionTitle, LocalizationService.Current.Get("UI.MainWindow.Historique.tendance.a.surveiller"), StringComparison.Ordinal)
                 ? CreateBrush(Color.FromRgb(245, 196, 81))
                 : CreateBrush(Color.FromRgb(109, 215, 168));
     }

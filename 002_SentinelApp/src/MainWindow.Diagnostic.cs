@@ -177,12 +177,12 @@ public partial class MainWindow
         // The prefix tells the user whether the history came from the service or from local
         // collection.
         DiagnosticHistoryStatusText.Text = (serviceBacked ? "Service Sentinel · SQLite" : "Historique local") + " · " + analysis.Status;
-        // The colour is chosen by matching words in the title text. The titles built in
-        // AnalyzeDiagnosticHistory must keep "critique" or "surveiller" to get red or amber. Any
+        // The colour is chosen by comparing the title with the localized titles built in
+        // AnalyzeDiagnosticHistory. The critical title gets red and the watch title gets amber. Any
         // other title is shown in green.
-        DiagnosticHistoryConclusionTitleText.Foreground = analysis.ConclusionTitle.Contains("critique", StringComparison.OrdinalIgnoreCase)
+        DiagnosticHistoryConclusionTitleText.Foreground = string.Equals(analysis.ConclusionTitle, Localization.LocalizationService.Current.Get("UI.MainWindow.Historique.point.critique.detecte"), StringComparison.Ordinal)
             ? CreateBrush(Color.FromRgb(255, 107, 120))
-            : analysis.ConclusionTitle.Contains("surveiller", StringComparison.OrdinalIgnoreCase)
+            : string.Equals(analysis.ConclusionTitle, Localization.LocalizationService.Current.Get("UI.MainWindow.Historique.tendance.a.surveiller"), StringComparison.Ordinal)
                 ? CreateBrush(Color.FromRgb(245, 196, 81))
                 : CreateBrush(Color.FromRgb(109, 215, 168));
     }
