@@ -122,7 +122,7 @@ internal sealed class RgbAudioCapture : IDisposable
             capture.StartRecording();
             _capture = capture;
             // Ticks every 40 ms on a pool thread and takes _gate on each tick.
-            _watchdog = new Timer(OnWatchdog, null, TimeSpan.FromMilliseconds(40), TimeSpan.FromMilliseconds(40));
+            _watchdog ??= new Timer(OnWatchdog, null, TimeSpan.FromMilliseconds(40), TimeSpan.FromMilliseconds(40));
         }
         catch (Exception)
         {
@@ -155,20 +155,28 @@ internal sealed class RgbAudioCapture : IDisposable
     }
 
     /// <summary>
+    /// Stops the capture but keeps the watchdog, so it can start the capture again.
+    /// </summary>
+    private void StopCaptureLocked()
+    {
+        Timer? watchdog = _watchdog;
+        _watchdog = null;
+        StopLocked();
+        _watchdog = watchdog;
+    }
+
+    /// <summary>
     /// Analyzes the data that's being collected during the sample packets.
     /// </summary>
     private void OnData(object? sender, WaveInEventArgs e)
     {
         RgbAudioAnalyzer? analyzer;
         WaveFormat format;
-        // Only the references are taken under the lock. Mixing and analysis run outside it so the
-        // capture thread doesn't hold _gate. The fallback format only keeps format non-null.
-        lock (_gate)
-        {
-            analyzer = _analyzer;
-            format = _capture?.WaveFormat
-                ?? new WaveFormat(48000, 32, 2);
-        }
+        // Only the references are read, without _gate, so the capture thread never waits on it while
+        // a stop disposes the capture. The fallback format only keeps format non-null.
+        analyzer = Volatile.Read(ref _analyzer);
+        format = Volatile.Read(ref _capture)?.WaveFormat
+            ?? new WaveFormat(48000, 32, 2);
 
         if (analyzer is null || e.BytesRecorded <= 0) return;
 
@@ -184,8 +192,8 @@ internal sealed class RgbAudioCapture : IDisposable
     {
         lock (_gate)
         {
-            // An unplanned stop clears capture, analyser and watchdog together.
-            if (!_disposed && _wanted) StopLocked();
+            // An unplanned stop clears capture and analyser; the watchdog stays to restart them.
+            if (!_disposed && _wanted) StopCaptureLocked();
         }
     }
 
@@ -227,7 +235,7 @@ internal sealed class RgbAudioCapture : IDisposable
             catch
             {
                 // A transient device state should not crash the capture.
-                StopLocked();
+                StopCaptureLocked();
             }
         }
     }
