@@ -54,7 +54,12 @@ public partial class SessionRecapCard : UserControl
         FrameGraph.HoverTextChanged += (_, text) => FrameHoverText.Text = text ?? string.Empty;
         // Subscribes on Loaded and unsubscribes on Unloaded, so a card removed from the tree is
         // not kept alive by the shared localization service.
-        Loaded += (_, _) => LocalizationService.Current.PropertyChanged += OnLanguageChanged;
+        Loaded += (_, _) =>
+        {
+            LocalizationService.Current.PropertyChanged += OnLanguageChanged;
+            Render();
+            if (_looking) { _lookupTimer.Start(); }
+        };
         Unloaded += (_, _) =>
         {
             LocalizationService.Current.PropertyChanged -= OnLanguageChanged;
