@@ -987,6 +987,11 @@ namespace Sentinel.App
             {
                 return;
             }
+            // Committed first so the rebuild below keeps unsaved point edits.
+            if (!CommitRowsToDraft())
+            {
+                return;
+            }
             var name = AskProfileName(ProfileDisplayName(SelectedProfile.Name));
             if (name is null)
             {
