@@ -880,7 +880,7 @@ namespace Sentinel.App
                         ? DriversPresentation.DescribeBatchProgress(progress, LocalizationService.Current)
                         : DriversPresentation.DescribePhase(progress.Step, LocalizationService.Current),
                     Percent = progress.Step.Percent,
-                    CanCancel = IsCancellableCabStep(progress.Step,
+                    CanCancel = CanCancelStep(progress.Step,
                         progress.Candidate.Source is CandidateSource.Vendor or CandidateSource.SoftwarePackage),
                 };
                 RenderOperation(LocalizationService.Current, CultureInfo.CurrentCulture);
@@ -1067,7 +1067,7 @@ namespace Sentinel.App
         }
 
         /// <summary>Можно ли отменить установку на этом шаге.</summary>
-        internal static bool IsCancellableCabStep(DriverInstallProgress step, bool vendor) =>
+        internal static bool CanCancelStep(DriverInstallProgress step, bool vendor) =>
             vendor && step.Phase is not (DriverInstallPhase.Downloading or DriverInstallPhase.Installing);
     }
 }

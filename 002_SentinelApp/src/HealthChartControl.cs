@@ -99,7 +99,7 @@ internal sealed class HealthChartControl : FrameworkElement
 
         foreach (var line in _model.Lines)
         {
-            var thresholds = line.Series is HealthSeries.CpuMaximum or HealthSeries.GpuMaximum;
+            var dashed = line.Series is HealthSeries.CpuMaximum or HealthSeries.GpuMaximum;
             var brush = new SolidColorBrush(ColorOf(line.Series));
             brush.Freeze();
             var pen = new Pen(brush, 2d)
@@ -108,7 +108,7 @@ internal sealed class HealthChartControl : FrameworkElement
                 StartLineCap = PenLineCap.Round,
                 EndLineCap = PenLineCap.Round,
             };
-            if (thresholds)
+            if (dashed)
             {
                 // Dash lengths are multiples of the pen thickness, so with this 2 px pen a dash is
                 // 6 px and a gap is 5 px.

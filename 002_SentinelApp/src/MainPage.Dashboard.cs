@@ -58,8 +58,8 @@ public partial class MainWindow
         }
 
         UpdateProcessCount();
-        ProcessRefreshText.Text = dashboard.ProcessDataTimestampUtc is { } productTimestamp
-            ? LocalizationService.Current.Format("UI.MainWindow.Mesure.service.0.HH.mm.ss", productTimestamp.ToLocalTime())
+        ProcessRefreshText.Text = dashboard.ProcessDataTimestampUtc is { } processTimestamp
+            ? LocalizationService.Current.Format("UI.MainWindow.Mesure.service.0.HH.mm.ss", processTimestamp.ToLocalTime())
             : dashboard.IsServiceBacked
                 ? LocalizationService.Current.Get("UI.MainWindow.Mesure.processus.en.attente")
                 : LocalizationService.Current.Get("UI.MainWindow.Collecte.locale");
@@ -370,7 +370,7 @@ public partial class MainWindow
     private void RenderAlerts(DashboardSnapshot dashboard)
     {
         var selectedAlertId = (AlertGrid.SelectedItem as AlertRow)?.Alert.Id;
-        var acknowledgedIds = dashboard.ActiveAlerts.Select(alert => alert.Id).ToHashSet(StringComparer.Ordinal);
+        var activeIds = dashboard.ActiveAlerts.Select(alert => alert.Id).ToHashSet(StringComparer.Ordinal);
         IEnumerable<SentinelAlert> source;
         // Index 1 of the scope box merges history with active alerts. Active entries are written
         // last, so for a shared Id the live version replaces the stored one.
@@ -392,7 +392,7 @@ public partial class MainWindow
         Alerts.Clear();
         foreach (var alert in source)
         {
-            Alerts.Add(new AlertRow(alert, acknowledgedIds.Contains(alert.Id)));
+            Alerts.Add(new AlertRow(alert, activeIds.Contains(alert.Id)));
         }
 
         // The important count covers only active alerts that are not acknowledged and are at

@@ -64,13 +64,13 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Synchronization runs before the read, so the returned samples come after any change it made
-    /// for the current window. The flag reports whether access changed during that synchronization.
+    /// for the current window. The flag reports whether the synchronization with the service succeeded.
     /// </summary>
-    private (bool AccessChanged, IReadOnlyList<MonitoringSample> Samples) GetMonitoringViewState()
+    private (bool Synchronized, IReadOnlyList<MonitoringSample> Samples) GetMonitoringViewState()
     {
-        var accessChanged = _monitor.SynchronizeMonitoringSamples(_monitoringWindow);
+        var synchronized = _monitor.SynchronizeMonitoringSamples(_monitoringWindow);
         var samples = _monitor.GetMonitoringSamples(_monitoringWindow);
-        return (accessChanged, samples);
+        return (synchronized, samples);
     }
 
     public sealed class ProcessRow

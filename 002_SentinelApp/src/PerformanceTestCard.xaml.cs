@@ -446,8 +446,8 @@ public partial class PerformanceTestCard : UserControl
             return;
         }
 
-        var rows = PerformanceTestPresentation.DescribeSession(_frameSession, LocalizationService.Current, Culture);
-        FrameTitleText.Text = LocalizationService.Current.Format("UI.PerfTest.Frametime.Title", rows.Title);
+        var view = PerformanceTestPresentation.DescribeSession(_frameSession, LocalizationService.Current, Culture);
+        FrameTitleText.Text = LocalizationService.Current.Format("UI.PerfTest.Frametime.Title", view.Title);
         FrameStatsText.Text = _frameLoading
             ? T("UI.PerfTest.Frametime.Loading")
             : _frameSeries is { } series
@@ -564,26 +564,26 @@ public partial class PerformanceTestCard : UserControl
 
     private Border BuildRow(PerformanceSessionSummary session)
     {
-        var rows = PerformanceTestPresentation.DescribeSession(session, LocalizationService.Current, Culture);
+        var view = PerformanceTestPresentation.DescribeSession(session, LocalizationService.Current, Culture);
         var inA = _groupA.Contains(session.Id);
         var inB = _groupB.Contains(session.Id);
 
         var text = new StackPanel();
-        text.Children.Add(new TextBlock { Text = rows.Title, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
-        text.Children.Add(new TextBlock { Text = rows.Meta, Foreground = MutedBrush, FontSize = 11, Margin = new Thickness(0, 3, 0, 0) });
-        if (rows.Stats.Length > 0)
+        text.Children.Add(new TextBlock { Text = view.Title, FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis });
+        text.Children.Add(new TextBlock { Text = view.Meta, Foreground = MutedBrush, FontSize = 11, Margin = new Thickness(0, 3, 0, 0) });
+        if (view.Stats.Length > 0)
         {
-            text.Children.Add(new TextBlock { Text = rows.Stats, Foreground = TextBrush, FontSize = 12, Margin = new Thickness(0, 3, 0, 0) });
+            text.Children.Add(new TextBlock { Text = view.Stats, Foreground = TextBrush, FontSize = 12, Margin = new Thickness(0, 3, 0, 0) });
         }
 
-        if (rows.FrametimeStats.Length > 0)
+        if (view.FrametimeStats.Length > 0)
         {
-            text.Children.Add(new TextBlock { Text = rows.FrametimeStats, Foreground = MutedBrush, FontSize = 11, Margin = new Thickness(0, 2, 0, 0) });
+            text.Children.Add(new TextBlock { Text = view.FrametimeStats, Foreground = MutedBrush, FontSize = 11, Margin = new Thickness(0, 2, 0, 0) });
         }
 
-        if (rows.Context.Length > 0)
+        if (view.Context.Length > 0)
         {
-            text.Children.Add(new TextBlock { Text = rows.Context, Foreground = MutedBrush, FontSize = 10, Margin = new Thickness(0, 3, 0, 0), TextWrapping = TextWrapping.Wrap });
+            text.Children.Add(new TextBlock { Text = view.Context, Foreground = MutedBrush, FontSize = 10, Margin = new Thickness(0, 3, 0, 0), TextWrapping = TextWrapping.Wrap });
         }
 
         var frame = new Button { Content = T("UI.PerfTest.Frametime.Button"), Padding = new Thickness(10, 5, 10, 5), Margin = new Thickness(0, 0, 6, 0), FontSize = 11 };
@@ -668,14 +668,14 @@ public partial class PerformanceTestCard : UserControl
         }
 
         var view = PerformanceTestPresentation.DescribeResult(_result, LocalizationService.Current, Culture);
-        var serviceText = LocalizationService.Current;
+        var localization = LocalizationService.Current;
         ResultPanel.Children.Add(new Border { Height = 1, Background = RowBorder, Margin = new Thickness(0, 0, 0, 14) });
         ResultPanel.Children.Add(new TextBlock { Text = T("UI.PerfTest.Result.Title"), FontWeight = FontWeights.SemiBold, FontSize = 15 });
         var identity = _resultPair is { } pair
-            ? serviceText.Format("UI.PerfTest.Result.Before", PerformanceTestPresentation.DescribeSession(pair.Baseline, serviceText, Culture).Title)
+            ? localization.Format("UI.PerfTest.Result.Before", PerformanceTestPresentation.DescribeSession(pair.Baseline, localization, Culture).Title)
               + "  →  "
-              + serviceText.Format("UI.PerfTest.Result.After", PerformanceTestPresentation.DescribeSession(pair.Candidate, serviceText, Culture).Title)
-            : view.GroupsLine ?? serviceText.Format("UI.PerfTest.Result.Groups", _result.BaselineRuns, _result.CandidateRuns);
+              + localization.Format("UI.PerfTest.Result.After", PerformanceTestPresentation.DescribeSession(pair.Candidate, localization, Culture).Title)
+            : view.GroupsLine ?? localization.Format("UI.PerfTest.Result.Groups", _result.BaselineRuns, _result.CandidateRuns);
         ResultPanel.Children.Add(new TextBlock { Text = identity, Foreground = MutedBrush, FontSize = 11, Margin = new Thickness(0, 4, 0, 0), TextWrapping = TextWrapping.Wrap });
         if (view.SpreadLine is not null)
         {

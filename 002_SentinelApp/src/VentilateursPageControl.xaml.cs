@@ -813,7 +813,7 @@ namespace Sentinel.App
         // Choosing a profile only changes the editor — nothing becomes active until Applique.
         private void FanProfileCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (_profileUiBusy || !_curveLoaded || RgbSelectedGuid(FanProfileCombo) is not Guid id || id == _draftSelectedId)
+            if (_profileUiBusy || !_curveLoaded || SelectedGuid(FanProfileCombo) is not Guid id || id == _draftSelectedId)
             {
                 return;
             }
@@ -831,7 +831,7 @@ namespace Sentinel.App
         /// <summary>
         /// Items carry the profile Id as text in Tag. Anything else gives null.
         /// </summary>
-        private static Guid? RgbSelectedGuid(ComboBox combo)
+        private static Guid? SelectedGuid(ComboBox combo)
             => combo.SelectedItem is ComboBoxItem { Tag: string tag } && Guid.TryParse(tag, out var id) ? id : null;
 
         private void FanPerRole_Click(object sender, RoutedEventArgs e)
@@ -920,7 +920,7 @@ namespace Sentinel.App
             {
                 return false;
             }
-            schedule = new FanNightSchedule(true, from, to, RgbSelectedGuid(FanScheduleProfileCombo));
+            schedule = new FanNightSchedule(true, from, to, SelectedGuid(FanScheduleProfileCombo));
             return true;
         }
 
@@ -1348,12 +1348,12 @@ namespace Sentinel.App
                     }
 
                     // Channels without a number show "-" in the first column.
-                    var cpuNumber = string.IsNullOrWhiteSpace(fanNumber) ? "-" : fanNumber;
+                    var shownFanNumber = string.IsNullOrWhiteSpace(fanNumber) ? "-" : fanNumber;
                     // The edit button is offered for every channel except GPU fans.
                     var editable = !IsGpu(channel);
 
                     Grid row;
-                    TextBlock cpuNumberText;
+                    TextBlock fanNumberText;
                     Border tag;
                     TextBlock tagLabel;
                     TextBlock details;
@@ -1366,7 +1366,7 @@ namespace Sentinel.App
                         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-                        cpuNumberText = new TextBlock
+                        fanNumberText = new TextBlock
                         {
                             Foreground = new SolidColorBrush(Color.FromRgb(139, 144, 160)),
                             FontSize = 11.5,
@@ -1421,11 +1421,11 @@ namespace Sentinel.App
                         };
                         editButton.Click += FanChannelEdit_Click;
 
-                        Grid.SetColumn(cpuNumberText, 0);
+                        Grid.SetColumn(fanNumberText, 0);
                         Grid.SetColumn(tag, 1);
                         Grid.SetColumn(details, 2);
                         Grid.SetColumn(editButton, 3);
-                        row.Children.Add(cpuNumberText);
+                        row.Children.Add(fanNumberText);
                         row.Children.Add(tag);
                         row.Children.Add(details);
                         row.Children.Add(editButton);
@@ -1434,7 +1434,7 @@ namespace Sentinel.App
                     else
                     {
                         row = (Grid)FanChannelsListPanel.Children[index];
-                        cpuNumberText = (TextBlock)row.Children[0];
+                        fanNumberText = (TextBlock)row.Children[0];
                         tag = (Border)row.Children[1];
                         tagLabel = (TextBlock)tag.Child;
                         details = (TextBlock)row.Children[2];
@@ -1442,9 +1442,9 @@ namespace Sentinel.App
                     }
                     // Values are assigned only when they differ, so a poll with nothing new leaves
                     // the controls untouched.
-                    if (!string.Equals(cpuNumberText.Text, cpuNumber, StringComparison.Ordinal))
+                    if (!string.Equals(fanNumberText.Text, shownFanNumber, StringComparison.Ordinal))
                     {
-                        cpuNumberText.Text = cpuNumber;
+                        fanNumberText.Text = shownFanNumber;
                     }
                     if (!string.Equals(tagLabel.Text, tagText, StringComparison.Ordinal))
                     {

@@ -107,8 +107,8 @@ public sealed class SentinelUpdateRecoveryService
         }
 
         // 5. Attente max 60 s.
-        DateTime timeoutMillis = DateTime.UtcNow + TimeSpan.FromSeconds(60);
-        while (DateTime.UtcNow < timeoutMillis)
+        DateTime deadline = DateTime.UtcNow + TimeSpan.FromSeconds(60);
+        while (DateTime.UtcNow < deadline)
         {
             // The delay comes before the first read, giving the bootstrapper time to start.
             // Cancellation throws out of the loop instead of returning a result.

@@ -28,14 +28,14 @@ public static class SentinelUpdateUiPresenter
             || state == SentinelUpdateRuntimeState.Checking
             || state == SentinelUpdateRuntimeState.Preparing;
         // Download stays visible through Downloading as well as UpdateAvailable.
-        bool downloadn = state == SentinelUpdateRuntimeState.UpdateAvailable
+        bool download = state == SentinelUpdateRuntimeState.UpdateAvailable
             || state == SentinelUpdateRuntimeState.Downloading;
         bool install = state == SentinelUpdateRuntimeState.ReadyToInstall;
 
         return new SentinelUpdateUiState(
             CheckEnabled: !busy,
-            DownloadVisible: downloadn,
-            DownloadEnabled: downloadn && !busy,
+            DownloadVisible: download,
+            DownloadEnabled: download && !busy,
             InstallVisible: install,
             InstallEnabled: install && !busy,
             ErrorVisible: state == SentinelUpdateRuntimeState.Error);
