@@ -46,7 +46,7 @@ public partial class HistoryPageControl : UserControl
         new MonitoringChartSeries(
             LocalizationService.Current.Get("UI.HistoryPageControl.Utilisation.183"),
             Color.FromRgb(255, 46, 136),
-            sample => ValidPercent((double?)sample.MemoryLoadPercent),
+            sample => ValidPercent(sample.MemoryLoadPercent),
             MonitoringChartAxis.Primary)
     };
     private static readonly IReadOnlyList<MonitoringChartSeries> NetworkSeries = new[]

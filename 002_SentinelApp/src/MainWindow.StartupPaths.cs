@@ -74,7 +74,7 @@ public partial class MainWindow
             if (_lastDashboard is not null)
             {
                 _lastDashboard = _lastDashboard with { Startup = refreshedStartup };
-                // Clearing the timestamp together with forceRender makes RenderStartup redraw,
+                // Clearing the timestamp together with force makes RenderStartup redraw,
                 // even if its usual freshness check would skip it. The same pair is used after
                 // every snapshot read in this file.
                 _lastStartupTimestamp = null;

@@ -200,8 +200,6 @@ internal sealed class RgbEffectEditor : StackPanel
             {
                 // _advancedOpen is a field rather than per-rebuild state, so the section stays
                 // open or closed across rebuilds caused by colour, palette or effect changes.
-                bool open = _advancedOpen;
-
                 // The button is created with an empty handler, and the real handler is attached
                 // below because it needs ShowAdvanced, which captures both the toggle and the
                 // panel.
@@ -219,8 +217,6 @@ internal sealed class RgbEffectEditor : StackPanel
                 toggle.Margin = new Thickness(0, 6, 0, 6);
 
                 toggle.HorizontalAlignment = HorizontalAlignment.Left;
-
-                _advancedOpen = open;
 
                 // This sets the initial caption and visibility from the preserved state before the
                 // toggle is added.
@@ -459,7 +455,7 @@ internal sealed class RgbEffectEditor : StackPanel
                 Update(
                     _settings with
                     {
-                        Colors = (IReadOnlyList<RgbColor>)RgbUi.FitPalette(
+                        Colors = RgbUi.FitPalette(
                             captured,
                             descriptor.MinColors,
                             descriptor.MaxColors),
@@ -626,7 +622,7 @@ internal sealed class RgbEffectEditor : StackPanel
     {
         ComboBox sensor = RgbUi.CreateCombo(
             Enum.GetValues<RgbSensorSource>()
-                .Select(source => (source.ToString(), (string)RgbUi.SensorName(source))),
+                .Select(source => (source.ToString(), RgbUi.SensorName(source))),
             _settings.Sensor.ToString());
 
         sensor.SelectionChanged += (_, _) =>
