@@ -146,7 +146,7 @@ public static class DriversPresentation
             // scan.Candidates decides which offer that is.
             if (candidates.Length > 0)
             {
-                // The first offer is the row's button; the confirmation names it (#1077): versions,
+                // The first offer is the row's button; the confirmation names it: versions,
                 // size, and the signature that will gate it. The Candidates section under the grid
                 // lists everything else found for the same devices.
                 actions.Add(new(DriverRowAction.Install, loc.Get("UI.Drivers.Candidates.Install"), candidates[0].Id));
@@ -160,8 +160,8 @@ public static class DriversPresentation
         // if none did.
         var note = excluded || candidates.Length > 0 || confirmedCurrent
             ? null
-            : context.Scan is { } scanned2 && entry.AgeBand == DriverAgeBand.Old
-                ? loc.Get(scanned2.SearchedEntryKeys.Contains(key) ? "UI.Drivers.Row.NothingNewer" : "UI.Drivers.Row.NotCompared")
+            : context.Scan is { } scan && entry.AgeBand == DriverAgeBand.Old
+                ? loc.Get(scan.SearchedEntryKeys.Contains(key) ? "UI.Drivers.Row.NothingNewer" : "UI.Drivers.Row.NotCompared")
                 : null;
 
         return new DriverRowView(
@@ -193,7 +193,7 @@ public static class DriversPresentation
     };
 
     /// <summary>
-    /// A source's name as put to the user (#1031): "Your Windows drivers" never said where work
+    /// A source's name as put to the user: "Your Windows drivers" never said where work
     /// found a thing, and a "New for your GPU" card with no vendor named is a card nobody
     /// installs from. One mapping, so the summary count, each source's line and each card all
     /// agree on the name.
@@ -208,7 +208,7 @@ public static class DriversPresentation
     };
 
     /// <summary>
-    /// A candidate as one line, for an aftercare device's list (#30): its vendor, release and
+    /// A candidate as one line, for an aftercare device's list: its vendor, release and
     /// size have the same worth offline, so the scan-time fields are enough — nothing is
     /// re-derived from the downloaded file.
     /// </summary>
@@ -227,7 +227,7 @@ public static class DriversPresentation
         if (withVendor && candidate.Vendor.Length > 0 && !candidate.Vendor.Equals(SourceName(candidate.Source, loc), System.StringComparison.OrdinalIgnoreCase))
         {
             // The source's own name (winget's publisher, a catalog vendor) where it says
-            // something the source name did not already (#1077).
+            // something the source name did not already.
             parts.Add(candidate.Vendor);
         }
 
@@ -260,7 +260,7 @@ public static class DriversPresentation
 
     /// <summary>
     /// Which provider would install a candidate and what its signature must carry. Shown before
-    /// the licence (#1077): foreknowledge is what lets the user refuse a 900 MB download.
+    /// the licence: foreknowledge is what lets the user refuse a 900 MB download.
     /// </summary>
     public static CandidateView DescribeCandidate(UpdateCandidate candidate, LocalizationService loc, CultureInfo culture)
     {
@@ -292,7 +292,7 @@ public static class DriversPresentation
     /// <summary>
     /// The candidates to put in front of a user: none whose every covered device is excluded —
     /// the per-row button and "Install available drivers" read this one list, never their own
-    /// copies (#1030). A confirmation's count is the list's count of the same pick.
+    /// copies. A confirmation's count is the list's count of the same pick.
     /// </summary>
     public static IReadOnlyList<UpdateCandidate> VisibleCandidates(UpdateScan? scan, IReadOnlySet<string> excluded)
     {
@@ -391,7 +391,7 @@ public static class DriversPresentation
         {
             // The under-space reason names what it had against what the installer needed: the
             // user was told only that there was not enough space and left to guess how much
-            // would have fixed it (#1012).
+            // would have fixed it.
             if (code == "disk-space" && TryParseDiskSpace(detail, out var freeMb, out var neededMb))
             {
                 // Megabytes are rounded to whole numbers for both figures.
@@ -400,7 +400,7 @@ public static class DriversPresentation
 
             // winget reports a failed installer by its code (`1603`, `0x80070005`…): the code
             // is the whole news it had, and every other reason's detail is an English sentence
-            // nobody asked to see (#31).
+            // nobody asked to see.
             if (code == "winget-installer-failed" && !string.IsNullOrWhiteSpace(detail))
             {
                 // Only this reason shows its raw detail, the installer's exit code. The other
@@ -448,8 +448,8 @@ public static class DriversPresentation
     /// </summary>
     public static string? DescribeRestorePoint(RestorePointOutcome outcome, LocalizationService loc) => outcome.Status switch
     {
-        // The name the user can find in Windows' own restore list: where their button would be
-        // (#1012). Nothing else in the app has a door back out of a bad install offline.
+        // The name the user can find in Windows' own restore list: where their button would be.
+        // Nothing else in the app has a door back out of a bad install offline.
         RestorePointStatus.Created => loc.Format("UI.Drivers.Result.RestorePoint.Created", outcome.Name ?? string.Empty),
         RestorePointStatus.Skipped => loc.Get("UI.Drivers.Result.RestorePoint.Skipped"),
         _ => null,
@@ -513,7 +513,7 @@ public static class DriversPresentation
             loc.Get("UI.Drivers.Confirm.Cancel"));
     }
 
-    /// <summary>The confirmation of the scan's own candidate (#1077): which provider, versions, size, signature.</summary>
+    /// <summary>The confirmation of the scan's own candidate: which provider, versions, size, signature.</summary>
     public static ConfirmationView DescribeCandidateConfirmation(IReadOnlyList<UpdateCandidate> candidates, LocalizationService loc, CultureInfo culture)
     {
         // Both inputs are required. An empty list still builds a confirmation, with a single-item
@@ -521,17 +521,17 @@ public static class DriversPresentation
         System.ArgumentNullException.ThrowIfNull(candidates);
         System.ArgumentNullException.ThrowIfNull(loc);
 
-        // A restore point per item, the order the engine will actually run in (#1077 review): the
+        // A restore point per item, the order the engine will actually run in: the
         // confirmation repeats the promise the engine keeps, never one it does not.
         var batch = candidates.Count > 1;
         // The restore-point step is always first. The batch wording is used from two candidates
         // up.
         var steps = new List<string> { loc.Get(batch ? "UI.Drivers.Confirm.Step.RestorePointBatch" : "UI.Drivers.Confirm.Step.RestorePoint") };
-        // The engine's order (#1048 review): the promise the user accepts is the one that is
+        // The engine's order: the promise the user accepts is the one that is
         // kept.
         var ordered = BatchInstallCoordinator.InOrder(candidates);
 
-        // Named by where each will come from (#1051).
+        // Named by where each will come from.
         foreach (var provider in ordered
             .Where(candidate => candidate.Source is not (CandidateSource.Nvidia or CandidateSource.Amd))
             .Select(candidate => candidate.Source switch
@@ -569,7 +569,7 @@ public static class DriversPresentation
         steps.Add(loc.Get("UI.Drivers.Confirm.Step.Reboot"));
         steps.Add(loc.Get("UI.Drivers.Confirm.Step.Result"));
 
-        // Named whenever a vendor window may open (#32): the confirmation is the ONLY warning —
+        // Named whenever a vendor window may open: the confirmation is the ONLY warning —
         // the coordinator runs with a window out of sight it takes away, and promising one
         // would be no warning at all ("keep the machine in reach" next to Hide).
         var warning = loc.Get("UI.Drivers.Confirm.Warning");
@@ -592,7 +592,7 @@ public static class DriversPresentation
             ordered.Select(candidate => DescribeCandidateLine(candidate, loc, culture)).ToArray());
     }
 
-    /// <summary>One line per step — the modal names the driver being worked on (#1048).</summary>
+    /// <summary>One line per step — the modal names the driver being worked on.</summary>
     public static string DescribeBatchProgress(BatchProgress progress, LocalizationService loc)
     {
         System.ArgumentNullException.ThrowIfNull(progress);
@@ -603,7 +603,7 @@ public static class DriversPresentation
     }
 
     /// <summary>
-    /// Every item's line, in the order they ran (#1048): the Result modal is the install's
+    /// Every item's line, in the order they ran: the Result modal is the install's
     /// report, and "2 of 3" with nothing else names nothing the user can act on.
     /// </summary>
     public static BatchResultView DescribeBatchResult(BatchResult result, LocalizationService loc)
@@ -664,7 +664,7 @@ public static class DriversPresentation
     }
 
     /// <summary>
-    /// What the rollback modal says, version for version (#1040): removing takes the vendor's
+    /// What the rollback modal says, version for version: removing takes the vendor's
     /// driver out and puts Microsoft's generic one back; reinstalling the previous version
     /// replaces this one, which is a new restore point, new download and new signature check.
     /// </summary>
