@@ -68,7 +68,7 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
 
 
 
-    // TickContext (C1.2.2-S20) : construit par le hook du Service a
+    // AutomationInputs : construit par le hook du Service a
     // partir du dernier snapshot de telemetrie. Peut etre null si la
     // telemetrie n'est pas encore disponible (premier tour de boucle).
     private AutomationInputs BuildAutomationInputs()
@@ -337,7 +337,7 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
         // Cloture de la session de jeu superviseur a l'arret du Service :
         // sinon le GameModePolicy reste IsEnabled et le profil de jeu (genlock,
         // affinites, priorite...) reste applique alors que plus un processus
-        // ne supervise -> etat NVIDIA/working-sets a l'arret FiveM (SENTINEL-312).
+        // ne supervise -> etat NVIDIA/working-sets a l'arret FiveM.
         try
         {
             // IPC is already stopped, so no command can reopen a game session while it is
@@ -649,7 +649,7 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
         _log.Information(message);
     }
 
-    // C18-A7 : snapshot des alertes courantes pour le Dashboard, lu
+    // Snapshot des alertes courantes pour le Dashboard, lu
     // a la demande depuis le dernier snapshot runtime (peut etre vide).
     private IReadOnlyList<Core.Alerts.SentinelAlert> GetCurrentAlerts()
     {
