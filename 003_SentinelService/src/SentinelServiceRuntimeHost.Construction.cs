@@ -293,11 +293,10 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
         // agent.
         httpClient.Timeout = TimeSpan.FromSeconds(30);
         httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("EldeVo-Sentinel");
+        // Driver administration and catalog installs share one process runner instance.
         SystemProcessRunner driverProcessRunner = new();
         WmiRestorePointApi restorePointApi = new(message => _log.Information(message));
         WindowsUpdateInstallApi windowsUpdateApi = new();
-        // Driver administration and catalog installs share one process runner instance.
-        SystemProcessRunner processRunner = driverProcessRunner;
         PnpUtilDriverStoreReader driverStoreReader = new();
         Func<bool> hasActiveGame = () => _router.GetDetectedGameExecutable() is not null;
         string driverBackupDirectory = DriverAdminService.DefaultStateDirectory();
@@ -306,19 +305,19 @@ internal sealed partial class SentinelServiceRuntimeHost : IAsyncDisposable
         // The downloader receives a predicate that checks each URI with
         // MicrosoftCatalogClient.IsOfficialDownloadUrl.
         HttpInstallerDownloader installerDownloader = new(uri => MicrosoftCatalogClient.IsOfficialDownloadUrl(uri.ToString()));
-        Func<bool> autoInstall = () => _router.GetDetectedGameExecutable() is not null;
+        Func<bool> gameRunning = () => _router.GetDetectedGameExecutable() is not null;
         string catalogStagingDirectory = CatalogInstallApi.DefaultStagingDirectory();
         CatalogInstallApi catalogInstallApi = new(
             catalogClient,
             installedDriverSource,
             installerDownloader,
             driverProcessRunner,
-            autoInstall,
+            gameRunning,
             catalogStagingDirectory);
         _driverAdmin = new DriverAdminService(
             restorePointApi,
             windowsUpdateApi,
-            processRunner,
+            driverProcessRunner,
             driverStoreReader,
             hasActiveGame,
             driverBackupDirectory,

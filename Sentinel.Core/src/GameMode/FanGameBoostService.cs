@@ -142,12 +142,12 @@ public sealed class FanGameBoostService : IDisposable
         {
             try
             {
-                var now = _source.ReadChannels().ToDictionary(channel => channel.Id, StringComparer.Ordinal);
+                var readings = _source.ReadChannels().ToDictionary(channel => channel.Id, StringComparer.Ordinal);
                 var learned = new Dictionary<string, double>(_state.MaxRpm, StringComparer.Ordinal);
                 var parts = new List<string>();
                 foreach (var (channel, duty) in pending)
                 {
-                    if (now.TryGetValue(channel.Id, out var reading) && reading.Rpm is { } rpm && rpm > 0)
+                    if (readings.TryGetValue(channel.Id, out var reading) && reading.Rpm is { } rpm && rpm > 0)
                     {
                         learned[channel.Id] = rpm;
                         parts.Add($"{channel.Name} {rpm:0} RPM");

@@ -125,8 +125,8 @@ public sealed class RemoteAlertScheduler(
     string settingsPath,
     Func<IReadOnlyList<SentinelAlert>> currentAlerts,
     Func<IReadOnlyList<FanReading>> fanReadings,
-    Func<IReadOnlyList<UnexpectedShutdownRecord>> criticalCrashes,
-    Action<string> criticalCrashLog)
+    Func<IReadOnlyList<UnexpectedShutdownRecord>> shutdowns,
+    Action<string> log)
 {
     public static readonly TimeSpan TickInterval = TimeSpan.FromSeconds(15);
     private const int RememberedShutdowns = 200;
@@ -165,7 +165,7 @@ public sealed class RemoteAlertScheduler(
             if (enabling)
             {
                 // What happened before the user turned alerts on is not sent.
-                settings = settings with { NotifiedShutdownIds = Remember(settings, criticalCrashes().Select(record => record.Id)) };
+                settings = settings with { NotifiedShutdownIds = Remember(settings, shutdowns().Select(record => record.Id)) };
                 _sentAlerts.UnionWith(currentAlerts().Select(AlertKey));
             }
 
@@ -214,7 +214,7 @@ public sealed class RemoteAlertScheduler(
             }
             catch (Exception exception) when (exception is not OutOfMemoryException)
             {
-                criticalCrashLog("Alertes à distance : " + exception.Message);
+                log("Alertes à distance : " + exception.Message);
             }
         }
     }
@@ -231,10 +231,10 @@ public sealed class RemoteAlertScheduler(
             if (settings.NotifyShutdowns)
             {
                 var notified = new HashSet<string>(settings.NotifiedShutdownIds ?? [], StringComparer.Ordinal);
-                foreach (var record in criticalCrashes().Where(record => !notified.Contains(record.Id)).OrderBy(record => record.RestartUtc))
+                foreach (var record in shutdowns().Where(record => !notified.Contains(record.Id)).OrderBy(record => record.RestartUtc))
                 {
                     if (!await SendAsync(webhook, ShutdownText(record, text), cancellationToken).ConfigureAwait(false)) return;
-                    criticalCrashLog($"Alertes à distance : arrêt anormal {record.Id} ({record.Kind}) envoyé.");
+                    log($"Alertes à distance : arrêt anormal {record.Id} ({record.Kind}) envoyé.");
                     settings = settings with { NotifiedShutdownIds = Remember(settings, [record.Id]) };
                     _store.Save(settings);
                 }

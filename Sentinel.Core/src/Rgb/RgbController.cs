@@ -409,12 +409,12 @@ public sealed class RgbController : IDisposable
                 _devices = devices;
                 _notResponding.RemoveWhere(key => !devices.Any(device => device.Item1.Key == key));
                 _detecting = false;
-                var missing = devices.Select(device => device.Item1);
+                var listedDevices = devices.Select(device => device.Item1);
                 _settings = _settings with
                 {
                     Profiles = _settings.Profiles.Select(profile => profile with
                     {
-                        Devices = profile.Devices.Concat(missing.Where(device => profile.FindDevice(device.Key) is null).Select(DefaultSetting)).ToArray()
+                        Devices = profile.Devices.Concat(listedDevices.Where(device => profile.FindDevice(device.Key) is null).Select(DefaultSetting)).ToArray()
                     }).ToArray()
                 };
                 _store.Save(_settings);
