@@ -156,7 +156,7 @@ public partial class MainWindow
 
             // A verified baseline counts as 20 %. The monotonic high-water mark keeps any later
             // lower reading from moving the bar back.
-            SetAutoCalibrationProgress(20d);
+            SetAutoCalibrationProgress(AutoCalibrationPresentation.BaselineHighPercent);
             // Last cancel check before the preview. The status text states that no hardware write
             // has happened yet at this point.
             if (_autoCalibrationCancelRequested)
@@ -417,7 +417,7 @@ public partial class MainWindow
         if (result.Status == PerformanceLabAutoCalibrationStatus.Completed)
         {
             // Only Completed forces 100 %. Stopped or failed runs keep the last high-water mark.
-            SetAutoCalibrationProgress(100d);
+            SetAutoCalibrationProgress(AutoCalibrationPresentation.CompletedPercent);
         }
 
         GameModeAutoCalibrationResultText.Text = AutoCalibrationPresentation.Restoration(result.Status);

@@ -451,7 +451,7 @@ public partial class MainWindow
         ResetAutoCalibrationProgress();
         // The progress bar is given a non-zero value before the first backend step, so the run
         // looks started at once.
-        SetAutoCalibrationProgress(2);
+        SetAutoCalibrationProgress(AutoCalibrationPresentation.PreparationActivePercent);
         StartAutoCalibrationElapsedTimer();
 
         try

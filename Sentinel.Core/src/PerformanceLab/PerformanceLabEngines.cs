@@ -340,7 +340,7 @@ public sealed class PerformanceLabGpuProgressionEngine(
 
     private void Save()
     {
-        if (Progressions.Count > 50) Progressions.RemoveAt(0);
+        if (Progressions.Count > PerformanceLabJsonStore.MaximumRecords) Progressions.RemoveAt(0);
         Store.Save(Progressions);
     }
 
@@ -685,7 +685,7 @@ public sealed class PerformanceLabAutoCalibrationEngine(
 
     private void Save()
     {
-        if (Calibrations.Count > 50) Calibrations.RemoveAt(0);
+        if (Calibrations.Count > PerformanceLabJsonStore.MaximumRecords) Calibrations.RemoveAt(0);
         Store.Save(Calibrations);
     }
 

@@ -18,7 +18,7 @@ public sealed record PerformanceLabLoadResult(PerformanceLabStoreStatus Status, 
 /// <summary>A JSON file of the Performance Lab (sessions, progression, calibration): one array of records.</summary>
 public abstract class PerformanceLabJsonStore(string path)
 {
-    private const int MaximumRecords = 50;
+    internal const int MaximumRecords = 50;
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, Converters = { new JsonStringEnumConverter() } };
 
     public string Path { get; } = path;
@@ -269,7 +269,7 @@ public sealed class PerformanceLabValidationService(
 
     private void Save()
     {
-        if (Sessions.Count > 50) Sessions.RemoveAt(0);
+        if (Sessions.Count > PerformanceLabJsonStore.MaximumRecords) Sessions.RemoveAt(0);
         Store.Save(Sessions);
     }
 }
