@@ -45,12 +45,12 @@ internal sealed record DriversPageServices(
             }
         }
 
-        bool IsAdmin()
+        bool GameModeActive()
         {
             try
             {
-                // Admin state is taken from the game-mode session's Active flag, read
-                // synchronously; any failure counts as not admin.
+                // A game is running while the game-mode session is Active, read
+                // synchronously; any failure counts as no game running.
                 return gameModes.GetSessionAsync(default).GetAwaiter().GetResult().Active;
             }
             catch (Exception)
@@ -76,7 +76,7 @@ internal sealed record DriversPageServices(
             new AuthenticodeInstallerVerifier(),
             new ElevatedInstallerLauncher(),
             source,
-            IsAdmin,
+            GameModeActive,
             FreeBytes,
             history,
             downloadsRoot: downloadsRoot,
@@ -87,18 +87,18 @@ internal sealed record DriversPageServices(
             new HttpInstallerDownloader(uri => AmdChipsetSource.IsOfficialDownloadUrl(uri.ToString()), referer: new Uri("https://www.amd.com/")),
             new AuthenticodeInstallerVerifier(),
             new ElevatedInstallerLauncher(),
-            IsAdmin,
+            GameModeActive,
             FreeBytes,
             history,
             downloadsRoot: downloadsRoot,
             rebootProbe: rebootProbe);
         var router = new CandidateInstallRouter(
             nvidiaInstall,
-            new WindowsUpdateInstallCoordinator(admin, admin, source, IsAdmin, history),
+            new WindowsUpdateInstallCoordinator(admin, admin, source, GameModeActive, history),
             amdInstall,
             CandidateInstallRouter.AmdSpec(installedRegistry),
-            new CatalogInstallCoordinator(admin, admin, source, IsAdmin, history),
-            new WingetInstallCoordinator(admin, winget, IsAdmin, history, rebootProbe: rebootProbe),
+            new CatalogInstallCoordinator(admin, admin, source, GameModeActive, history),
+            new WingetInstallCoordinator(admin, winget, GameModeActive, history, rebootProbe: rebootProbe),
             candidate =>
             {
                 // A candidate that covers no inventory entries has nothing to select, so the
@@ -128,7 +128,7 @@ internal sealed record DriversPageServices(
             new DriverExclusionStore(DriverExclusionStore.DefaultPath()),
             history,
             nvidiaInstall,
-            new BatchInstallCoordinator(router, admin, IsAdmin),
+            new BatchInstallCoordinator(router, admin, GameModeActive),
             admin);
     }
 }
