@@ -64,7 +64,6 @@ public partial class HistoryPageControl : UserControl
     };
     private readonly SystemMonitorService _monitor = new();
     private MonitoringWindow _window = MonitoringWindow.OneHour;
-    private MonitoringWindow _renderedWindow = MonitoringWindow.OneHour;
     private bool _refreshing;
 
     public HistoryPageControl()
@@ -98,8 +97,7 @@ public partial class HistoryPageControl : UserControl
                         _monitor.GetMonitoringSamples(selected);
                     return (synchronized, monitoringSamples);
                 });
-            _renderedWindow = selected;
-            Render(samples, serviceSynchronized);
+            Render(samples, serviceSynchronized, selected);
         }
         catch (ObjectDisposedException)
         {
@@ -191,13 +189,13 @@ public partial class HistoryPageControl : UserControl
         }
     }
 
-    private void Render(IReadOnlyList<MonitoringSample> samples, bool serviceBacked)
+    private void Render(IReadOnlyList<MonitoringSample> samples, bool serviceBacked, MonitoringWindow window)
     {
         // The chart range ends at the local clock when rendering, not at the last sample, so a gap
         // since the last recording shows as empty space on the right. Start is end minus the
         // window, e.g. 24 h gives end - 86400 s.
         DateTime end = DateTime.Now;
-        DateTime start = end - _renderedWindow.ToTimeSpan();
+        DateTime start = end - window.ToTimeSpan();
 
         CpuHistoryChart.SetData(
             samples,
@@ -243,7 +241,7 @@ public partial class HistoryPageControl : UserControl
         NetworkUploadText.Text = LocalizationService.Current.Format("UI.HistoryPageControl.pic.0.191",
             FormatRate(Maximum(samples, sample => sample.UploadBytesPerSecond)));
 
-        string windowText = FormatWindow(_renderedWindow);
+        string windowText = FormatWindow(window);
         if (samples.Count == 0)
         {
             HistoryStatusText.Text = LocalizationService.Current.Format("UI.HistoryPageControl.Aucune.mesure.enregistree.sur.0", windowText);
