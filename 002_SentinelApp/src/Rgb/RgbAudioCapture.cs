@@ -138,6 +138,14 @@ internal sealed class RgbAudioCapture : IDisposable
     {
         _watchdog?.Dispose();
         _watchdog = null;
+        StopCaptureLocked();
+    }
+
+    /// <summary>
+    /// Stops the capture but keeps the watchdog, so it can start the capture again.
+    /// </summary>
+    private void StopCaptureLocked()
+    {
         WasapiLoopbackCapture? capture = _capture;
         _capture = null;
         if (capture is not null)
@@ -152,17 +160,6 @@ internal sealed class RgbAudioCapture : IDisposable
 
         _analyzer = null;
         _deviceId = null;
-    }
-
-    /// <summary>
-    /// Stops the capture but keeps the watchdog, so it can start the capture again.
-    /// </summary>
-    private void StopCaptureLocked()
-    {
-        Timer? watchdog = _watchdog;
-        _watchdog = null;
-        StopLocked();
-        _watchdog = watchdog;
     }
 
     /// <summary>
